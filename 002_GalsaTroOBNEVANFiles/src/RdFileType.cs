@@ -1,0 +1,8 @@
+namespace GalsaTro.OBNEVAN.Files
+{
+    public enum RdFileType
+    {
+        Rd7,
+        Rd3,
+    }
+}

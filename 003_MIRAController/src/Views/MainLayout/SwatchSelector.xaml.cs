@@ -1,0 +1,55 @@
+using MIRAController.ViewModels;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace MIRAController.Views.MainLayout
+{
+    /// <summary>
+    /// Interaction logic for SwathSelector.xaml
+    /// </summary>
+    public partial class SwathSelector
+    {
+        private readonly MeasurementViewModel _measureViewModel;
+        public SwathSelector()
+        {
+            InitializeComponent();
+            // Read once at construction, so a DataContext assigned later never reaches this field.
+            _measureViewModel = (MeasurementViewModel)DataContext;
+        }
+
+        /// <summary>
+        /// Movement is clamped: Up at index 0 stays 0, Down at the last item stays put. With
+        /// nothing selected (-1), Down picks 0; an empty list stays at -1.
+        /// </summary>
+        private void SwathList_OnPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            int num = swatchselector.Items.Count;
+            int num2 = swatchselector.SelectedIndex;
+            if (e.Key == Key.Up)
+            {
+                if (num2 > 0)
+                {
+                    num2--;
+                }
+                swatchselector.SelectedIndex = num2;
+            }
+            else if (e.Key == Key.Down)
+            {
+                if (num2 < num - 1)
+                {
+                    num2++;
+                }
+                swatchselector.SelectedIndex = num2;
+            }
+        }
+
+        private void swatchselector_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // To make sure that this is an event user-triggered and not code triggered
+            if(((MahApps.Metro.Controls.SplitButton)sender).IsMouseCaptureWithin)
+            {
+                _measureViewModel.TriggerSelectedSwathUpdate();
+            }
+        }
+    }
+}
