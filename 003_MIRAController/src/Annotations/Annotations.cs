@@ -95,4 +95,12 @@ namespace MIRAController.Annotations
         UpdatedContent = ModifyExistingContent | 4
     }
 
+    /// <summary>
+    /// Marks the method that raises PropertyChanged for the property named by its argument.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
+
 }

@@ -1,6 +1,6 @@
 namespace MIRAController.Models
 {
-    using MIRAController.Services.MiraComLib;
+    using static MIRAController.Services.MiraComLib;
     using System;
     /// <summary>
     /// Holds one receiver unit's numeric IP address, channel count, trace settings and handle.

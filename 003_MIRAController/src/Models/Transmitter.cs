@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Guideline.Devices.Interfaces;
 using MIRAController.Annotations;
 using MIRAController.Models.Enums;
 using MIRAController.Models.Settings;

@@ -6,8 +6,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using GalsaTro.OBNEVAN.Files.Decoding;
-using GalsaTro.OBNEVAN.Files.Enum;
 using MIRAController.Messages;
 using MIRAController.Models;
 using MIRAController.Models.MiraData;

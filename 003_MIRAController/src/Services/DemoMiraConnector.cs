@@ -262,7 +262,7 @@ namespace MIRAController.Services
         public override async Task<MiraSystemVariant> GetMiraSystemVariantAsync()
         {
             // Only the exact value "rev2" selects rev2; a missing or other value gives rev1.
-            return await Task.FromResult((MiraSystemVariant)(ConfigurationManager.AppSettings["DemoMiraSystemVariant"]?.ToString() == "rev2" ? MiraSystemVariant.rev2 : MiraSystemVariant.rev1));
+            return await Task.FromResult((MiraSystemVariant)(ConfigurationManager.AppSettings["DemoMiraSystemVariant"]?.ToString() == "rev2" ? MiraSystemVariant.Rev2 : MiraSystemVariant.Rev1));
         }
 
         public override async Task<MiraComLib.CBatteryState[]> GetInitialBatteryStatesAsync()

@@ -1,7 +1,6 @@
 using DotSpatial.Positioning;
 using DotSpatial.Projections;
 using GalaSoft.MvvmLight.Messaging;
-using MIRAController.Controllers;
 using MIRAController.Messages;
 using MIRAController.Models.Enums;
 using MIRAController.Models.Positioning;
@@ -136,7 +135,7 @@ namespace MIRAController.Services
             DateTime readDate = new DateTime(2020, 2, 12);
 
             NmeaMessage vtg = null;
-            Gga gga;
+            Gga gga = null;
             int cnt = 0;
 
             MiraPosition oldPos = null;

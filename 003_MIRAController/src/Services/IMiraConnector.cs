@@ -4,11 +4,11 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
-using MiraComLib;
+using static MIRAController.Services.MiraComLib;
 using MIRAController.Models;
 using MIRAController.Models.Enums;
 
-using MIRAController.Models.Firmware;
+using static MIRAController.Models.Firmware;
 
 namespace MIRAController.Services
 {

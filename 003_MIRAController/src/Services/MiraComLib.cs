@@ -247,6 +247,66 @@ namespace MIRAController.Services
         [DllImport("MiraComLib.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern int ResetReceiver(IntPtr receiver, uint reset);
 
+        /// <summary>
+        /// Codes of the device errors read with CollectReadError (CCollectErrorMsg.value1), as
+        /// Models.Firmware numbers them; 100 + n is an error of receiver unit n.
+        /// </summary>
+        public enum ErrorMessage : uint
+        {
+            Ok = 0,
+            ERROR_RAM = 1,
+            ERROR_I2C = 2,
+            ERROR_FPGA = 3,
+            ERROR_FPGA_BUS = 4,
+            ERROR_SPI_FLASH = 5,
+            ERROR_ETH = 6,
+            ERROR_NO_ADC_CLOCK_LOCK = 7,
+            ERROR_PATTERN_BIT_ERROR = 9,
+            ERROR_PATTERN_CROSSTALK = 10,
+            ERROR_MEASUREMENT = 11,
+            ERROR_OVERSPEED_RESYNC = 12,
+            ERROR_GPS_INIT = 13,
+            BATTERY_LOW = 15,
+            ERROR_RX_UNIT_0 = 100,
+            ERROR_RX_UNIT_1 = 101,
+            ERROR_RX_UNIT_2 = 102,
+            ERROR_RX_UNIT_3 = 103,
+            ERROR_RX_UNIT_4 = 104,
+            ERROR_RX_UNIT_5 = 105,
+            ERROR_RX_UNIT_6 = 106,
+            ERROR_RX_UNIT_7 = 107
+        }
+
+        /// <summary>
+        /// Element ids of the additional-data records (see Constants.ELEMENT_*).
+        /// </summary>
+        public enum MiraMessageID : uint
+        {
+            CBATTERY_LEVEL_MESSAGE = 0x98
+        }
+
+        /// <summary>
+        /// Data classes a subscription asks for; one bit each in CSubscriptionProperty.bitVector.
+        /// </summary>
+        [Flags]
+        public enum MiraClassIdentifier : uint
+        {
+            CDATA_LOG_PACK = 1 << 0,
+            CDATA_LOG_ELEMENT = 1 << 1,
+            CDATA_LOG_DIR_DEG = 1 << 2,
+            CDATA_GPS_POSITION = 1 << 3,
+            CDATA_GPS_NMEA = 1 << 4,
+            CMIRA_MASTER = 1 << 5
+        }
+
+        /// <summary>
+        /// CSubscriptionProperty.op: 0 sets the subscription, 1 adds to it, 2 removes from it.
+        /// </summary>
+        public enum UpdateOp
+        {
+            SUBSCRIPTION_SET = 0
+        }
+
         public const int NO_ERROR = 0;
         public const int ERROR_SOCKET = -1;
         public const int ERROR_INIT_MIRACOM = -2;

@@ -15,6 +15,7 @@ using MIRAController.Messages;
 using MIRAController.Models;
 using MIRAController.Models.Enums;
 using MIRAController.Models.MiraData;
+using Trace = MIRAController.Models.MiraData.Trace;
 using MIRAController.Models.Positioning;
 using MIRAController.Models.Settings;
 using MIRAController.Utils;
@@ -228,7 +229,7 @@ namespace MIRAController.Services
                             () => UtilityMethods.Interpolate(_miraSystemTimeLockAvailable,
                                 _rdSettings.CurrentSwath,
                                 _rdSettings.ProjectSettings.TriggerProperty,
-                                _rdSettings.ProjectSettings.PositioningMethod ?? PositioningTypes.IntelligentPlus,
+                                _rdSettings.ProjectSettings.PositioningMethod ?? PositioningTypes.RtkGps,
                                 _rdSettings.ProjectSettings.DistanceInterval));
 
                         interpolationDone = true;

@@ -4,7 +4,7 @@ using MIRAController.Converters.ProjectConverters;
 using MIRAController.Exceptions;
 using MIRAController.Messages;
 using MIRAController.Models;
-using MIRAController.Models.Constants;
+using static MIRAController.Models.Constants;
 using MIRAController.Models.Enums;
 using MIRAController.Models.Settings;
 using MIRAController.Utils;

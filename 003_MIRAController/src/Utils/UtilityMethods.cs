@@ -695,7 +695,7 @@ namespace MIRAController.Utils
                             DateParseHandling = Newtonsoft.Json.DateParseHandling.None
                         });
 
-                        Position prevPosition = DotSpatial.Positioning.Position.Invalid;
+                        DotSpatial.Positioning.Position prevPosition = DotSpatial.Positioning.Position.Invalid;
                         foreach (var feature in featureCollection.Features)
                         {
                             // Only Point geometries are accepted. Any other geometry throws and

@@ -70,7 +70,7 @@ namespace MIRAController.ViewModels
 
             var samples = trace.IntSamples ?? (trace.IntSamples = RdArrayConverter.GetInt32ArrayFromByteArray(trace.Samples));
             // NoSignal when IntPeakDet(5000) finds no peaks, otherwise Ok.
-            var newStatus = samples.IntPeakDet(5000).Count == 0 ? ChannelStatus.NoSignal : ChannelStatus.Ok;
+            var newStatus = samples.IntPeakDet(5000).Count == 0 ? ChannelStatus.Faulty : ChannelStatus.Initialized;
             // Property change is raised only when the status actually changes.
             if (newStatus != Status) Status = newStatus;
         }

@@ -10,7 +10,6 @@ using MIRAController.Utils;
 using NLog;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Threading;
-using MIRAController.Models.Controller;
 
 namespace MIRAController.ViewModels
 {

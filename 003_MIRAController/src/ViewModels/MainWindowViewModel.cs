@@ -22,7 +22,6 @@ using MIRAController.Models;
 using MIRAController.Models.Enums;
 using MIRAController.Models.MiraData;
 using MIRAController.Models.Settings;
-using MIRAController.Models.Settings.SoftwareVersion;
 using MIRAController.Models.Triggers;
 using MIRAController.Services;
 using static MIRAController.Services.MiraComLib;
@@ -1214,10 +1213,10 @@ namespace MIRAController.ViewModels
                 _batteryService.StartNewUpdateCycle();
 
                 PowerSource = _batteryService.IsAnyBatteryPresent()
-                    ? PowerSourceType.BatteryPower
+                    ? PowerSourceType.SmartBatteries
                     : PowerSourceType.ExternalPower;
                 
-                if (PowerSource == PowerSourceType.BatteryPower)
+                if (PowerSource == PowerSourceType.SmartBatteries)
                 {
                     UpdateBatteryIcons();
                 }
@@ -1811,7 +1810,7 @@ namespace MIRAController.ViewModels
             _batteryService.StartNewUpdateCycle();
 
             PowerSource =
-                _batteryService.IsAnyBatteryPresent() ? PowerSourceType.BatteryPower : PowerSourceType.ExternalPower;
+                _batteryService.IsAnyBatteryPresent() ? PowerSourceType.SmartBatteries : PowerSourceType.ExternalPower;
 
             UpdateBatteryIcons();
 

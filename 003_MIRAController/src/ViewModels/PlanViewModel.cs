@@ -22,7 +22,7 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using MahApps.Metro.Controls.Dialogs;
 using MIRAController.Models;
-using MIRAController.Models.Constants;
+using static MIRAController.Models.Constants;
 using MIRAController.Models.Settings;
 using MIRAController.Utils;
 using MIRAController.Utils.Navigation;

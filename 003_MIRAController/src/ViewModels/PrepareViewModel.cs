@@ -9,7 +9,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using MahApps.Metro.Controls.Dialogs;
 using MIRAController.Messages;
 using MIRAController.Models;
-using MIRAController.Models.Constants;
+using static MIRAController.Models.Constants;
 using MIRAController.Models.Enums;
 using MIRAController.Models.Settings;
 using MIRAController.Services;

@@ -136,7 +136,7 @@ namespace MIRAController.ViewModels
                         // The progress dialog is closed before any result message, so the message
                         // is not shown over an open progress dialog.
                         await progressDialog.CloseAsync();
-                        if (result == ProjectService.ExportResults.OK)
+                        if (result == ProjectService.ExportResults.Success)
                         {
                             await dialog.ShowMessageAsync(this, "Project converted", extraInfo, MessageDialogStyle.Affirmative, new MetroDialogSettings { AnimateShow = false });
                         }
@@ -414,7 +414,7 @@ namespace MIRAController.ViewModels
                             await dialog.ShowMessageAsync(this, "Could not create template",
                                         "Can not create template with empty name.", MessageDialogStyle.Affirmative);
                         }
-                        else if (_projectService.SaveProjectTemplate(path, newTemplateName) == ProjectService.SaveProjectTemplateResult.TemplateNameExists)
+                        else if (_projectService.SaveProjectTemplate(path, newTemplateName) == ProjectService.SaveTemplateResults.FileAlreadyExists)
                         {
                             MessageDialogResult overWriteTemplateResult = await dialog.ShowMessageAsync(this, "Template already exists", "There is already a template saved with this name. Press OK to overwrite or cancel to abort.", MessageDialogStyle.AffirmativeAndNegative);
                             if (overWriteTemplateResult == MessageDialogResult.Affirmative)

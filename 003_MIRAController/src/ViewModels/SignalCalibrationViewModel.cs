@@ -10,7 +10,7 @@ using MIRAController.Models.Settings;
 using MIRAController.Models;
 using MIRAController.Properties;
 using MIRAController.Services;
-using MIRAController.Services.MiraComLib;
+using static MIRAController.Services.MiraComLib;
 using MIRAController.Utils;
 using MIRAController.ViewModels.Utils;
 using MIRAController.Views;
@@ -22,7 +22,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using MIRAController.Models.Utils;
 using Settings = MIRAController.Properties.Settings;
 
 

@@ -14,7 +14,6 @@ using MIRAController.Models.Settings;
 using MIRAController.Services;
 using MIRAController.Utils;
 using NLog;
-using MIRAController.SystemInterfaces;
 using MIRAController.ViewModels.Utils;
 
 namespace MIRAController.ViewModels
@@ -187,7 +186,7 @@ namespace MIRAController.ViewModels
             else
             {
                 YTitle = DisplayOptions.StringToMeasurementUnit(Properties.Settings.Default.MeasurementUnits) ==
-                           DisplayOptions.MeasurementUnits.Meter
+                           DisplayOptions.MeasurementUnits.Meters
                     ? "Distance [m]"
                     : "Distance [ft]";
             }

@@ -27,6 +27,12 @@ namespace MIRAController.Converters.ProjectConverters
     {
         private Logger _logger = LogManager.GetCurrentClassLogger();
 
+        public void ConvertProject(string fromProjectPath, string toProjectPath, ref string strSwathConversionInfo,
+            ref int swathsSuccess, ref int swathsFailed, ref string strSubParts, bool usePositioning = true)
+        {
+            ConvertProject(fromProjectPath, toProjectPath, ref strSwathConversionInfo, ref swathsSuccess, ref swathsFailed, ref strSubParts, false, usePositioning);
+        }
+
         /// <summary>
         /// Converts a given project path to segy.
         /// </summary>

@@ -1,4 +1,4 @@
-using MIRAController.Services.MiraComLib;
+using static MIRAController.Services.MiraComLib;
 
 namespace MIRAController.Models.MiraData
 {

@@ -582,9 +582,9 @@ namespace MIRAController.ViewModels.Setting
                 // reached through the carrier reload, compares against the new value.
                 _measurementDirectionForward = value;
                 MeasurementDirection = DirectionCalculator.IsTxMovingForward(
-                    value ? MeasurementDirection.Forward : MeasurementDirection.Backward, _rdSettings.ProjectSettings)
+                    value ? MeasurementDirection.Forward : MeasurementDirection.Reversed, _rdSettings.ProjectSettings)
                     ? MeasurementDirection.Forward
-                    : MeasurementDirection.Backward;
+                    : MeasurementDirection.Reversed;
                 RaisePropertyChanged(nameof(MeasurementDirectionForward));
             }
         }

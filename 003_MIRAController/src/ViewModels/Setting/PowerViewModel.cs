@@ -11,7 +11,7 @@ using MIRAController.Messages.Power;
 using MIRAController.Models.Enums;
 using MIRAController.Models.Settings;
 using MIRAController.Services;
-using MIRAController.Services.MiraComLib;
+using static MIRAController.Services.MiraComLib;
 using NLog;
 
 namespace MIRAController.ViewModels.Setting

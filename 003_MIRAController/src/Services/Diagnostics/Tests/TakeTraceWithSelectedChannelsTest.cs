@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using GalsaTro.OBNEVAN.Files.LowLevelDriver;
 using MIRAController.Messages;
 using MIRAController.Models;
 using MIRAController.Models.Positioning;

@@ -1,0 +1,8 @@
+namespace MIRAController.Messages
+{
+	public class ChangePageMessage
+	{
+		public string pageName { get; set; }
+		public int tabIndex { get; set; }
+	}
+}

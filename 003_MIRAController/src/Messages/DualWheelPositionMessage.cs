@@ -1,0 +1,9 @@
+using MIRAController.Models.MiraData;
+
+namespace MIRAController.Messages
+{
+	public class DualWheelPositionMessage
+	{
+		public AdditionalData AdditionalData { get; set; }
+	}
+}

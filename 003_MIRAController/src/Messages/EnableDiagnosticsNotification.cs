@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class EnableDiagnosticsNotification
+	{
+		public bool Enable { get; set; }
+	}
+}

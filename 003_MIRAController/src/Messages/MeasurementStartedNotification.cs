@@ -1,0 +1,6 @@
+namespace MIRAController.Messages
+{
+	public class MeasurementStartedNotification
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class MiraConfiguredNotification
+	{
+		public bool IsConfigured { get; set; }
+	}
+}

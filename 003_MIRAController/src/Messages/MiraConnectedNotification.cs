@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class MiraConnectedNotification
+	{
+		public bool IsConnected { get; set; }
+	}
+}

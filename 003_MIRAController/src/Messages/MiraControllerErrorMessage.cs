@@ -1,0 +1,10 @@
+using System;
+
+namespace MIRAController.Messages
+{
+	public class MiraControllerErrorMessage
+	{
+		public string ErrorMessage { get; set; }
+		public Exception Exception { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class NewScrollPosMessage
+	{
+		public int TraceNumber { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class ProductionModeMessage
+	{
+		public bool ProductionMode { get; set; }
+	}
+}

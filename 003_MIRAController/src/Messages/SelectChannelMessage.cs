@@ -1,0 +1,12 @@
+namespace MIRAController.Messages
+{
+	public class SelectChannelMessage
+	{
+		public int Channel { get; set; }
+
+		public SelectChannelMessage(int channel)
+		{
+			Channel = channel;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class SelectSwathMessage
+	{
+		public bool Manual { get; set; }
+	}
+}

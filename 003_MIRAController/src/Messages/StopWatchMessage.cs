@@ -1,0 +1,8 @@
+namespace MIRAController.Messages
+{
+	public class StopWatchMessage
+	{
+		public bool Stop { get; set; }
+		public string Sender { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class SwitchedOffTxNotification
+	{
+		public bool TxSwitchedOff { get; set; }
+	}
+}

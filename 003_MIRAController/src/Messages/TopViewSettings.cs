@@ -1,0 +1,7 @@
+namespace MIRAController.Messages
+{
+	public class TopViewSettings
+	{
+		public int TopViewHeight { get; set; }
+	}
+}

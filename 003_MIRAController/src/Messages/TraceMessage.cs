@@ -1,0 +1,9 @@
+using MIRAController.Models.MiraData;
+
+namespace MIRAController.Messages
+{
+	public class TraceMessage
+	{
+		public Trace Trace { get; set; }
+	}
+}
