@@ -14,7 +14,7 @@ namespace GalsaTro.OBNEVAN.Files.Utils
 
         public static uint GetSwathNumber(string filePath)
         {
-            int swathLineIdentifier = filePath.IndexOf("_", StringComparison.Ordinal);
+            int swathLineIdentifier = filePath.LastIndexOf("_", StringComparison.Ordinal);
             int swathStartIndex = swathLineIdentifier + 1;
             string swath = filePath.Substring(swathStartIndex, 3);
             return uint.Parse(swath);

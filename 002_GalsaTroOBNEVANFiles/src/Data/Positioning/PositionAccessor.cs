@@ -191,11 +191,11 @@ namespace GalsaTro.OBNEVAN.Files.Data.Positioning
         {
                 
 
-            if (!DateTime.TryParseExact(possibleDateTime, "yyyy-MM-dd hh:mm:ss:ff", 
+            if (!DateTime.TryParseExact(possibleDateTime, "yyyy-MM-dd HH:mm:ss:ff", 
                     CultureInfo.InvariantCulture,
                                     DateTimeStyles.None, out DateTime date) 
                 
-                && !DateTime.TryParseExact(possibleDateTime, "yyyy/M/d hh:mm:ss:ff", 
+                && !DateTime.TryParseExact(possibleDateTime, "yyyy/M/d HH:mm:ss:ff", 
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out date) 
                 

@@ -1,0 +1,19 @@
+// Stand-in for GeoJSON.Net.Geometry.Point (GeoJSON.Net package): {"type":"Point","coordinates":[lon,lat(,alt)]}.
+using System;
+using Newtonsoft.Json;
+
+namespace GeoJSON.Net.Geometry
+{
+    [JsonConverter(typeof(GeometryConverter))]
+    public class Point : IGeometryObject
+    {
+        public Point(IPosition coordinates)
+        {
+            Coordinates = coordinates ?? throw new ArgumentNullException(nameof(coordinates));
+        }
+
+        public GeoJSONObjectType Type => GeoJSONObjectType.Point;
+
+        public IPosition Coordinates { get; }
+    }
+}
