@@ -218,7 +218,7 @@ namespace MIRAController.Services
 
 		/// <summary>
 		/// Returns the newest count traces, e.g. LastTrace 100 and count 30 reads 30 traces from
-		/// index 70. When count is larger, it reads lastTrace - 1 traces from index 0. A channel
+		/// index 70. When count is larger, it reads all lastTrace traces from index 0. A channel
 		/// with no traces gives an empty array.
 		/// </summary>
 		public Trace[] GetData(int channel, int swath, int count)
@@ -238,7 +238,7 @@ namespace MIRAController.Services
 						}
 						else
 						{
-							traces = acc.GetTraces(0, lastTrace - 1);
+							traces = acc.GetTraces(0, lastTrace);
 						}
 					}
 				}
