@@ -536,12 +536,19 @@ namespace GARNOVIO
             }
             fennovoSetProductBuildNumberI = Marshal.GetDelegateForFunctionPointer(fennovoSetProductBuildNumberFunc, typeof(fennovoSetProductBuildNumberDelegate)) as fennovoSetProductBuildNumberDelegate;
 
-            IntPtr fennovoSetReachOutOnAutoSyncFunc = GetProcAddress(dllHandle, "fennovoSetLicenseData");
+            IntPtr fennovoSetReachOutOnAutoSyncFunc = GetProcAddress(dllHandle, "fennovoSetReachOutOnAutoSync");
             if (fennovoSetReachOutOnAutoSyncFunc == IntPtr.Zero)
+            {
+                throw new RUISDKCreationException("Could not find function fennovoSetReachOutOnAutoSync.");
+            }
+            fennovoSetReachOutOnAutoSyncI = Marshal.GetDelegateForFunctionPointer(fennovoSetReachOutOnAutoSyncFunc, typeof(fennovoSetReachOutOnAutoSyncDelegate)) as fennovoSetReachOutOnAutoSyncDelegate;
+
+            IntPtr fennovoSetLicenseDataFunc = GetProcAddress(dllHandle, "fennovoSetLicenseData");
+            if (fennovoSetLicenseDataFunc == IntPtr.Zero)
             {
                 throw new RUISDKCreationException("Could not find function fennovoSetLicenseData.");
             }
-            fennovoSetLicenseDataI = Marshal.GetDelegateForFunctionPointer(fennovoSetReachOutOnAutoSyncFunc, typeof(fennovoSetLicenseDataDelegate)) as fennovoSetLicenseDataDelegate;
+            fennovoSetLicenseDataI = Marshal.GetDelegateForFunctionPointer(fennovoSetLicenseDataFunc, typeof(fennovoSetLicenseDataDelegate)) as fennovoSetLicenseDataDelegate;
 
             IntPtr fennovoSetCustomPropertyFunc = GetProcAddress(dllHandle, "fennovoSetCustomProperty");
             if (fennovoSetCustomPropertyFunc == IntPtr.Zero)
