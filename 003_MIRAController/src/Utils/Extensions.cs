@@ -72,9 +72,23 @@ namespace MIRAController.Utils
         /// </summary>
         public static List<(int Index, float Value)> PeakDet(this float[] values, float delta)
         {
-            var peaks = new List<(int Index, float Value)>();
-            var max = float.NegativeInfinity;
-            var min = float.PositiveInfinity;
+            return Peaks(values.Select(v => (double)v).ToArray(), delta).Select(p => (p.Index, (float)p.Value)).ToList();
+        }
+
+        /// <summary>
+        /// PeakDet for whole-number samples, worked out in double so that samples near the ends of
+        /// the int range do not overflow against delta.
+        /// </summary>
+        public static List<(int Index, int Value)> IntPeakDet(this int[] values, int delta)
+        {
+            return Peaks(values.Select(v => (double)v).ToArray(), delta).Select(p => (p.Index, (int)p.Value)).ToList();
+        }
+
+        private static List<(int Index, double Value)> Peaks(double[] values, double delta)
+        {
+            var peaks = new List<(int Index, double Value)>();
+            var max = double.NegativeInfinity;
+            var min = double.PositiveInfinity;
             var maxIndex = -1;
             var minIndex = -1;
             var lookForMax = true;
@@ -106,55 +120,6 @@ namespace MIRAController.Utils
                 else if (value > min + delta)
                 {
                     peaks.Add((minIndex, min));
-                    max = value;
-                    maxIndex = i;
-                    lookForMax = true;
-                }
-            }
-
-            return peaks;
-        }
-
-        /// <summary>
-        /// PeakDet for whole-number samples, counted in long so that samples near the ends of the
-        /// int range do not overflow against delta.
-        /// </summary>
-        public static List<(int Index, int Value)> IntPeakDet(this int[] values, int delta)
-        {
-            var peaks = new List<(int Index, int Value)>();
-            long max = long.MinValue;
-            long min = long.MaxValue;
-            var maxIndex = -1;
-            var minIndex = -1;
-            var lookForMax = true;
-
-            for (var i = 0; i < values.Length; i++)
-            {
-                long value = values[i];
-                if (value > max)
-                {
-                    max = value;
-                    maxIndex = i;
-                }
-                if (value < min)
-                {
-                    min = value;
-                    minIndex = i;
-                }
-
-                if (lookForMax)
-                {
-                    if (value < max - delta)
-                    {
-                        peaks.Add((maxIndex, (int)max));
-                        min = value;
-                        minIndex = i;
-                        lookForMax = false;
-                    }
-                }
-                else if (value > min + delta)
-                {
-                    peaks.Add((minIndex, (int)min));
                     max = value;
                     maxIndex = i;
                     lookForMax = true;

@@ -12,14 +12,7 @@ namespace MIRAController.ViewModels.Utils
         /// </summary>
         public static double ConvertBetweenUnits(MeasurementUnits from, MeasurementUnits to, double value)
         {
-            if (from == to)
-            {
-                return value;
-            }
-
-            return from == MeasurementUnits.Meters
-                ? value * Constants.MeterToFeetConstant
-                : value / Constants.MeterToFeetConstant;
+            return Convert(from, to, value, Constants.MeterToFeetConstant);
         }
 
         /// <summary>
@@ -36,14 +29,17 @@ namespace MIRAController.ViewModels.Utils
         /// </summary>
         public static double ConvertBetweenKmhAndMph(MeasurementUnits from, MeasurementUnits to, double value)
         {
+            return Convert(from, to, value, Constants.KilometerToMileConstant);
+        }
+
+        private static double Convert(MeasurementUnits from, MeasurementUnits to, double value, double metricToImperial)
+        {
             if (from == to)
             {
                 return value;
             }
 
-            return from == MeasurementUnits.Meters
-                ? value * Constants.KilometerToMileConstant
-                : value / Constants.KilometerToMileConstant;
+            return from == MeasurementUnits.Meters ? value * metricToImperial : value / metricToImperial;
         }
     }
 }
