@@ -6,6 +6,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using NLog;
 using MIRAController.Messages;
@@ -21,7 +22,7 @@ namespace MIRAController.ViewModels
     /// <summary>
     /// Page listing firmware and revision values for every receiver plus the Block Master. It
     /// rebuilds its grid on Setup and on the first connected notification while the page is
-    /// enabled.
+    /// shown.
     /// </summary>
     public class AboutViewModel : ViewModelBase, IPageViewModel
     {
@@ -50,6 +51,11 @@ namespace MIRAController.ViewModels
         }
 
         public DateTime DateTime { get; set; }
+
+        /// <summary>
+        /// Opens the firmware upgrade page.
+        /// </summary>
+        public RelayCommand ShowUpgradeViewCommand { get; } = new RelayCommand(() => Messenger.Default.Send(new ShowUpgradeViewNotification()));
 
         private ObservableCollection<AboutGridUnitInfo> _gridUnits;
         public ObservableCollection<AboutGridUnitInfo> GridUnits
@@ -152,7 +158,7 @@ namespace MIRAController.ViewModels
                             LogManager.GetCurrentClassLogger().Error(e, "Failed to fetch firmware bundle version");
                         }
                     }
-                    if (!MiraConnected && notification.IsConnected && IsEnabled) { FetchSystemInfo(); }
+                    if (!MiraConnected && notification.IsConnected && Selected) { FetchSystemInfo(); }
 
                     // Must stay after both checks above, or they would compare against the new
                     // state and never fire.

@@ -1339,9 +1339,10 @@ namespace MIRAController.ViewModels
                 SimpleIoc.Default.GetInstance<AboutViewModel>(),
                 SimpleIoc.Default.GetInstance<PlanViewModel>(),
                 SimpleIoc.Default.GetInstance<ExportViewModel>(),
-                SimpleIoc.Default.GetInstance<PrepareViewModel>()
+                SimpleIoc.Default.GetInstance<PrepareViewModel>(),
+                // Listed so that the menu, which follows CurrentPageViewModel, can show it selected.
+                SimpleIoc.Default.GetInstance<UpgradeViewModel>()
             };
-            SimpleIoc.Default.GetInstance<UpgradeViewModel>();
 
             CurrentPageViewModel = SimpleIoc.Default.GetInstance<HomeViewModel>();
         }

@@ -528,7 +528,7 @@ namespace MIRAController.ViewModels
             }
         }
 
-        public RelayCommand StartCommand =>
+        public RelayCommand StartCommand => _startCommand ?? (_startCommand =
             new RelayCommand(async () =>
                 {
                     _logger.Info("Called start command...");
@@ -656,7 +656,7 @@ namespace MIRAController.ViewModels
 
                     _logger.Info("...measurement started");
                 },
-                () => CanExecuteStartCommand);
+                () => CanExecuteStartCommand));
 
         private Swath _selectedSwath;
         public  Swath SelectedSwath
@@ -907,7 +907,7 @@ namespace MIRAController.ViewModels
                 });
             }
         }
-        public RelayCommand StopCommand => new RelayCommand(async () =>
+        public RelayCommand StopCommand => _stopCommand ?? (_stopCommand = new RelayCommand(async () =>
             {
                 _logger.Info("Called stop command...");
                 SimpleIoc.Default.GetInstance<RUISDK>().TrackEvent("Usage", "StoppedMeasurement", "");
@@ -968,7 +968,7 @@ namespace MIRAController.ViewModels
                 SimpleIoc.Default.GetInstance<MainWindowViewModel>().ResetAfterMeasurement();
                 _logger.Info("...measurement stopped");
             },
-            () => CanExecuteStopCommand);
+            () => CanExecuteStopCommand));
 
         public I3DVisualizer MapViewModel
         {
@@ -1070,8 +1070,12 @@ namespace MIRAController.ViewModels
             // A null argument leaves that flag as it is.
             CanExecuteStartCommand = startCommandEnabled ?? _canExecuteStartCommand;
             CanExecuteStopCommand = stopCommandEnabled ?? _canExecuteStopCommand;
-            StartCommand.RaiseCanExecuteChanged();
-            StopCommand.RaiseCanExecuteChanged();
+            // Bound buttons must hear the change on the UI thread; callers run on any thread.
+            Application.Current.Dispatcher?.BeginInvoke(new Action(() =>
+            {
+                StartCommand.RaiseCanExecuteChanged();
+                StopCommand.RaiseCanExecuteChanged();
+            }));
         }
 
         public async Task StartNonMeasurementModePipeline()
@@ -1298,6 +1302,9 @@ namespace MIRAController.ViewModels
 
         private bool _canExecuteStartCommand;
         private bool _canExecuteStopCommand;
+        // One instance each, so that a bound button hears their CanExecuteChanged.
+        private RelayCommand _startCommand;
+        private RelayCommand _stopCommand;
 
         private IMiraConnector _miraConnector;
         private IMiraTimeLockService _miraTimeLockService;

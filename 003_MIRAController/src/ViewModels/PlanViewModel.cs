@@ -174,6 +174,7 @@ namespace MIRAController.ViewModels
             Name = WorkflowTabs.TabView.Plan.ToString();
             _rdSettings = rdSettings;
             _projectPlanRepo = projectPlanRepository;
+            ZoomLevel = Properties.Settings.Default.ZoomLevel;
 
             _itemsLock = new object();
             
@@ -509,7 +510,7 @@ namespace MIRAController.ViewModels
                             foreach (var extent in Extents)
                             {
                                 var northWestSouthEast = new[]
-                                    { extent.NorthLat, extent.WestLon, extent.SouthLat, extent.EastLon };
+                                    { extent.WestLon, extent.SouthLat, extent.EastLon, extent.NorthLat };
                                 var dest = new double[2];
                                 // The four values are reprojected in place as two coordinate
                                 // pairs, and the results are passed to Extent in the same order,
@@ -603,7 +604,7 @@ namespace MIRAController.ViewModels
 
                                 var originProjection = KnownCoordinateSystems.Geographic.World.WGS1984;
                                 var destProjection = KnownCoordinateSystems.Projected.World.WebMercator;
-                                var northWestSouthEast = new[] { mapExtent.NorthLat, mapExtent.WestLon, mapExtent.SouthLat, mapExtent.EastLon };
+                                var northWestSouthEast = new[] { mapExtent.WestLon, mapExtent.SouthLat, mapExtent.EastLon, mapExtent.NorthLat };
                                 var dest = new double[2];
                                 Reproject.ReprojectPoints(northWestSouthEast, dest, originProjection, destProjection, 0, 2);
 

@@ -508,7 +508,7 @@ namespace MIRAController.ViewModels
                 }
                 else
                 {
-                    VerticalAxisLabel = "Distance [ft]";
+                    VerticalAxisLabel = "Depth [ft]";
                     // This converts both depth bounds from meters to feet.
                     VerticalAxisStart = depthFreespaceVelocityCorrection *= Settings.Default.MeterToFeetConstant;
                     VerticalAxisEnd = depthFreespace *= Settings.Default.MeterToFeetConstant;

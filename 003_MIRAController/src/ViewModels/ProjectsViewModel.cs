@@ -470,8 +470,8 @@ namespace MIRAController.ViewModels
                     if (_projectService.ChangeFolder())
                     {
                         Projects = _projectService.GetAllProjects();
-                        SearchText = "";
                         FilteredProjects = Projects;
+                        SearchText = "";
                         // DefaultLocation is computed from the service and has no setter, so its
                         // change has to be raised by hand.
                         RaisePropertyChanged(nameof(DefaultLocation));

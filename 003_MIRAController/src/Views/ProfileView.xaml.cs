@@ -10,7 +10,7 @@ namespace MIRAController.Views
     public partial class ProfileView
     {
         public static readonly DependencyProperty ScrollEndedProperty =
-            DependencyProperty.Register("ScrollEndedProperty", typeof(int), typeof(ProfileView), new UIPropertyMetadata(null));
+            DependencyProperty.Register("ScrollEnded", typeof(int), typeof(ProfileView), new UIPropertyMetadata(0));
 
         public int ScrollEnded
         {

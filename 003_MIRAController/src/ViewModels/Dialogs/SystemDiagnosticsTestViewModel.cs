@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using MahApps.Metro.Controls.Dialogs;
 using MIRAController.Services.Diagnostics;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -70,7 +71,7 @@ namespace MIRAController.ViewModels.Dialogs
             _fullSystemTest.WhenFinished = () =>
                 {
                     this.CancelButtonText = "Close";
-                    this.TestResults = _fullSystemTest.Results;
+                    this.TestResults = _fullSystemTest.Results.ToList();
                     this.IsCancelButtonEnabled = true;
                     UpdateDialogUI();
                 };
@@ -84,7 +85,7 @@ namespace MIRAController.ViewModels.Dialogs
                 while (_fullSystemTest.IsRunning)
                 {
                     await Task.Delay(1000);
-                    this.TestResults = _fullSystemTest.Results;
+                    this.TestResults = _fullSystemTest.Results.ToList();
                     RaisePropertyChanged("TestResults");
                 }
             });

@@ -212,13 +212,12 @@ namespace MIRAController.ViewModels.Setting
                     newWheelName.Add(NewWheelName[0]);
                 }
                 absoluteTickValue.Add(tickValues[detectedEncoderIndices[i]]);
-                // NewDistance is read through its property, so the divisor is in the current
-                // display unit.
-                newWheelTickValue.Add(tickValues[detectedEncoderIndices[i]] / NewDistance);
+                // The distance is taken in metres, so the rate is in ticks per metre.
+                newWheelTickValue.Add(tickValues[detectedEncoderIndices[i]] / _newDistance);
 
                 // Each call saves settings and selects the new wheel, so the last wheel inserted
                 // ends up selected.
-                InsertNewWheelCalibration(newWheelName.Last(), tickValues[detectedEncoderIndices[i]] / NewDistance, i, (EncoderWheelOptions)(detectedEncoderIndices[i] + 1));
+                InsertNewWheelCalibration(newWheelName.Last(), tickValues[detectedEncoderIndices[i]] / _newDistance, i, (EncoderWheelOptions)(detectedEncoderIndices[i] + 1));
 
             }
             if (nrDetectedEncoders > 1)
@@ -231,9 +230,9 @@ namespace MIRAController.ViewModels.Setting
                 newWheelName.Insert(0, NewWheelName[0]);
                 absoluteTickValue.Insert(0, (int)averageTickValue);
                 // The truncated average over the distance: 1001 ticks over 2 gives 500.5.
-                newWheelTickValue.Insert(0, averageTickValue / NewDistance);
+                newWheelTickValue.Insert(0, averageTickValue / _newDistance);
 
-                InsertNewWheelCalibration(NewWheelName[0], averageTickValue / NewDistance, 0, EncoderWheelOptions.BOTH);
+                InsertNewWheelCalibration(NewWheelName[0], averageTickValue / _newDistance, 0, EncoderWheelOptions.BOTH);
             }
             NrOfDetectedEncoders = (int)nrDetectedEncoders;
             NewWheelTickValue = absoluteTickValue.ToArray();
@@ -693,6 +692,7 @@ namespace MIRAController.ViewModels.Setting
         {
             _ = CalibratedWheels.Remove(wheel);
             _ = Settings.Default.UserDefinedRdWheels.Remove(wheel);
+            Settings.Default.Save();
             // Falls back to the first remaining wheel when the removed one was selected.
             SelectedCalibratedWheel = _selectedCalibratedWheel == wheel ? CalibratedWheels.FirstOrDefault() : _selectedCalibratedWheel;
         }
@@ -772,8 +772,7 @@ namespace MIRAController.ViewModels.Setting
                 _ticksToTrigger = value;
                 // Trace spacing is one tick's distance times the tick count: 0.002 x 25 = 0.05. It
                 // is pushed to every channel and written back into the wheel's DistanceInterval.
-                DistanceBetweenTraces = UnitsConverter.ConvertBetweenUnits(DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits), MeasurementUnits.Meters,
-                    (_selectedCalibratedWheel?.MinimumDistanceInterval ?? 0) * value);
+                DistanceBetweenTraces = (_selectedCalibratedWheel?.MinimumDistanceInterval ?? 0) * value;
                 foreach (var channel in _rdSettings.VirtualChannels)
                 {
                     channel.ChannelSettings.DistanceInterval = _distanceBetweenTraces;
@@ -834,7 +833,7 @@ namespace MIRAController.ViewModels.Setting
             get => UnitsConverter.ConvertBetweenUnits(MeasurementUnits.Meters, DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits), _minGroundVelocity);
             set
             {
-                _minGroundVelocity = UnitsConverter.ConvertBetweenUnits(DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits), MeasurementUnits.Meters, value);
+                _minGroundVelocity = value;
                 RaisePropertyChanged(nameof(MinGroundVelocity));
             }
         }
@@ -857,7 +856,7 @@ namespace MIRAController.ViewModels.Setting
                 // Changes under 0.01 are ignored. PropertyChanged is raised either way, so the
                 // bound control shows the stored value again. Accepted changes are saved,
                 // broadcast to displays and recompute the depth.
-                if (Math.Abs(_groundVelocity - value) >= 0.01)
+                if (Math.Abs(GroundVelocity - value) >= 0.01)
                 {
                     _groundVelocity = UnitsConverter.ConvertBetweenUnits(DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits), MeasurementUnits.Meters, value);
                     Settings.Default.GroundVelocity = _groundVelocity;

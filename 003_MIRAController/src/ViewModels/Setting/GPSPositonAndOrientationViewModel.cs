@@ -797,7 +797,7 @@ namespace MIRAController.ViewModels.Setting
             {
                 // The offset is kept in meters and shown in the unit from the application
                 // settings. The custom carrier is refreshed even when the value did not change.
-                if (Math.Abs(_gpsXOffset - value) >= 0.0001)
+                if (Math.Abs(GpsXOffset - value) >= 0.0001)
                     _gpsXOffset = (float) UnitsConverter.ConvertBetweenUnits(
                         DisplayOptions.StringToMeasurementUnit(Properties.Settings.Default.MeasurementUnits),
                         MeasurementUnits.Meters, value);
@@ -821,7 +821,7 @@ namespace MIRAController.ViewModels.Setting
                 DisplayOptions.StringToMeasurementUnit(Properties.Settings.Default.MeasurementUnits), _gpsYOffset);
             set
             {
-                if (Math.Abs(_gpsYOffset - value) >= 0.0001)
+                if (Math.Abs(GpsYOffset - value) >= 0.0001)
                     _gpsYOffset = (float) UnitsConverter.ConvertBetweenUnits(
                         DisplayOptions.StringToMeasurementUnit(Properties.Settings.Default.MeasurementUnits),
                         MeasurementUnits.Meters, value);

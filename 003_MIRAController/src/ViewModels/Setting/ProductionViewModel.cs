@@ -42,6 +42,7 @@ namespace MIRAController.ViewModels.Setting
             {
                 _miraConnected = value;
                 RaisePropertyChanged();
+                RaisePropertyChanged(nameof(SelectGpsEnabled));
             }
         }
 
@@ -217,6 +218,7 @@ namespace MIRAController.ViewModels.Setting
             {
                 _selectingGpsAntennaForTimeLock = value;
                 RaisePropertyChanged(nameof(SelectingGpsAntennaForTimeLock));
+                RaisePropertyChanged(nameof(SelectGpsEnabled));
             }
         }
 
