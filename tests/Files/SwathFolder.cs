@@ -15,7 +15,8 @@ namespace MIRAController.Tests.Files
     /// .mcor (GeoJSON as the controller writes them) and trace times .mtts.
     /// Two transmitters and two receivers; the channels T2:R1 and T1:R2 are selected, so profile 1
     /// is T2:R1 (midpoint X -0.25) and profile 2 is T1:R2 (X +0.25), both 0.1 m ahead of the GNSS
-    /// antenna. The track runs north along 15°E from 59°N, 0.5 m per trace.
+    /// antenna. The track runs north along 15°E from 59°N, 0.5 m per trace. Given a folder named
+    /// after the project ("Field_A"), the swath is swath 7 of that project.
     /// </summary>
     internal sealed class SwathFolder : IDisposable
     {
@@ -26,9 +27,9 @@ namespace MIRAController.Tests.Files
         public const double Longitude = 15.0;
         public static readonly DateTime StartTime = new DateTime(2024, 5, 6, 14, 30, 15, 0, DateTimeKind.Utc);
 
-        public SwathFolder()
+        public SwathFolder(string folder = null)
         {
-            Folder = Path.Combine(Path.GetTempPath(), "swath-" + Guid.NewGuid().ToString("N"));
+            Folder = folder ?? Path.Combine(Path.GetTempPath(), "swath-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Stem = Path.Combine(Folder, "Field_A_007");
 
@@ -42,6 +43,7 @@ namespace MIRAController.Tests.Files
                 { "GPS X OFFSET", 0f },
                 { "COMMENTS", "\t" },
                 { "TRIGGER PROPERTYS", new Dictionary<string, object> { { "SOURCE", "Wheel" }, { "VALUE", 5 } } },
+                { "DISTANCE BETWEEN TRACES", 0.5 },
                 { "SAMPLING FREQUENCY", SamplingFrequency },
                 { "SAMPLES", Samples },
                 { "RUNS", 32 },

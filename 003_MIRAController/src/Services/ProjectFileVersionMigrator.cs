@@ -67,8 +67,11 @@ namespace MIRAController.Services
                 return;
             }
 
-            // The migrated settings overwrite the file at filePath.
-            ProjectSettings migratedSettings = versionMigrators[projectFileVersion].Migrate(settings);
+            // Each migrator takes the settings one version on, up to the latest. The migrated
+            // settings overwrite the file at filePath.
+            ProjectSettings migratedSettings = settings;
+            for (int version = projectFileVersion; version < (int) GetLatestVersion(); version++)
+                migratedSettings = versionMigrators[version].Migrate(migratedSettings);
             ProjectSettings.SaveSettings(filePath, migratedSettings);
         }
     

@@ -366,8 +366,8 @@ namespace MIRAController.Services
         }
 
         /// <summary>
-        /// Copies the application area from the project folder with the latest creation time. With
-        /// no folders, or no area found, UtilityLocating is used.
+        /// Copies the application area from the other project folder with the latest creation
+        /// time. With no folders, or no area found, UtilityLocating is used.
         /// </summary>
         private void CreateProjectPlanForProject()
         {
@@ -377,7 +377,7 @@ namespace MIRAController.Services
             projectPlan.Date = DateTime.Now.ToString();
 
             //Apply application area from the last project
-            var latestProject = this.GetAllProjects().OrderByDescending(p => p.CreatedDateTime).FirstOrDefault();
+            var latestProject = this.GetAllProjects().Where(p => Path.GetDirectoryName(p.Path) != Path.GetFullPath(_rdSettings.WorkingProjectDirectory)).OrderByDescending(p => p.CreatedDateTime).FirstOrDefault();
             if (latestProject != null)
             {
                 var lastProjectPlan = _projectPlanRepository.GetOrCreateProjectPlan(latestProject);

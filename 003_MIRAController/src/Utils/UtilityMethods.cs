@@ -812,6 +812,8 @@ namespace MIRAController.Utils
             if (timeLockAvailable && positioning == PositioningTypes.RtkGps)
             {
                 LogManager.GetCurrentClassLogger().Info("Starting interpolation of GPS positions based on MIRA System GPS time.");
+                // The shift is written into each queued message object itself, once.
+                foreach (var tm in tms) tm.TraceTime = tm.TraceTime.AddMilliseconds(stateDiffTimeMessage);
                 for (int i = 0; i < gpsPositions.Count - 1; i++)
                 {
                     var p1 = gpsPositions[i];
@@ -821,8 +823,6 @@ namespace MIRAController.Utils
                     while (tms.Count > 0)
                     {
                         var traceTime = tms.Peek();
-                        // The shift is written into the queued message object itself.
-                        traceTime.TraceTime = traceTime.TraceTime.AddMilliseconds(stateDiffTimeMessage);
 
                         // Traces stamped before the first fix are placed on it, since there is no
                         // earlier fix to interpolate from.
@@ -978,7 +978,9 @@ namespace MIRAController.Utils
                 LogManager.GetCurrentClassLogger().Info($"Number of messages after last gps pos {tms.Count}");
                 // Traces left after the last fix are extrapolated along the bearing of the last
                 // two positions. Interpolated positions are used when there are at least two;
-                // otherwise the last two GPS fixes are used.
+                // otherwise the last two GPS fixes are used. The time-locked branch adds each
+                // interval's traces newest first, so the positions are put in trace order first.
+                positions = positions.OrderBy(o => o.TraceNumber).ToList();
                 var prev = positions.Count > 1 ? positions[positions.Count - 2] : gpsPositions[gpsPositions.Count - 2];
                 var last = positions.Count > 1 ? positions[positions.Count - 1] : gpsPositions[gpsPositions.Count - 1];
 

@@ -61,7 +61,7 @@ namespace MIRAController.Converters.ProjectConverters
                         var byteArray = bi.ReadBytes((sizeof(uint) * samples)); // The number of samples
                         // Each 32-bit value is divided and truncated to a short, so the output
                         // uses 2 bytes per sample, half the input size.
-                        var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray).Select(x => (short)(x / 65538)).ToArray(); // Scale down the signal in order to keep it in dynamic range.
+                        var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray).Select(x => (short)(x / 65536)).ToArray(); // Scale down the signal in order to keep it in dynamic range.
                         foreach (var val in values)
                         {
                             wri.Write(val);

@@ -76,9 +76,9 @@ namespace MIRAController.Converters.ProjectConverters
                 var fileName = Path.GetFileName(file);
                 try
                 {
-                    // Headers without an underscore in the name are skipped and count as neither
-                    // success nor failure.
-                    if (fileName.Contains("_"))
+                    // Only swath headers "<project>_*.yml" are taken; the project's own settings
+                    // file is skipped and counts as neither success nor failure.
+                    if (fileName.StartsWith(Path.GetFileName(fromProjectPath) + "_"))
                     {
                         var hdrSettings = hdr.ReadFile(file, false);
                         MiraHdrSwath<int> swath = null;
