@@ -173,13 +173,13 @@ namespace MIRAController.Services
                             lastTimeMessage = timeMessage;
                         }
 
-                        UtilityMethods.WriteTimeStamps(_rdSettings.CurrentSwath.TimeStampFile.FullName, timeMessages.Take(tracesWrittenPerChannel).ToList());
+                        UtilityMethods.WriteTimeStamps(_rdSettings.CurrentSwath.TimeStampFile.FullName, timeMessages.Take(tracesWrittenPerChannel).ToList(), false);
                     }
                     else if (tracesWrittenPerChannel < lastTimeMessage.TraceNumber)
                     {
                         //Truncate the end
                         var toKeep = timeMessages.TakeWhile(x => x.TraceNumber <= tracesWrittenPerChannel).ToList();
-                        UtilityMethods.WriteTimeStamps(_rdSettings.CurrentSwath.TimeStampFile.FullName, toKeep);
+                        UtilityMethods.WriteTimeStamps(_rdSettings.CurrentSwath.TimeStampFile.FullName, toKeep, false);
                     }
                 }
                 catch (Exception e)
