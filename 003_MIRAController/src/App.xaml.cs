@@ -1,12 +1,12 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Reflection;
 using System.Windows;
 using CefSharp;
 using GalaSoft.MvvmLight.Ioc;
 using GARNOVIO;
 using MIRAController.Properties;
+using MIRAController.Utils;
 using MIRAController.ViewModels;
 using MIRAController.Views;
 using NLog;
@@ -77,7 +77,7 @@ namespace MIRAController
             var sdk = new RUISDK(false, AppDomain.CurrentDomain.BaseDirectory);
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MIRA Controller");
             Directory.CreateDirectory(folder);
-            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var version = VersionHelper.GetCurrentApplicationVersionString();
 
             var result = sdk.CreateConfig(Path.Combine(folder, "usage.cfg"),
                 ConfigurationManager.AppSettings["UsageTrackingProductId"],
