@@ -152,7 +152,7 @@ namespace GalsaTro.OBNEVAN.Files
                 // fill SEGY trace header
                 headerTemplate.TRACE_SEQ_GLOBAL = (uint) (i + 1).SwapEndian(_options.UseBigEndian);
                 headerTemplate.ENSEMBLE_NUM = (uint) (i + 1).SwapEndian(_options.UseBigEndian);
-                double coordMult = _options.UseUTMCoordinates ? 100.0 : 100000.0;
+                double coordMult = _options.UseUTMCoordinates ? 100.0 : 10000.0;
                 headerTemplate.SRC_COOR_X = ((int)Math.Round(coordEast[i] * coordMult)).SwapEndian(_options.UseBigEndian);
                 headerTemplate.SRC_COOR_Y = ((int)Math.Round(coordNorth[i] * coordMult)).SwapEndian(_options.UseBigEndian);
                 var traceBin = CreateSegyTrace(radFile.Samples, traces[i]);
@@ -201,7 +201,7 @@ namespace GalsaTro.OBNEVAN.Files
                     headerTemplate.TRACE_SEQ_LOCAL = profile.ProfileNumber.SwapEndian(_options.UseBigEndian);
                     headerTemplate.ORIGINAL_RECORD_NUM = (int)profile.ProfileNumber.SwapEndian(_options.UseBigEndian);
                     headerTemplate.ENSEMBLE_NUM = ((uint)i + 1).SwapEndian(_options.UseBigEndian);
-                    double coordMult = _options.UseUTMCoordinates ? 100.0 : 100000.0;
+                    double coordMult = _options.UseUTMCoordinates ? 100.0 : 10000.0;
                     headerTemplate.SRC_COOR_X = ((int)Math.Round(coordEast[i] * coordMult)).SwapEndian(_options.UseBigEndian);
                     headerTemplate.SRC_COOR_Y = ((int)Math.Round(coordNorth[i] * coordMult)).SwapEndian(_options.UseBigEndian);
                     var traceBin = CreateSegyTrace(swath.Settings.Samples, traces[i]);

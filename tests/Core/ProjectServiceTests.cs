@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -142,6 +143,24 @@ namespace MIRAController.Tests.Core
                 Assert.DoesNotContain(place.Service.UserProjectTemplates, t => t.Path == template);
                 place.Service.SetupProjectTemplates();
                 Assert.DoesNotContain(place.Service.UserProjectTemplates, t => t.Path == template);
+            }
+        }
+
+        [Fact]
+        public void ProjectFromTheShippedTemplateGivesTheReceiverRunsAndTimeWindow()
+        {
+            using (var place = new ProjectPlace())
+            {
+                place.Service.SetupProjectTemplates();
+                var site = Path.Combine(place.Projects, "Site H");
+
+                place.Service.NewProject("MIRA HDR", site);
+
+                var settings = place.Settings.ProjectSettings;
+                // runs as the receiver settings are sent (MainWindowViewModel, AntennaViewModel)
+                Assert.Equal(settings.Runs, Convert.ToByte(settings.SamplingFrequency / settings.Frequency));
+                // 512 samples at 5120 MHz: the .RAD time window in ns
+                Assert.Equal(100, UtilityMethods.SetupChannels(settings).First().ChannelSettings.TimeWindow, 6);
             }
         }
     }

@@ -53,6 +53,13 @@ namespace MIRAController.Tests.Files
             Assert.InRange(Northing(2) - Northing(1), 99, 101);
             Assert.Equal(50000000, Int32At(file, 3600 + traceLength + 72));
             Assert.Equal(2, Int32At(file, 3600 + traceLength + 4));
+
+            // latitude and longitude in degrees, scaled as the header's scalar (-10000) says
+            new SEGY<int>(new SEGYOptions { OutputFilePath = output, RdType = RdFileType.Rd7, UseUTMCoordinates = false },
+                new SettingsAccessor<RADFile>()).ConvertSingle(baseName);
+            file = File.ReadAllBytes(output);
+            Assert.Equal(-10000, (short)((file[3600 + 70] << 8) | file[3600 + 71]));
+            Assert.Equal((150000, 590000), (Int32At(file, 3600 + 72), Int32At(file, 3600 + 76)));
         }
     }
 }

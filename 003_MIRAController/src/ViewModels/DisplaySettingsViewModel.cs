@@ -219,7 +219,7 @@ namespace MIRAController.ViewModels
             {
                 // A value within 0.01 of the stored field counts as unchanged: only a change
                 // notification is raised, and nothing is saved or broadcast.
-                if (Math.Abs(GroundVelocity - value) < 0.01)
+                if (Math.Abs(_groundVelocity - value) < 0.01)
                 {
                     RaisePropertyChanged("GroundVelocity");
                     return;

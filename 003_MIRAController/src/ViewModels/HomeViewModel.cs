@@ -21,7 +21,7 @@ namespace MIRAController.ViewModels
         private readonly ViewModelHelper _viewModelHelper;
         private ObservableCollection<Project> _projects;
         private static string[] BackgroundImages =
-            {"Resources/Images/HomeImages/road.jpg", "Resources/Images/HomeImages/seattle.jpg"};
+            {"/Resources/Images/HomeImages/road.jpg", "/Resources/Images/HomeImages/seattle.jpg"};
 
         private int _bgImageIndex;
         private bool _selected = false;

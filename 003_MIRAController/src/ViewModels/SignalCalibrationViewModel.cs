@@ -1019,7 +1019,7 @@ namespace MIRAController.ViewModels
                 // offset is more than NO_OF_RUNS past the start, so at most 33 passes run.
                 while (!retry)
                 {
-                    progress = (i_PeakDeltaRetry++ + 1.0) / 32;
+                    progress = (i_PeakDeltaRetry++ + 1.0) / 33;
                     if (!UpdateCalibrationProgress(txt + $"optimal trace positions using ZeroLevel={ZeroLevelSampleOffset}", progress)) return false;
 
                     var result = CalculateTraceAlignment(firstPeak);

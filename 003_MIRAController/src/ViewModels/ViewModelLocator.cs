@@ -102,6 +102,7 @@ namespace MIRAController.ViewModels
                 SimpleIoc.Default.Register<AboutViewModel>();
                 SimpleIoc.Default.Register<ConnectionHelpViewModel>();
                 SimpleIoc.Default.Register<NewProjectDialogViewModel>();
+                SimpleIoc.Default.Register<ManualCalibrationDialogViewModel>();
                 SimpleIoc.Default.Register<HelpAndSupportViewModel>();
                 SimpleIoc.Default.Register<AdvancedViewModel>();
                 SimpleIoc.Default.Register<HomeViewModel>();
