@@ -3,9 +3,12 @@ using System.Configuration;
 using System.IO;
 using System.Windows;
 using CefSharp;
+using CefSharp.SchemeHandler;
 using GalaSoft.MvvmLight.Ioc;
 using GARNOVIO;
+using MIRAController.Models.Settings;
 using MIRAController.Properties;
+using MIRAController.Services;
 using MIRAController.Utils;
 using MIRAController.ViewModels;
 using MIRAController.Views;
@@ -15,7 +18,8 @@ namespace MIRAController
 {
     /// <summary>
     /// The program's start: the view-model locator (an application resource), the browser engine
-    /// with the scheme that serves the local map page, the usage-tracking SDK, then the main window.
+    /// with the scheme that serves the local map page and the open project's map layers, the
+    /// usage-tracking SDK, then the main window.
     /// </summary>
     public partial class App : Application
     {
@@ -45,7 +49,13 @@ namespace MIRAController
             {
                 SchemeName = "customfileprotocol",
                 DomainName = "map",
-                RootFolder = "Map"
+                SchemeHandlerFactory = new FolderSchemeHandlerFactory("Map")
+            });
+            cefSettings.RegisterScheme(new CefCustomScheme
+            {
+                SchemeName = "customfileprotocol",
+                DomainName = "project",
+                SchemeHandlerFactory = new ProjectSchemeHandlerFactory(SimpleIoc.Default.GetInstance<IRdSettings>())
             });
             Cef.Initialize(cefSettings);
 

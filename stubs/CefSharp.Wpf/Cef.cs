@@ -1,8 +1,7 @@
 // Stand-in for the CefSharp.Wpf package (CefSharp namespace): Cef, the start-up and shut-down of the
-// browser engine. What it keeps is the settings, above all the custom schemes that map an address such
-// as customfileprotocol://map/index.html onto a file of a local folder.
+// browser engine. What it keeps is the settings, above all the custom schemes whose factories answer an
+// address such as customfileprotocol://map/index.html.
 using System;
-using System.IO;
 
 namespace CefSharp
 {
@@ -38,10 +37,10 @@ namespace CefSharp
         }
 
         /// <summary>
-        /// The local file an address stands for under a registered custom scheme, or null when no
-        /// scheme of the started engine serves the address.
+        /// The answer of the started engine's custom scheme that serves the address (its scheme and
+        /// domain name), or null when no scheme serves it.
         /// </summary>
-        internal static string MapToFile(string address)
+        internal static IResourceHandler CreateHandler(string address)
         {
             CefSettings settings;
             lock (Sync)
@@ -55,18 +54,11 @@ namespace CefSharp
 
             foreach (var scheme in settings.Schemes)
             {
-                if (!string.Equals(scheme.SchemeName, uri.Scheme, StringComparison.OrdinalIgnoreCase)
-                    || !string.Equals(scheme.DomainName, uri.Host, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(scheme.SchemeName, uri.Scheme, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(scheme.DomainName, uri.Host, StringComparison.OrdinalIgnoreCase))
                 {
-                    continue;
+                    return scheme.SchemeHandlerFactory?.Create(null, null, scheme.SchemeName, new PageRequest(address));
                 }
-                var root = Path.GetFullPath(scheme.RootFolder);
-                var relative = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
-                var file = Path.GetFullPath(Path.Combine(root, relative));
-                // Nothing outside the scheme's folder is served.
-                return file.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-                    ? file
-                    : null;
             }
             return null;
         }

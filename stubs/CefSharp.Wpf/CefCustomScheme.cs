@@ -1,6 +1,5 @@
-// Stand-in for the CefSharp.Wpf package (CefSharp namespace): CefCustomScheme, an address scheme served
-// from a local folder: SchemeName://DomainName/path is the file path under RootFolder (a relative folder
-// is taken from the current directory).
+// Stand-in for the CefSharp.Wpf package (CefSharp namespace): CefCustomScheme, an address scheme whose
+// requests for SchemeName://DomainName/... are answered by its SchemeHandlerFactory.
 namespace CefSharp
 {
     public class CefCustomScheme
@@ -9,6 +8,6 @@ namespace CefSharp
 
         public string DomainName { get; set; }
 
-        public string RootFolder { get; set; }
+        public ISchemeHandlerFactory SchemeHandlerFactory { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the CefSharp.Wpf package (CefSharp namespace): CefSettings, the settings Cef.Initialize
-// starts with: the custom schemes that serve pages from local folders.
+// starts with: the custom schemes, each answered by its scheme handler factory.
 using System;
 using System.Collections.Generic;
 

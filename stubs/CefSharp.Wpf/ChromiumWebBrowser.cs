@@ -1,17 +1,16 @@
 // Stand-in for the CefSharp.Wpf package: ChromiumWebBrowser, a plain control in place of the web
 // renderer. It becomes initialised once it is loaded into a view (IsBrowserInitializedChanged), Load
-// keeps the page address and finds the page in its custom-scheme folder (FrameLoadEnd once found), it
+// keeps the page address and asks its custom scheme's factory for the page (FrameLoadEnd once found), it
 // keeps objects registered for script, and it runs no script: EvaluateScriptAsync answers that no script
 // ran. The control shows the address and whether the page was found.
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace CefSharp.Wpf
 {
-    public class ChromiumWebBrowser : ContentControl, IDisposable
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser, IDisposable
     {
         private static readonly DependencyPropertyKey IsBrowserInitializedPropertyKey =
             DependencyProperty.RegisterReadOnly(nameof(IsBrowserInitialized), typeof(bool), typeof(ChromiumWebBrowser),
@@ -47,16 +46,15 @@ namespace CefSharp.Wpf
         public bool IsDisposed { get; private set; }
 
         /// <summary>
-        /// Goes to the address, which the control then shows: a page served by a custom scheme
-        /// registered with Cef.Initialize is looked up in its folder, and FrameLoadEnd follows when it
-        /// is there; any other address (nothing leaves this machine) or a missing file leaves the
+        /// Goes to the address, which the control then shows: a page of a custom scheme registered
+        /// with Cef.Initialize is asked of the scheme's factory, and FrameLoadEnd follows when it
+        /// answers; any other address (nothing leaves this machine) or a page not found leaves the
         /// control showing that the page was not found.
         /// </summary>
         public void Load(string address)
         {
             if (IsDisposed) throw new ObjectDisposedException(nameof(ChromiumWebBrowser));
-            var file = Cef.MapToFile(address);
-            if (file != null && File.Exists(file))
+            if (Cef.CreateHandler(address) != null)
             {
                 _status.Text = address;
                 Dispatcher.BeginInvoke(new Action(() => FrameLoadEnd?.Invoke(this, EventArgs.Empty)));

@@ -1,12 +1,15 @@
 // Stand-in for the web services the program calls, which can't be had here: the software version
-// service, the support request service and the telemetry (Application Insights) ingestion
-// endpoint. One HTTP server on 127.0.0.1 that
+// service, the support request service, the telemetry (Application Insights) ingestion endpoint and
+// the map tile server. One HTTP server on 127.0.0.1 that
 //   GET  /software/versions   answers with the version-information document it was given (the file
 //                             is read on each request, so it can be changed while the server runs);
 //   POST /support/requests    takes a JSON support request {Subject, Name, Email, Description}:
 //                             201 Created when every field is filled in and the e-mail address is
 //                             valid, otherwise 400 Bad Request with the reasons;
-//   POST /v2/track, /v2.1/track  takes telemetry as the SDK sends it (JSON lines, maybe gzip'ed).
+//   POST /v2/track, /v2.1/track  takes telemetry as the SDK sends it (JSON lines, maybe gzip'ed);
+//   GET  /tiles/{basic|satellite}/{z}/{x}/{y}.{png|jpg}  answers with a 256x256 placeholder tile in
+//                             the format the extension names, one plain shade after the style and
+//                             the tile numbers.
 // What it receives is appended to the record file, one JSON object a line:
 //   {"Kind":"support-request","Status":201,"Request":{...}} or {"Kind":"telemetry","Item":{...}}.
 // Usage: ServiceStandIn --port N [--versions FILE] [--record FILE] [--exit-after SECONDS]
@@ -14,6 +17,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -26,6 +31,7 @@ namespace ServiceStandIn
     public static class Program
     {
         private static readonly Regex EmailPattern = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
+        private static readonly Regex TilePattern = new Regex(@"^/tiles/(basic|satellite)/(\d+)/(\d+)/(\d+)\.(png|jpg)$");
         private static readonly object RecordLock = new object();
         private static string _versionsFile;
         private static string _recordFile;
@@ -100,6 +106,10 @@ namespace ServiceStandIn
             {
                 HandleTelemetry(context);
             }
+            else if (method == "GET" && TilePattern.IsMatch(path))
+            {
+                RespondTile(context, TilePattern.Match(path));
+            }
             else
             {
                 Respond(context, 404, new JObject { ["Error"] = $"nothing at {method} {path}" });
@@ -167,6 +177,27 @@ namespace ServiceStandIn
                 ["itemsAccepted"] = lines.Length - errors.Count,
                 ["errors"] = errors
             });
+        }
+
+        private static void RespondTile(HttpListenerContext context, Match tile)
+        {
+            var step = (int.Parse(tile.Groups[2].Value) + int.Parse(tile.Groups[3].Value) + int.Parse(tile.Groups[4].Value)) % 4 * 12;
+            var shade = tile.Groups[1].Value == "basic" ? Color.FromArgb(200 + step, 200 + step, 190 + step) : Color.FromArgb(50 + step, 90 + step, 50 + step);
+            var png = tile.Groups[5].Value == "png";
+            using (var image = new Bitmap(256, 256))
+            using (var stream = new MemoryStream())
+            {
+                using (var graphics = Graphics.FromImage(image))
+                {
+                    graphics.Clear(shade);
+                }
+                image.Save(stream, png ? ImageFormat.Png : ImageFormat.Jpeg);
+                context.Response.StatusCode = 200;
+                context.Response.ContentType = png ? "image/png" : "image/jpeg";
+                context.Response.ContentLength64 = stream.Length;
+                stream.WriteTo(context.Response.OutputStream);
+                context.Response.Close();
+            }
         }
 
         private static string ReadBody(HttpListenerRequest request)

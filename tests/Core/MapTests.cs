@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using CefSharp;
 using MIRAController.Models.Enums;
 using MIRAController.Services;
 using MIRAController.Tests.Mira;
@@ -36,6 +37,26 @@ namespace MIRAController.Tests.Core
                 Assert.Equal(new byte[] { 0x50, 0x4b, 3, 4 }, kmz.GetFileContent(Path.Combine(folder, kmzs[0])));
                 Assert.Empty(kmz.GetFileContent(Path.Combine(folder, "gone.kmz")));
             }
+        }
+
+        [Fact]
+        public void ProjectHostAnswersALayerOfTheOpenProjectWithItsBytes()
+        {
+            using (var project = new TestProject())
+            {
+                Directory.CreateDirectory(Path.Combine(project.WorkingProjectDirectory, "site maps"));
+                File.WriteAllText(Path.Combine(project.WorkingProjectDirectory, "site maps", "a.kml"), "<kml/>");
+
+                var handler = new ProjectSchemeHandlerFactory(project).Create(null, null, "customfileprotocol",
+                    new PageRequest { Url = "customfileprotocol://project/site%20maps/a.kml" });
+
+                Assert.Equal("<kml/>", new StreamReader(((ResourceHandler)handler).Stream).ReadToEnd());
+            }
+        }
+
+        private class PageRequest : IRequest
+        {
+            public string Url { get; set; }
         }
 
         [Fact]

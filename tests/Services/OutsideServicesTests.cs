@@ -1,16 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using MIRAController.Models;
 using MIRAController.Services;
+using MIRAController.Tests.Core;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace MIRAController.Tests.Services
 {
     /// <summary>
-    /// Telemetry, software version check and support requests against the local service stand-in
-    /// (stubs/ServiceStandIn), each run in an application domain configured with its address.
+    /// Telemetry, software version check, support requests and map tiles against the local service
+    /// stand-in (stubs/ServiceStandIn), the services each run in an application domain configured
+    /// with its address.
     /// </summary>
     public class OutsideServicesTests : IClassFixture<ServiceStandInFixture>
     {
@@ -151,6 +157,35 @@ namespace MIRAController.Tests.Services
             using (var domain = Configured(UnreachableUrl))
             {
                 Assert.Equal("no response", domain.Create<ServiceJobs>().SendSupportRequest("Bug", "Ann Operator", "ann@example.com", "Export fails"));
+            }
+        }
+
+        [Fact]
+        public async Task OfflineAreaTilesAreStoredAsTheMapPagesLocalTiles()
+        {
+            var workingDirectory = Environment.CurrentDirectory;
+            var basicUrl = ProjectPlace.UserSettings["MapTilerBasic"];
+            ProjectPlace.UserSettings["MapTilerBasic"] = server.BaseUrl + "tiles/basic/{z}/{x}/{y}.png";
+            Environment.CurrentDirectory = server.Folder;
+            try
+            {
+                var area = new MapExtent { NorthLat = 60.1700, SouthLat = 60.1699, WestLon = 24.9400, EastLon = 24.9401, Zoom = 18 };
+                await new OfflineTileService().DownloadArea(area, 19, percent => { });
+
+                // the area's tile at zoom 18 and its four at 19, each a 256x256 PNG
+                var tiles = Directory.GetFiles(Path.Combine("Map", "Tiles"), "*", SearchOption.AllDirectories);
+                Assert.Equal(new[] { "18/149232/75878.png", "19/298464/151756.png", "19/298464/151757.png", "19/298465/151756.png", "19/298465/151757.png" },
+                    tiles.Select(file => file.Substring(10)).OrderBy(file => file).ToArray());
+                Assert.All(tiles, file =>
+                {
+                    using (var image = Image.FromFile(file))
+                        Assert.True(image.RawFormat.Equals(ImageFormat.Png) && image.Width == 256 && image.Height == 256, file);
+                });
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+                ProjectPlace.UserSettings["MapTilerBasic"] = basicUrl;
             }
         }
     }

@@ -153,7 +153,7 @@ namespace MIRAController.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute(@"http://127.0.0.1:8089/tiles/basic/{z}/{x}/{y}.png")]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"http://127.0.0.1:5080/tiles/basic/{z}/{x}/{y}.png")]
         public string MapTilerBasic {
             get {
                 return ((string)(this["MapTilerBasic"]));
@@ -165,7 +165,7 @@ namespace MIRAController.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute(@"http://127.0.0.1:8089/tiles/satellite/{z}/{x}/{y}.jpg")]
+        [global::System.Configuration.DefaultSettingValueAttribute(@"http://127.0.0.1:5080/tiles/satellite/{z}/{x}/{y}.jpg")]
         public string MapTilerSatellite {
             get {
                 return ((string)(this["MapTilerSatellite"]));

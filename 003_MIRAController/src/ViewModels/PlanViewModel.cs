@@ -12,8 +12,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using BruTile;
 using BruTile.Cache;
-using BruTile.Predefined;
-using BruTile.Web;
 using CefSharp;
 using CefSharp.Wpf;
 using DotSpatial.Projections;
@@ -42,20 +40,11 @@ namespace MIRAController.ViewModels
 
         private IRdSettings _rdSettings;
         private bool _selected;
-        private readonly string _tilePath = "Map/Tiles/";
+        private readonly string _tilePath = OfflineTileService.TilePath;
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();
         private int _maxZoom = 19;
-        /// <summary>
-        /// Counting, downloading and deleting all use this one schema, so tile indices agree
-        /// everywhere. The a, b and c values are the subdomains that fill the URL template.
-        /// </summary>
-        private readonly HttpTileSource _tileSource = new HttpTileSource(new GlobalSphericalMercator(),
-            Properties.Settings.Default.MapTilerBasic,
-            new[] { "a", "b", "c" }, null,
-            "MapTiler", null, null, null, null);
+        private readonly OfflineTileService _offlineTiles = new OfflineTileService();
         private KmzService _kmzService;
-        private int _tilesToDownload;
-        private int _downloadedTileCount;
 
         private ChromiumWebBrowser _chromiumWebBrowser;
         public ChromiumWebBrowser Browser
@@ -602,18 +591,11 @@ namespace MIRAController.ViewModels
                             {
                                 var mapExtent = JsonConvert.DeserializeObject<MapExtent>(param);
 
-                                var originProjection = KnownCoordinateSystems.Geographic.World.WGS1984;
-                                var destProjection = KnownCoordinateSystems.Projected.World.WebMercator;
-                                var northWestSouthEast = new[] { mapExtent.WestLon, mapExtent.SouthLat, mapExtent.EastLon, mapExtent.NorthLat };
-                                var dest = new double[2];
-                                Reproject.ReprojectPoints(northWestSouthEast, dest, originProjection, destProjection, 0, 2);
-
-                                var ext = new Extent(northWestSouthEast[0], northWestSouthEast[1], northWestSouthEast[2], northWestSouthEast[3]);
-                                
-                                _tilesToDownload = TotalTileCount(ext, mapExtent.Zoom);
-                                _downloadedTileCount = 0;
-                                
-                                await ReadAndSaveTiles(ext, mapExtent.Zoom);
+                                await _offlineTiles.DownloadArea(mapExtent, MaxZoom, percent =>
+                                {
+                                    DownloadPercent = percent;
+                                    BrowserHelper.CallMap(Browser, "updateOfflineMapAreaProgress", DownloadPercent.ToString(CultureInfo.InvariantCulture));
+                                });
 
                                 // Set only after all tiles are stored and before the success
                                 // message, because the message handler reads it.
@@ -756,69 +738,6 @@ namespace MIRAController.ViewModels
             BrowserHelper.CallMap(Browser, "updateOfflineMapAreas", JsonConvert.SerializeObject(Extents));
         }
         
-        private int TotalTileCount(Extent ext, int zoomLevel)
-        {
-            // Counts every tile of the whole extent at each level from zoomLevel to MaxZoom. It is
-            // only the denominator for DownloadPercent, so the percentage is approximate.
-            var values = Enumerable.Range(zoomLevel, MaxZoom - zoomLevel + 1);
-            var total = 0;
-
-            foreach (var zoom in values)
-            {
-                total += _tileSource.Schema.GetTileInfos(ext, zoom).ToList().Count;
-            }
-
-            return total;
-        }
-
-        public async Task ReadAndSaveTiles(Extent ext, int levelId)
-        {
-            var tileSchema = _tileSource.Schema;
-            var tileInfos = tileSchema.GetTileInfos(ext, levelId).ToList();
-
-            try {
-                foreach (var tIf in tileInfos)
-                {
-                    // The folder layout is Level/Col/Row.png, which matches the
-                    // "Tiles\{z}\{x}\{y}.png" pattern given to the map page. _tilePath is relative
-                    // to the process working directory.
-                    var tilePathLvlCol = Path.Combine(_tilePath,$"{tIf.Index.Level}/{tIf.Index.Col}");
-
-                    Directory.CreateDirectory(tilePathLvlCol);
-                    var filePath = Path.Combine(tilePathLvlCol, $"{tIf.Index.Row}.png");
-                
-                    // Tiles already on disk, for example from an overlapping area, are neither
-                    // downloaded again nor counted. Progress can therefore finish below 100.
-                    if (!File.Exists(filePath))
-                    {
-                        byte[] data;
-                        try {
-                            data = await _tileSource.GetTileAsync(tIf);
-                        } catch (Exception) {
-                            continue;
-                        }
-                        File.WriteAllBytes(filePath, data);
-                    
-                        _downloadedTileCount++;
-                        // Float division truncated to int. For example, 37 of 150 tiles gives 24.
-                        DownloadPercent = (int) (((float) _downloadedTileCount / _tilesToDownload) * 100f);
-
-                        BrowserHelper.CallMap(Browser, "updateOfflineMapAreaProgress", DownloadPercent.ToString(CultureInfo.InvariantCulture));
-                    }
-
-                    // Each deeper level is fetched only inside the extent of a tile from the level
-                    // above. Recursion stops at MaxZoom.
-                    if (tIf.Index.Level < MaxZoom)
-                    {
-                        await ReadAndSaveTiles(tIf.Extent, levelId + 1);
-                    }
-                }
-            } catch (Exception e) {
-                _logger.Error("Error saving tiles:" + e.Message);
-            }
-
-        }
-
         private void RefreshLayers()
         {
             var kmls = _kmzService.GetKmlFilesForProject(_rdSettings.WorkingProjectDirectory);
@@ -876,7 +795,7 @@ namespace MIRAController.ViewModels
 
             foreach (var zoomLevel in values)
             {
-                var tileInfos = _tileSource.Schema.GetTileInfos(ext, zoomLevel);
+                var tileInfos = _offlineTiles.Schema.GetTileInfos(ext, zoomLevel);
 
                 try {
                     foreach (var tIf in tileInfos)
@@ -887,7 +806,7 @@ namespace MIRAController.ViewModels
                         if (!CheckIfShared(tIf, extentsToSave, zoomLevel))
                         {
                             // The Level/Col/Row.png layout must match the one written by
-                            // ReadAndSaveTiles.
+                            // OfflineTileService.
                             File.Delete((_tilePath + "/" + tIf.Index.Level.ToString() + "/" + tIf.Index.Col.ToString()) + "/" + tIf.Index.Row.ToString() +".png");
                         }
                     }
@@ -901,7 +820,7 @@ namespace MIRAController.ViewModels
         {
             foreach (var extentToSave in extentsToSave)
             {
-                var tileInfos = _tileSource.Schema.GetTileInfos(extentToSave, zoomLevel); 
+                var tileInfos = _offlineTiles.Schema.GetTileInfos(extentToSave, zoomLevel); 
                 foreach (var tileInfo in tileInfos)
                 {
                     if (tIf.Index.Col == tileInfo.Index.Col)

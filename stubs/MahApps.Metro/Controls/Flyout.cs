@@ -1,5 +1,6 @@
 // Stand-in for the MahApps.Metro package: Flyout, a panel that is shown while IsOpen is true and
-// collapsed otherwise. Where it appears is up to the view that places it.
+// collapsed otherwise, drawn as its Background and border behind its content (Themes/Generic.xaml).
+// Where it appears is up to the view that places it.
 using System.Windows;
 using System.Windows.Controls;
 
@@ -14,6 +15,7 @@ namespace MahApps.Metro.Controls
 
         static Flyout()
         {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(Flyout), new FrameworkPropertyMetadata(typeof(Flyout)));
             VisibilityProperty.OverrideMetadata(typeof(Flyout),
                 new FrameworkPropertyMetadata(Visibility.Visible, null, (d, value) => ((Flyout)d).IsOpen ? value : Visibility.Collapsed));
         }
