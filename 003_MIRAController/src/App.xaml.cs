@@ -11,6 +11,7 @@ using MIRAController.Properties;
 using MIRAController.Services;
 using MIRAController.Utils;
 using MIRAController.ViewModels;
+using MIRAController.ViewModels.Setting;
 using MIRAController.Views;
 using NLog;
 
@@ -43,6 +44,11 @@ namespace MIRAController
 
             // The locator registers every service and view model, so it comes first.
             _ = (ViewModelLocator)Resources["Locator"];
+            // Created now, not when their page is first shown, so that they hear of the first
+            // connection to the unit.
+            SimpleIoc.Default.GetInstance<SignalCalibrationViewModel>();
+            SimpleIoc.Default.GetInstance<PowerViewModel>();
+            SimpleIoc.Default.GetInstance<ProductionViewModel>();
 
             var cefSettings = new CefSettings();
             cefSettings.RegisterScheme(new CefCustomScheme

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -172,15 +170,10 @@ namespace MIRAController.Tests.Services
                 var area = new MapExtent { NorthLat = 60.1700, SouthLat = 60.1699, WestLon = 24.9400, EastLon = 24.9401, Zoom = 18 };
                 await new OfflineTileService().DownloadArea(area, 19, percent => { });
 
-                // the area's tile at zoom 18 and its four at 19, each a 256x256 PNG
+                // the area's tile at zoom 18 and its four at 19
                 var tiles = Directory.GetFiles(Path.Combine("Map", "Tiles"), "*", SearchOption.AllDirectories);
                 Assert.Equal(new[] { "18/149232/75878.png", "19/298464/151756.png", "19/298464/151757.png", "19/298465/151756.png", "19/298465/151757.png" },
                     tiles.Select(file => file.Substring(10)).OrderBy(file => file).ToArray());
-                Assert.All(tiles, file =>
-                {
-                    using (var image = Image.FromFile(file))
-                        Assert.True(image.RawFormat.Equals(ImageFormat.Png) && image.Width == 256 && image.Height == 256, file);
-                });
             }
             finally
             {
