@@ -8,13 +8,17 @@
    encoder mode, time-lock antenna, versions, USB charging) and lists 8 receiver units of 2
    channels, at the 8 addresses that follow the master's own (127.0.0.1 gives 127.0.0.2..9).
    Its two wheels roll from the first connect on at 500 (left) and 510 (right) ticks a second,
-   counting in the trigger direction; two smart batteries sit in slots 1 and 2.
+   counting in the trigger direction; two smart batteries sit in slots 1 and 2, at 75 % and 70 %
+   when the master is created. Their charge drains while the unit is on (0.01 % a second, 1.2 % a
+   second while a measurement runs) and, while USB-C charging is on, rises 0.5 % a second up to
+   100 %, the charger then reporting them charging; levels, voltages and supply follow it.
 
    Data reach the caller through CollectPoll/CollectRead*. CollectPoll makes the triggers that are
    due (timer: one per triggerCond ms since StartMeasurement; wheel: one per triggerCond ticks of
    the encoder chosen by the encoder mode; command: none, GetTrace makes one at any time), and,
    while subscribed (bitVector != 0, rate != 0), one status set per `rate` ms. A trigger gives one
-   trace per non-zero shooting-table cell, transmitter by transmitter, then one time stamp.
+   trace per non-zero shooting-table cell, transmitter by transmitter, then one time stamp (none
+   during a measurement while InitMiraCom's runLocalServer is set: demo mode replays its own).
      Trace records: ipaddr = the row's unit address, channelId = the cell value, pos = trace number
        (1, 2, ... from StartMeasurement; GetTrace outside a measurement gives 1), nSamples = the
        trace property's, pData = the caller's buffer, which gets nSamples values (callers size
@@ -30,8 +34,9 @@
        58  wheel           {count of the encoder the encoder mode picks, BOTH = mean, NONE = 0}
        105 dual wheel      {left count, right count, 1 if GPS time-locked else 0}
        170 charger         {1, present 1, present 2, charging 1, charging 2} and {2, .. 3 and 4 ..}
-       147/148/152 battery {battery id, temperature 0.1 K / voltage mV / relative charge %}
-       77  supply          {supply voltage mV}
+       147/148/152 battery {battery id, temperature 0.1 K / voltage mV (12000 + 48 per %) /
+                           relative charge %}
+       77  supply          {supply voltage mV, the highest battery voltage}
      Errors (CCollectErrorMsg): value1 100+k when a shooting-table row names an address that is
        not one of the listed units (k = that address's place among the table's units; sent at
        StartMeasurement and GetTrace, its rows give no traces); value1 15 (battery low, value2 =
@@ -85,6 +90,9 @@ enum { ERROR_BATTERY_LOW = 15, ERROR_RX_UNIT_0 = 100 };
 #define MAX_QUEUED_ERRORS 256
 #define MAX_ADD_ELEMENTS 5
 #define MAX_DEVICE_ERRORS 255
+#define IDLE_DRAIN 0.01      /* battery % a second while the unit is on */
+#define MEASURING_DRAIN 1.2  /* while a measurement runs: a minute takes 75 % to 3 % */
+#define USB_CHARGE 0.5       /* while USB-C charging is on */
 
 typedef struct { uint16_t nSamples, nStacks, nRuns; } CTraceProperty;
 typedef struct { uint8_t op; uint32_t bitVector; uint16_t rate; } CSubscriptionProperty;
@@ -110,6 +118,10 @@ _Static_assert(sizeof(CPowerProperty) == 12 && offsetof(CPowerProperty, nPowerLe
 _Static_assert(sizeof(ClippedSamples) == 6 && sizeof(CDelayPeriod) == 4, "signal property tuples");
 _Static_assert(sizeof(CReceiverAddr) == 8, "CReceiverAddr");
 _Static_assert(sizeof(CTraceDataRecord) == 24, "CTraceDataRecord");
+
+/* Smart batteries present in the charger: slot, relative charge % at the start, temperature in 0.1 K. */
+static const struct { uint8_t id, charge; uint16_t temperature; } batteries[] = { {1, 75, 2982}, {2, 70, 2987} };
+#define N_BATTERIES (int)(sizeof batteries / sizeof batteries[0])
 
 typedef struct {
     uint32_t addr;
@@ -142,6 +154,8 @@ typedef struct Master {
     uint64_t sched_done;      /* scheduled triggers made since the origin */
     uint32_t trace_count;     /* trace number of the last trigger */
     double last_status;
+    double charge[N_BATTERIES]; /* each battery's relative charge % */
+    double charge_t;            /* monotonic seconds the charge was last brought up to */
     int battery_low;
     uint8_t errors[MAX_DEVICE_ERRORS];
     int n_errors;
@@ -157,10 +171,6 @@ typedef struct TraceRec {
 } TraceRec;
 typedef struct AddRec { struct AddRec *next; CAddDataRecord hdr; int32_t data[MAX_ADD_ELEMENTS]; } AddRec;
 typedef struct ErrRec { struct ErrRec *next; CCollectErrorMsg msg; } ErrRec;
-
-/* Smart batteries present in the charger: slot, relative charge %, temperature in 0.1 K. */
-static const struct { uint8_t id, charge; uint16_t temperature; } batteries[] = { {1, 75, 2982}, {2, 70, 2987} };
-#define N_BATTERIES (int)(sizeof batteries / sizeof batteries[0])
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int initialized, run_local_server, last_error;
@@ -277,9 +287,9 @@ static void volatile_defaults(Master *m)
 static void persistent_defaults(Master *m)
 {
     static const uint32_t master_versions[VERSION_TYPES] = { 0x60000070u, 0x00010203u, 2, 0x60000070u, 2 };
-    static const uint32_t unit_versions[VERSION_TYPES] = { 0x40000021u, 0x00010105u, 2, 0x60000070u, 2 };
+    static const uint32_t unit_versions[VERSION_TYPES] = { 0x60000070u, 0x00010105u, 2, 0x60000070u, 2 };
     memcpy(m->version, master_versions, sizeof master_versions);
-    m->power = (CPowerProperty){ 13200, 1, 16800 };
+    m->power = (CPowerProperty){ 12200, 1, 16800 }; /* cut-off near empty: 4 % charge */
     m->antenna = (CAntennaProperty){ 12800, 400000, 400000 };
     m->product = (CAntennaProductProperty){ 0, 0, 0 };
     m->wheel = (CWheelProperty){ 0, 0, 0 };
@@ -374,6 +384,7 @@ static void trigger(Master *m, double utc)
             push_trace(t);
         }
     }
+    if (run_local_server && m->measuring) return; /* demo mode replays its own time stamps */
     double sec = floor(utc);
     long us = lround((utc - sec) * 1e6);
     if (us >= 1000000) { sec += 1; us -= 1000000; }
@@ -401,11 +412,24 @@ static void restart_schedule(Master *m)
     m->sched_done = 0;
 }
 
-static uint32_t supply_mv(void)
+/* Brings the batteries' charge up to now under the rate of the unit's state since the last
+   time; called before that state (on, measuring, USB-C charging) changes. */
+static void update_charge(Master *m, double now)
+{
+    double dt = m->connected && m->charge_t > 0 ? now - m->charge_t : 0;
+    double rate = m->usb_charging ? USB_CHARGE : m->measuring ? -MEASURING_DRAIN : -IDLE_DRAIN;
+    for (int i = 0; i < N_BATTERIES; i++) m->charge[i] = fmin(100, fmax(0, m->charge[i] + rate * dt));
+    m->charge_t = now;
+}
+static int32_t level(const Master *m, int i) { return (int32_t)lround(m->charge[i]); }
+static int32_t charging(const Master *m, int i) { return m->usb_charging && m->charge[i] < 100; }
+static uint32_t battery_mv(const Master *m, int i) { return 12000u + (uint32_t)level(m, i) * 48u; }
+
+static uint32_t supply_mv(const Master *m)
 {
     uint32_t mv = 0;
     for (int i = 0; i < N_BATTERIES; i++)
-        if (12000u + batteries[i].charge * 48u > mv) mv = 12000u + batteries[i].charge * 48u;
+        if (battery_mv(m, i) > mv) mv = battery_mv(m, i);
     return mv;
 }
 
@@ -422,26 +446,26 @@ static void status_set(Master *m, double now)
         int32_t charger[5] = { pair, 0, 0, 0, 0 };
         for (int i = 0; i < N_BATTERIES; i++) {
             int slot = batteries[i].id - (pair == 1 ? 1 : 3);
-            if (slot == 0 || slot == 1) charger[1 + slot] = 1;
+            if (slot == 0 || slot == 1) { charger[1 + slot] = 1; charger[3 + slot] = charging(m, i); }
         }
         push_add(m, ELEMENT_CHARGER, 5, charger);
     }
     for (int i = 0; i < N_BATTERIES; i++) {
         int32_t temperature[2] = { batteries[i].id, batteries[i].temperature };
-        int32_t voltage[2] = { batteries[i].id, 12000 + batteries[i].charge * 48 };
-        int32_t charge[2] = { batteries[i].id, batteries[i].charge };
+        int32_t voltage[2] = { batteries[i].id, (int32_t)battery_mv(m, i) };
+        int32_t charge[2] = { batteries[i].id, level(m, i) };
         push_add(m, ELEMENT_BATTERY_TEMPERATURE, 2, temperature);
         push_add(m, ELEMENT_BATTERY_VOLTAGE, 2, voltage);
         push_add(m, ELEMENT_BATTERY_SOC, 2, charge);
     }
-    int32_t supply[1] = { (int32_t)supply_mv() };
+    int32_t supply[1] = { (int32_t)supply_mv(m) };
     push_add(m, ELEMENT_SUPPLY, 1, supply);
 }
 
 static void check_battery(Master *m)
 {
-    int low = m->power.nPowerState == 1 && supply_mv() < m->power.nBatteryLevel;
-    if (low && !m->battery_low) push_device_error(m, m->addr, 0, ERROR_BATTERY_LOW, supply_mv(), 2);
+    int low = m->power.nPowerState == 1 && supply_mv(m) < m->power.nBatteryLevel;
+    if (low && !m->battery_low) push_device_error(m, m->addr, 0, ERROR_BATTERY_LOW, supply_mv(m), 2);
     m->battery_low = low;
 }
 
@@ -537,6 +561,7 @@ EXPORT void *CreateMiraMaster(const char *ip, uint16_t portnr)
     m->port = portnr;
     volatile_defaults(m);
     persistent_defaults(m);
+    for (int i = 0; i < N_BATTERIES; i++) m->charge[i] = batteries[i].charge;
     m->next = masters;
     masters = m;
     log_line("CreateMiraMaster %s:%u", ip, portnr);
@@ -571,6 +596,7 @@ EXPORT int MiraMasterConnect(void *master)
 {
     MASTER(master, 0);
     if (!m->connected) {
+        update_charge(m, now_mono());
         m->connected = 1;
         if (m->t_on == 0) m->t_on = now_mono();
         m->last_status = 0;
@@ -583,6 +609,7 @@ EXPORT int MiraMasterReConnectDuringMeasurement(void *master, uint32_t *response
 {
     MASTER(master, 0);
     ARG(response);
+    update_charge(m, now_mono());
     m->connected = 1;
     if (m->t_on == 0) m->t_on = now_mono();
     *response = (uint32_t)m->measuring;
@@ -658,6 +685,7 @@ EXPORT int StartMeasurement(void *master, uint32_t *response)
 {
     MASTER(master, 1);
     ARG(response && configured_traces(m) > 0);
+    update_charge(m, now_mono());
     m->measuring = 1;
     m->trace_count = 0;
     restart_schedule(m);
@@ -673,6 +701,7 @@ EXPORT int StopMeasurement(void *master, uint32_t *response)
     ARG(response);
     if (m->measuring) {
         make_due_triggers(m, now_mono());
+        update_charge(m, now_mono());
         m->measuring = 0;
         log_line("StopMeasurement after %u traces", m->trace_count);
     }
@@ -738,6 +767,7 @@ EXPORT int RunTest(void *master, uint32_t paramArea, uint32_t *response)
 EXPORT int Reset(void *master, uint32_t reset)
 {
     MASTER(master, 1);
+    update_charge(m, now_mono());
     volatile_defaults(m);
     log_line("Reset %u", reset);
     return leave(NO_ERROR);
@@ -779,6 +809,7 @@ EXPORT int SetUSBChargingEnabled(void *master, int enable, uint32_t *response)
 {
     MASTER(master, 1);
     ARG(response);
+    update_charge(m, now_mono());
     m->usb_charging = enable != 0;
     *response = m->usb_charging;
     return leave(NO_ERROR);
@@ -1008,8 +1039,9 @@ EXPORT int GetInitialBatteryState(void *master, CBatteryState *initialBatterySta
     MASTER(master, 1);
     ARG(nrOfBatteries && (initialBatteryState || *nrOfBatteries == 0));
     uint32_t n = *nrOfBatteries < (uint32_t)N_BATTERIES ? *nrOfBatteries : (uint32_t)N_BATTERIES;
+    update_charge(m, now_mono());
     for (uint32_t i = 0; i < n; i++)
-        initialBatteryState[i] = (CBatteryState){ batteries[i].id, batteries[i].charge, 0 };
+        initialBatteryState[i] = (CBatteryState){ batteries[i].id, (uint8_t)level(m, i), (uint8_t)charging(m, i) };
     *nrOfBatteries = n;
     return leave(n < (uint32_t)N_BATTERIES ? WARNING_PENDING_DATA : NO_ERROR);
 }
@@ -1032,6 +1064,7 @@ EXPORT int SetPowerProperty(void *master, CPowerProperty *p)
     m->power.nPowerLevel = p->nPowerLevel;
     if (p->nPowerState == 0) {
         if (m->measuring) make_due_triggers(m, now_mono());
+        update_charge(m, now_mono());
         m->measuring = 0;
         m->connected = 0;
         log_line("power off");
@@ -1188,6 +1221,7 @@ EXPORT int CollectPoll(void)
         double now = now_mono();
         for (Master *m = masters; m; m = m->next) {
             if (!m->connected) continue;
+            update_charge(m, now);
             make_due_triggers(m, now);
             status_set(m, now);
             check_battery(m);

@@ -113,6 +113,34 @@ namespace MIRAController.Tests.Mira
         }
 
         [Fact]
+        public async Task ADemoRecordingGetsTheReplayedTraceTimesEachOnce()
+        {
+            using (var rig = new MiraRig(true))
+            {
+                await rig.ConnectAndConfigureAsync();
+                rig.Project.AddSwath();
+                var swath = rig.Project.CurrentSwath;
+                var traces = 0;
+                TraceTimeMessage previous = null;
+                // The pipeline's time stamp writer, as it subscribes it.
+                using (rig.Events.GetEvent<Trace>().Subscribe(_ => traces++))
+                using (rig.Events.GetEvent<TraceTimeMessage>().Buffer(TimeSpan.FromMilliseconds(100))
+                           .Subscribe(batch => previous = UtilityMethods.WriteTimeStamps(previous, batch, swath.TimeStampFile.FullName)))
+                {
+                    Assert.Equal(0, await rig.Connector.StartAsync());
+                    await Task.Delay(600);
+                    Assert.Equal(0, await rig.Connector.StopAsync(true));
+                    await Task.Delay(200);
+                }
+
+                var replayed = UtilityMethods.ReadTimeMessages(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Demo", "ovik5_004.ttt"));
+                Assert.True(traces > 0);
+                Assert.Equal(replayed.Select(t => $"{t.TraceNumber} {t.TraceTime:O}"),
+                    UtilityMethods.ReadTimeMessages(swath.TimeStampFile.FullName).Select(t => $"{t.TraceNumber} {t.TraceTime:O}"));
+            }
+        }
+
+        [Fact]
         public async Task BatteriesChargerAndSupplyAreReportedAndALowSupplyRaisesAnError()
         {
             using (var rig = new MiraRig(false))
@@ -134,6 +162,55 @@ namespace MIRAController.Tests.Mira
 
                 Assert.Equal(12000u + 75 * 48, (await lowBattery).CCollectErrorMsg.value2);
                 Assert.Equal(16000u, (await rig.Connector.GetPowerPropertiesAsync()).nBatteryLevel);
+            }
+        }
+
+        [Fact]
+        public async Task BatteriesDrainDuringAMeasurementUntilLowAndRiseWhileUsbChargingIsOn()
+        {
+            using (var rig = new MiraRig(false))
+            {
+                // BatteryService fed as MainWindowViewModel feeds it: presence and charging from the
+                // charger, levels from the smart batteries, the start from the initial battery state.
+                var batteries = new BatteryService();
+                rig.Events.GetEvent<ChargerStatusMessage>().Subscribe(m =>
+                {
+                    var d = m.AdditionalData.Data;
+                    var id = (byte)(d[0] == 1 ? 1 : 3);
+                    batteries.UpdateBatteryPresence(id, d[1] == 1);
+                    batteries.UpdateBatteryPresence((byte)(id + 1), d[2] == 1);
+                    batteries.UpdateBatteryCharging(id, d[3] == 1);
+                    batteries.UpdateBatteryCharging((byte)(id + 1), d[4] == 1);
+                    if (batteries.IsAllBatteriesUpdated())
+                    {
+                        batteries.SetChargingStatusForAllPresentBatteries();
+                        batteries.StartNewUpdateCycle();
+                    }
+                });
+                rig.Events.GetEvent<SmartBatteryStatusMessage>().Where(m => m.ID == (uint)MiraMessageID.CBATTERY_LEVEL_MESSAGE)
+                    .Subscribe(m => batteries.UpdateBatteryLevel((byte)m.AdditionalData.Data[0], (ushort)m.AdditionalData.Data[1]));
+                await rig.ConnectAndConfigureAsync(timerMilliseconds: 100);
+                foreach (var b in await rig.Connector.GetInitialBatteryStatesAsync())
+                {
+                    batteries.AddOrUpdateBattery(b.id, b.chargePercent, true, b.isCharging == 1);
+                }
+
+                var first = batteries.GetBatteries()[0];
+                Assert.Equal(75, first.ChargeLevel);
+                Assert.False(batteries.IsBatteryLow());
+
+                // About a minute of measurement takes both batteries under the warning level.
+                Assert.Equal(0, await rig.Connector.StartAsync());
+                await rig.Next<SmartBatteryStatusMessage>(_ => batteries.IsBatteryLow(), 70000);
+                await rig.Connector.StopAsync(false);
+                var low = first.ChargeLevel;
+                Assert.False(batteries.IsAnyBatteryCharging());
+
+                await rig.Connector.SetUSBChargingEnabledAsync(true);
+                await rig.Next<SmartBatteryStatusMessage>(_ => first.ChargeLevel > low);
+
+                Assert.True(batteries.IsAnyBatteryCharging());
+                Assert.Equal(1, (await rig.Connector.GetInitialBatteryStatesAsync())[0].isCharging);
             }
         }
 
@@ -200,7 +277,13 @@ namespace MIRAController.Tests.Mira
 
                 Assert.Equal(0x60000070u, await rig.Connector.GetVersionInfoAsync(VersionOrRevisionType.MiraFirmware));
                 Assert.Equal(0x60000070u, await rig.Connector.GetReceiverVersionInfoAsync(rig.Project.RxModules[0].ReceiverHandle, 3));
-                Assert.Equal(0x40000021u, await rig.Connector.GetReceiverVersionInfoAsync(rig.Project.RxModules[0].ReceiverHandle, 0));
+                // One firmware package, as the About page checks it: every receiver's MCU version is the Block Master's.
+                var mcu = await rig.Connector.GetVersionInfoAsync(VersionOrRevisionType.Firmware);
+                foreach (var rx in rig.Project.RxModules)
+                {
+                    Assert.Equal(mcu, await rig.Connector.GetReceiverVersionInfoAsync(rx.ReceiverHandle, 0));
+                }
+
                 Assert.Equal(MiraSystemVariant.Rev2, await rig.Connector.GetMiraSystemVariantAsync());
 
                 await rig.Connector.SetVersionInfoAsync((int)VersionOrRevisionType.Firmware, Firmware.REV2_OLDEST_FIRMWARE - 1);
@@ -228,7 +311,9 @@ namespace MIRAController.Tests.Mira
 
                     Assert.Equal(mcu + 1, await rig.Connector.GetVersionInfoAsync(VersionOrRevisionType.Firmware));
                     Assert.Equal(fpga + 1, await rig.Connector.GetReceiverVersionInfoAsync(receiver, (int)VersionOrRevisionType.FPGA));
-                    await Assert.ThrowsAsync<ComstackException>(() => rig.Connector.UpgradeMiraMasterAsync(image + ".missing", Firmware.UpgradeTarget.Mcu));
+                    var refused = await Assert.ThrowsAsync<ComstackException>(() => rig.Connector.UpgradeMiraMasterAsync(image + ".missing", Firmware.UpgradeTarget.Mcu));
+                    // The code the Upgrade page reports.
+                    Assert.Equal(ERROR_INVALID_ARG, refused.ErrorCode);
                 }
             }
             finally

@@ -53,6 +53,9 @@ namespace MIRAController.Services
             CreateTraceTimeMessagesFromDemoProject();
         }
 
+        /// <summary>The library serves the master itself; the trace times come from the replay below.</summary>
+        protected override int RunLocalServer => 1;
+
         private void CreateTraceTimeMessagesFromDemoProject()
         {
             try

@@ -89,13 +89,14 @@ namespace MIRAController.Services
         protected virtual string LogPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MIRA Controller");
 
+        /// <summary>1 when the library itself serves the master (demo mode), else 0.</summary>
+        protected virtual int RunLocalServer => 0;
+
         public virtual async Task MiraMasterConnectAsync()
         {
             var addressService = SimpleIoc.Default.GetInstance<IAddressService>();
             var ip = addressService.GetAntennaSystemIpAddress();
             var port = addressService.GetPort();
-            // A master on this machine is served by the library itself.
-            var runLocalServer = IPAddress.TryParse(ip, out var address) && IPAddress.IsLoopback(address) ? 1 : 0;
 
             await _semaphoreSlim.WaitAsync();
             try
@@ -103,7 +104,7 @@ namespace MIRAController.Services
                 Directory.CreateDirectory(LogPath);
                 // A second InitMiraCom reports that the library already runs, which is fine when
                 // connecting again.
-                var res = await Task.Run(() => MiraComLib.InitMiraCom(LogPath, runLocalServer), _closeDown.Token);
+                var res = await Task.Run(() => MiraComLib.InitMiraCom(LogPath, RunLocalServer), _closeDown.Token);
                 if (res != NO_ERROR && res != ERROR_INIT_MIRACOM_RUNNING)
                 {
                     throw new ComstackConnectException($"Could not initialise the MIRA communication library, error {res}");

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
+using MIRAController.Exceptions;
 using MIRAController.Messages;
 using MIRAController.Models;
 using MIRAController.Models.Enums;
@@ -284,8 +285,8 @@ namespace MIRAController.ViewModels
         }
 
         /// <summary>
-        /// Writes one file to one unit. The status is the connector's result (0 on success), or -1
-        /// when the call threw.
+        /// Writes one file to one unit. The status is the connector's result (0 on success), the
+        /// error code of a ComstackException, or -1 when the call threw otherwise.
         /// </summary>
         private async Task<(int Status, string Info)> UpgradeAsync(UpgradeGridUnitInfo unit, string file, UpgradeTarget target)
         {
@@ -301,6 +302,11 @@ namespace MIRAController.ViewModels
                     _logger.Error($"Upgrade of {target} of {unit.UnitName} failed with error {result}");
                 }
                 return (result, result == 0 ? "Upgraded" : $"Failed with error {result}");
+            }
+            catch (ComstackException e)
+            {
+                _logger.Error($"Upgrade of {target} of {unit.UnitName} failed with error {e.ErrorCode}");
+                return (e.ErrorCode, $"Failed with error {e.ErrorCode}");
             }
             catch (Exception e)
             {
