@@ -82,7 +82,10 @@ namespace GARNOVIO
             {
                 fennovoDestroyInstanceI(sdk);
                 sdk = IntPtr.Zero;
+            }
 
+            if (dllHandle != IntPtr.Zero)
+            {
                 FreeLibrary(dllHandle);
 
                 disposed = true;
@@ -250,26 +253,41 @@ namespace GARNOVIO
         public FENNOVOResult TrackException(FENNOVOExceptionEvent exceptionData, string sessionID = "")
         {
             FENNOVOExceptionEventPrivate exceptionDataPrivate;
-            exceptionDataPrivate.className = new StringToPtrUtf8(exceptionData.className).GetPtrUtf8();
-            exceptionDataPrivate.methodName = new StringToPtrUtf8(exceptionData.methodName).GetPtrUtf8();
-            exceptionDataPrivate.exceptionMessage = new StringToPtrUtf8(exceptionData.exceptionMessage).GetPtrUtf8();
-            exceptionDataPrivate.stackTrace = new StringToPtrUtf8(exceptionData.stackTrace).GetPtrUtf8();
+            StringToPtrUtf8 classNamePtrUtf8 = new StringToPtrUtf8(exceptionData.className);
+            StringToPtrUtf8 methodNamePtrUtf8 = new StringToPtrUtf8(exceptionData.methodName);
+            StringToPtrUtf8 exceptionMessagePtrUtf8 = new StringToPtrUtf8(exceptionData.exceptionMessage);
+            StringToPtrUtf8 stackTracePtrUtf8 = new StringToPtrUtf8(exceptionData.stackTrace);
+            exceptionDataPrivate.className = classNamePtrUtf8.GetPtrUtf8();
+            exceptionDataPrivate.methodName = methodNamePtrUtf8.GetPtrUtf8();
+            exceptionDataPrivate.exceptionMessage = exceptionMessagePtrUtf8.GetPtrUtf8();
+            exceptionDataPrivate.stackTrace = stackTracePtrUtf8.GetPtrUtf8();
             
-            return (FENNOVOResult)fennovoTrackExceptionI(sdk, exceptionDataPrivate, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            FENNOVOResult result = (FENNOVOResult)fennovoTrackExceptionI(sdk, exceptionDataPrivate, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            GC.KeepAlive(classNamePtrUtf8);
+            GC.KeepAlive(methodNamePtrUtf8);
+            GC.KeepAlive(exceptionMessagePtrUtf8);
+            GC.KeepAlive(stackTracePtrUtf8);
+            return result;
         }
 
         public FENNOVOResult TrackEvent(string eventCategory, string eventName, string sessionID = "")
         {
             StringToPtrUtf8 eventCategoryPtr = new StringToPtrUtf8(eventCategory);
             StringToPtrUtf8 eventNamePtr = new StringToPtrUtf8(eventName);
-            return (FENNOVOResult)fennovoTrackEventI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            FENNOVOResult result = (FENNOVOResult)fennovoTrackEventI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            GC.KeepAlive(eventCategoryPtr);
+            GC.KeepAlive(eventNamePtr);
+            return result;
         }
 
         public FENNOVOResult TrackEventNumeric(string eventCategory, string eventName, double customValue, string sessionID = "")
         {
             StringToPtrUtf8 eventCategoryPtr = new StringToPtrUtf8(eventCategory);
             StringToPtrUtf8 eventNamePtr = new StringToPtrUtf8(eventName);
-            return (FENNOVOResult)fennovoTrackEventNumericI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValue, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            FENNOVOResult result = (FENNOVOResult)fennovoTrackEventNumericI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValue, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            GC.KeepAlive(eventCategoryPtr);
+            GC.KeepAlive(eventNamePtr);
+            return result;
         }
 
         public FENNOVOResult TrackEventText(string eventCategory, string eventName, string customValue, string sessionID = "")
@@ -277,17 +295,24 @@ namespace GARNOVIO
             StringToPtrUtf8 eventCategoryPtr = new StringToPtrUtf8(eventCategory);
             StringToPtrUtf8 eventNamePtr = new StringToPtrUtf8(eventName);
             StringToPtrUtf8 customValuePtr = new StringToPtrUtf8(customValue);
-            return (FENNOVOResult)fennovoTrackEventTextI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValuePtr.GetPtrUtf8(), new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            FENNOVOResult result = (FENNOVOResult)fennovoTrackEventTextI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValuePtr.GetPtrUtf8(), new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            GC.KeepAlive(eventCategoryPtr);
+            GC.KeepAlive(eventNamePtr);
+            GC.KeepAlive(customValuePtr);
+            return result;
         }
 
         public FENNOVOResult TrackEventCustom(string eventCategory, string eventName, List<FENNOVONameValuePair> customValues, string sessionID = "")
         {
             FENNOVONameValuePairPrivate[] customValuesPrivate = new FENNOVONameValuePairPrivate[customValues.Count];
+            StringToPtrUtf8[] customValuesPtrUtf8 = new StringToPtrUtf8[customValues.Count * 2];
             for (int i = 0; i < customValues.Count; ++i)
             {
                 FENNOVONameValuePairPrivate value;
-                value.name = new StringToPtrUtf8(customValues[i].name).GetPtrUtf8();
-                value.value = new StringToPtrUtf8(customValues[i].value).GetPtrUtf8();
+                customValuesPtrUtf8[2 * i] = new StringToPtrUtf8(customValues[i].name);
+                customValuesPtrUtf8[2 * i + 1] = new StringToPtrUtf8(customValues[i].value);
+                value.name = customValuesPtrUtf8[2 * i].GetPtrUtf8();
+                value.value = customValuesPtrUtf8[2 * i + 1].GetPtrUtf8();
                 customValuesPrivate[i] = value;
             }
 
@@ -295,7 +320,11 @@ namespace GARNOVIO
             StringToPtrUtf8 eventCategoryPtr = new StringToPtrUtf8(eventCategory);
             StringToPtrUtf8 eventNamePtr = new StringToPtrUtf8(eventName);
 
-            return (FENNOVOResult)fennovoTrackEventCustomI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValuesPrivate, numValues, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            FENNOVOResult result = (FENNOVOResult)fennovoTrackEventCustomI(sdk, eventCategoryPtr.GetPtrUtf8(), eventNamePtr.GetPtrUtf8(), customValuesPrivate, numValues, new StringToPtrUtf8(sessionID).GetPtrUtf8());
+            GC.KeepAlive(customValuesPtrUtf8);
+            GC.KeepAlive(eventCategoryPtr);
+            GC.KeepAlive(eventNamePtr);
+            return result;
         }
 
         public FENNOVOResult TestConnection()
