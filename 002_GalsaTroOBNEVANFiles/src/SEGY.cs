@@ -45,7 +45,7 @@ namespace GalsaTro.OBNEVAN.Files
         {
             if (File.Exists(fileName))
             {
-                using (var fileStream = File.Open(fileName, FileMode.Open))
+                using (var fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read))
                 using (var binaryReader = new BinaryReader(fileStream))
                 {
                     TextFileHeader textFileHeader;
@@ -368,6 +368,15 @@ namespace GalsaTro.OBNEVAN.Files
                     traceNumberFiltered.Add(traceNumber);
                     northFiltered.Add(coordNorth[matchingTraceIndex]);
                     eastFiltered.Add(coordEast[matchingTraceIndex]);
+                    continue;
+                }
+
+                // a single nav coordinate holds for every trace
+                if (coordTraceNumber.Count == 1)
+                {
+                    traceNumberFiltered.Add(traceNumber);
+                    northFiltered.Add(coordNorth[0]);
+                    eastFiltered.Add(coordEast[0]);
                     continue;
                 }
 

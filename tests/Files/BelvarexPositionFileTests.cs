@@ -39,5 +39,22 @@ namespace MIRAController.Tests.Files
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void PositionsWithoutTraceNumberReadBack()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            var accessor = new BelvarexPositionFileAccessor();
+            try
+            {
+                accessor.WriteFile(path, new List<IPosition> { new Position(59.3293, 18.0686, 12.5, new DateTime(2024, 5, 6, 14, 30, 15, DateTimeKind.Utc)) });
+
+                Assert.Equal(59.3293, Assert.Single(accessor.ReadFile(path)).Latitude, 6);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }

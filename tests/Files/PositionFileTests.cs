@@ -64,5 +64,16 @@ namespace MIRAController.Tests.Files
             Assert.Equal(new DateTime(2024, 5, 6, 12, 30, 0), read[0].TimeStamp);
             Assert.Equal(new DateTime(2024, 5, 6, 13, 5, 10, 500), read[1].TimeStamp);
         }
+
+        [Fact]
+        public void TryReadFileTakesTheFormatFromAFullName()
+        {
+            var path = Path.Combine(folder, "Field_003.cor");
+            var accessor = new PositionAccessor();
+            accessor.WriteFile(path, new List<IPosition> { new Position(59.1, 15.2, 30.5, new DateTime(2024, 5, 6, 14, 0, 0), 1) });
+
+            Assert.True(accessor.TryReadFile(path, out IList<IPosition> read, true));
+            Assert.Equal(59.1, Assert.Single(read).Latitude, 6);
+        }
     }
 }

@@ -61,5 +61,23 @@ namespace MIRAController.Tests.Files
             Assert.Equal(-10000, (short)((file[3600 + 70] << 8) | file[3600 + 71]));
             Assert.Equal((150000, 590000), (Int32At(file, 3600 + 72), Int32At(file, 3600 + 76)));
         }
+
+        [Fact]
+        public void SegyFromOneProfileWithOnePositionGivesItToEveryTrace()
+        {
+            var baseName = Path.Combine(folder, "line_005");
+            SwathFolder.WriteRd7(baseName + ".rd7", 1, 3);
+            SwathFolder.WriteYaml(baseName + ".rad", new Dictionary<string, object> { { "SAMPLES", SwathFolder.Samples }, { "FREQUENCY", 6400.0 } });
+            new PositionAccessor().WriteFile(baseName + ".cor", new List<IPosition> { new Position(59.0, 15.0, 30, new DateTime(2024, 5, 6, 15, 0, 0), 2) });
+            var output = Path.Combine(folder, "line_005.sgy");
+
+            new SEGY<int>(new SEGYOptions { OutputFilePath = output, RdType = RdFileType.Rd7, UseUTMCoordinates = false },
+                new SettingsAccessor<RADFile>()).ConvertSingle(baseName);
+
+            var file = File.ReadAllBytes(output);
+            const int traceLength = 240 + SwathFolder.Samples * 2;
+            for (int trace = 0; trace < 3; trace++)
+                Assert.Equal((150000, 590000), (Int32At(file, 3600 + trace * traceLength + 72), Int32At(file, 3600 + trace * traceLength + 76)));
+        }
     }
 }

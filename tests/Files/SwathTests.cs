@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using GalsaTro.OBNEVAN.Files;
 using GalsaTro.OBNEVAN.Files.Data.Positioning;
 using GalsaTro.OBNEVAN.Files.Data.Profile;
@@ -196,6 +197,23 @@ namespace MIRAController.Tests.Files
             var rd3 = new Profile<short>(rad);
             Assert.Equal(3u, rd3.GetTraceCount());
             Assert.Equal(new short[] { 11, 12, 13, 14, 15, 16, 17, 18 }, rd3.GetCachedTraces()[2].Samples);
+        }
+
+        [Fact]
+        public async Task ProfileReadsAgainAfterAFailedRead()
+        {
+            var rad = new SettingsAccessor<RADFile>().ReadFile(swathFolder.Stem + "_001.rad", false);
+            var rd7 = swathFolder.Stem + "_001.rd7";
+            var first = new Profile<int>(rad);
+            var second = new Profile<int>(rad);
+            File.Move(rd7, rd7 + ".away");
+            Assert.ThrowsAny<IOException>(() => first.GetTraces());
+            Assert.ThrowsAny<IOException>(() => second.GetCachedTraces());
+            File.Move(rd7 + ".away", rd7);
+
+            var reads = Task.WhenAll(Task.Run(() => first.GetCachedTraces()), Task.Run(() => second.GetTraces()));
+            Assert.Same(reads, await Task.WhenAny(reads, Task.Delay(10000)));
+            Assert.All(await reads, read => Assert.Equal(SwathFolder.Traces, read.Count));
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace GalsaTro.OBNEVAN.Files.Data.Positioning
                 }
 
                 sb.AppendLine(
-                    $"{position.TraceNumber}\t" +
+                    $"{position.TraceNumber.GetValueOrDefault()}\t" +
                     $"{position.TimeStamp.ToString("yyyy-MM-ddTHH:mm:ss.ffff", ci)}Z" + "\t" +
                     $"{position.Latitude.ToString(ci)}" + "\t" +
                     $"{position.Longitude.ToString(ci)}" + "\t" +

@@ -34,6 +34,10 @@ namespace GalsaTro.OBNEVAN.Files.Data.Positioning
                     path = filePath + "." + extension;
                 }
             }
+            else if (String.IsNullOrEmpty(ext))
+            {
+                extension = Path.GetExtension(filePath).ToLower().TrimStart('.');
+            }
 
             switch (extension)
             {

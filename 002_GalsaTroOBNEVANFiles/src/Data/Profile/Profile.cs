@@ -40,9 +40,16 @@ namespace GalsaTro.OBNEVAN.Files.Data.Profile
             if (_traces != null) return _traces;
             
             _lock.Wait();
-            IList<ITrace<T>> traces = _rdAccessor.ReadTraces();
-            _traces = traces;
-            _lock.Release();
+            IList<ITrace<T>> traces;
+            try
+            {
+                traces = _rdAccessor.ReadTraces();
+                _traces = traces;
+            }
+            finally
+            {
+                _lock.Release();
+            }
 
             return traces;
         }
@@ -50,8 +57,15 @@ namespace GalsaTro.OBNEVAN.Files.Data.Profile
         public IList<ITrace<T>> GetTraces()
         {
             _lock.Wait();
-            IList<ITrace<T>> traces = _rdAccessor.ReadTraces();
-            _lock.Release();
+            IList<ITrace<T>> traces;
+            try
+            {
+                traces = _rdAccessor.ReadTraces();
+            }
+            finally
+            {
+                _lock.Release();
+            }
 
             return traces;
         }

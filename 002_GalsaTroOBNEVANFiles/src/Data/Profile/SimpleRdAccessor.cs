@@ -22,7 +22,7 @@ namespace GalsaTro.OBNEVAN.Files.Data.Profile
         {
             _rdFilePath = rdFilePath;
             this._samples = samples;
-            LastTrace = GetTraceCount() + 1;
+            LastTrace = GetTraceCount();
         }
 
         private int GetTraceCount()
