@@ -269,8 +269,8 @@ namespace MIRAController.Models.MiraData
 			var lineString =
 				new LineString(new List<IPosition>
 				{
-					_leftCoordinates[_latest], _leftCoordinates[_latest + 1], _rightCoordinates[0],
-					_rightCoordinates[1], _leftCoordinates[_latest]
+					_leftCoordinates[_latest], _leftCoordinates[_latest + 1], _rightCoordinates[_rightCoordinates.Count - 2 - _latest],
+					_rightCoordinates[_rightCoordinates.Count - 1 - _latest], _leftCoordinates[_latest]
 				});
 			var polygon = new Polygon(new List<LineString> { lineString });
 			var feat = new Feature(polygon, _properties);
@@ -314,10 +314,9 @@ namespace MIRAController.Models.MiraData
 			if (_rawPositionData.Count == 2)
 			{
 				// Only on the second position is the start edge emitted. It is moved forward by
-				// the step length plus the Y offset, e.g. a 0.3 m step and a 0.1 m offset give 0.4
-				// m.
-				var startingLeft = startPos.TranslateTo(angle90, originalLeftOffset).TranslateTo(heading.DecimalDegrees, dist + lenswpLeft);
-				var startingRight = startPos.TranslateTo(angle90, originalRightOffset).TranslateTo(heading.DecimalDegrees, dist + lenswpRight);
+				// the Y offset, e.g. a 0.1 m offset gives 0.1 m.
+				var startingLeft = startPos.TranslateTo(angle90, originalLeftOffset).TranslateTo(heading.DecimalDegrees, lenswpLeft);
+				var startingRight = startPos.TranslateTo(angle90, originalRightOffset).TranslateTo(heading.DecimalDegrees, lenswpRight);
 				AddCScan(startingLeft.Latitude.DecimalDegrees, startingLeft.Longitude.DecimalDegrees, startingRight.Latitude.DecimalDegrees, startingRight.Longitude.DecimalDegrees);
 			}
 
