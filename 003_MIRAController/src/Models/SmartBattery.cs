@@ -25,8 +25,8 @@ namespace MIRAController.Models
                 // battery starts at not charging, 0%.
                 if (!_isPresent)
                 {
-                    _isCharging = false;
-                    _chargeLevel = 0;
+                    IsCharging = false;
+                    ChargeLevel = 0;
                 }
                 RaisePropertyChanged("IsPresent");
             }

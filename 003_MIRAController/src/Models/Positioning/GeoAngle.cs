@@ -64,13 +64,13 @@ namespace MIRAController.Models.Positioning
             int tmp = IsNegative ? -Degrees : Degrees;
 
             var resultLeft = lat ?
-                $"{tmp}{Minutes}" :
-                $"{Degrees}{Minutes}".PadLeft(5, '0');
+                $"{tmp}{Minutes:00}" :
+                $"{Degrees}{Minutes:00}".PadLeft(5, '0');
 
             // Seconds are converted to a fraction of a minute: 45 s gives 0.75, printed as ".75",
             // which becomes "750000". Latitude 12.5125 therefore gives "1230.750000".
             var right = (Seconds + Milliseconds / 1000) / 60;
-            var resultRight = right.ToString("##.#######").Substring(1).PadRight(6, '0');
+            var resultRight = right.ToString("##.0######").Substring(1).PadRight(6, '0');
 
             return $"{resultLeft}.{resultRight}";
         }
