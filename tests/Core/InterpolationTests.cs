@@ -85,6 +85,16 @@ namespace MIRAController.Tests.Core
         }
 
         [Fact]
+        public void ASingleTimeLockedTraceIsPlacedByTime()
+        {
+            WriteTraceTimes((1, 350));
+
+            UtilityMethods.Interpolate(true, _swath, new TriggerProperty { Source = TriggerProperty.TSource.Timer, Value = 100 }, PositioningTypes.RtkGps, 0.5);
+
+            AssertLatitudes(new[] { 1.4 }, UtilityMethods.ReadGpsPositions(_swath.CorFile.FullName));
+        }
+
+        [Fact]
         public void WheelTracesAreSpreadEvenlyOverTheTrackWithoutTimeLock()
         {
             WriteTraceTimes(Enumerable.Range(1, 9).Select(t => (t, 100 * t)).ToArray());

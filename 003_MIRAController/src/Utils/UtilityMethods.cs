@@ -574,7 +574,7 @@ namespace MIRAController.Utils
                         else
                         {
                             var totalTime = timeMessage.TraceTime.AddMilliseconds(timeMessage.MicroSeconds / 1000d)
-                                .Subtract(previousTimeStamp.TraceTime.AddMilliseconds(timeMessage.MicroSeconds / 1000d));
+                                .Subtract(previousTimeStamp.TraceTime.AddMilliseconds(previousTimeStamp.MicroSeconds / 1000d));
 
                             // The span since the previous stamp is split into missingNum + 1 equal
                             // steps. Example: previous trace 10 at t and this message trace 14 at
@@ -797,14 +797,14 @@ namespace MIRAController.Utils
 
             var list = new List<TraceTimeMessage>(timeMessages);
             var tt1 = list.ElementAt(0);
-            var tt2 = list.ElementAt(1);
+            var tt2 = list.ElementAtOrDefault(1);
             var stateDiffTimeMessage = 0.0;
 
             // When the first two trace times are under 10 ms apart, all trace times are shifted.
             // The shift is the gap from trace 2 to the next GPS fix, divided by one hundredth of
             // the GPS interval, and negated. Example: a 300 ms gap with a 1000 ms interval gives
             // -30 ms.
-            if ((tt2.TraceTime - tt1.TraceTime).TotalMilliseconds < 10)
+            if (tt2 != null && (tt2.TraceTime - tt1.TraceTime).TotalMilliseconds < 10)
             {
                 stateDiffTimeMessage = -(gpsPositions.First(pos => pos.PositionTime.Ticks > tt2.TraceTime.Ticks).PositionTime - tt2.TraceTime).TotalMilliseconds / (minDeltaMillis / 100);
             }
