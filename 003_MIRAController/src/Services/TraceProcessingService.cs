@@ -94,15 +94,15 @@ namespace MIRAController.Services
 		private int[] ComputeAverage(IList<Trace> traces)
 		{
 			
-			var avg = new int[visualizationRegions.LowerSample];
+			var avg = new double[visualizationRegions.LowerSample];
 			foreach (var trace in traces)
 			{
 				var samples = trace.IntSamples;
 				for (var i = 0; i < visualizationRegions.LowerSample; ++i)
-					avg[i] = avg[i] + (samples[i] / traces.Count);
+					avg[i] = avg[i] + ((double)samples[i] / traces.Count);
 			}
 
-			return avg;
+			return avg.Select(x => (int)Math.Round(x)).ToArray();
 		}
 
 		private static double Clamp(double gained, double max, double min)
@@ -110,9 +110,11 @@ namespace MIRAController.Services
 			return gained > max ? max : (gained < min ? min : gained);
 		}
 
-		public void FourierTransformTrace(int[] traceSamples)
+		public Complex[] FourierTransformTrace(int[] traceSamples)
 		{
-			Accord.Math.FourierTransform.FFT(_prepareTrace(traceSamples).ToArray(), Accord.Math.FourierTransform.Direction.Forward);
+			var data = _prepareTrace(traceSamples).ToArray();
+			Accord.Math.FourierTransform.FFT(data, Accord.Math.FourierTransform.Direction.Forward);
+			return data;
 		}
 
 		private IEnumerable<Complex> _prepareTrace(IEnumerable<int> trace)

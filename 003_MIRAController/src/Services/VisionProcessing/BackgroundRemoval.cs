@@ -87,25 +87,25 @@ namespace MIRAController.Services.VisionProcessing
 			int offset = Convert.ToInt32(Math.Round((winLen - 1) / 2.0));
 			// First point
 			for (int i = 0; i < winLen; ++i) {
-				// Seeds the running mean with the first winLen values. This seed is not written to
-				// the output.
+				// Seeds the running mean with the first winLen values, the window of index offset.
 				sum += vec[i] / winLen;
 			}
+			movingAvgVec[offset] = sum;
 
 			// Middle averages
-			for (int j = offset + 1; j < vec.Length - offset; ++j) {
+			for (int j = offset + 1; j < vec.Length - winLen + offset + 1; ++j) {
 				// Slides the window by one: the oldest value leaves and the next one enters.
-				sum += (-vec[j - offset - 1] + vec[j + offset]) / winLen;
+				sum += (-vec[j - offset - 1] + vec[j - offset - 1 + winLen]) / winLen;
 				movingAvgVec[j] = sum;
 			}
 
 			//Edges
-			for (int i = 0; i < offset + 2; ++i) {
-				movingAvgVec[i] = movingAvgVec[offset + 2];
+			for (int i = 0; i < offset; ++i) {
+				movingAvgVec[i] = movingAvgVec[offset];
 			}
 
-			for (int i = vec.Length - offset - 1; i < vec.Length; ++i) {
-				movingAvgVec[i] = movingAvgVec[vec.Length - offset - 1 - 1];
+			for (int i = vec.Length - winLen + offset + 1; i < vec.Length; ++i) {
+				movingAvgVec[i] = movingAvgVec[vec.Length - winLen + offset];
 			}
 		}
 	}
