@@ -366,9 +366,8 @@ namespace MIRAController.Models.Settings
         [YamlMember(Alias = "TRANSMITTERS")]
         public IList<TransmitterGeometry> Transmitters
         {
-            // When unset, a new empty list is returned on every read and not stored, so items
-            // added to it are not kept.
-            get => _transmitters ?? new List<TransmitterGeometry>();
+            // When unset, a new empty list is stored and returned, so items added to it are kept.
+            get => _transmitters ?? (_transmitters = new List<TransmitterGeometry>());
             set
             {
                 _transmitters = value;
@@ -383,7 +382,7 @@ namespace MIRAController.Models.Settings
         [YamlMember(Alias = "RECIVERS")]
         public IList<ReceiverGeometry> Receivers
         {
-            get => _receivers ?? new List<ReceiverGeometry>();
+            get => _receivers ?? (_receivers = new List<ReceiverGeometry>());
             set
             {
                 _receivers = value;

@@ -147,7 +147,7 @@ namespace MIRAController.Models.Settings
                 // Channels are rebuilt first because the top-view selection is resolved against
                 // them.
                 VirtualChannels = UtilityMethods.SetupChannels(_projectSettings);
-                TopViewChannels = UtilityMethods.SetChannelSelection(ProjectSettings.SelectedChannels, VirtualChannels);
+                TopViewChannels = UtilityMethods.SetChannelSelection(ProjectSettings?.SelectedChannels, VirtualChannels);
                 IsUpdated = true;
             }
         }
