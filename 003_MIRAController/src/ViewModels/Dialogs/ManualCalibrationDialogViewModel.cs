@@ -250,7 +250,7 @@ namespace MIRAController.ViewModels.Dialogs
         {
             // Only the first command counts. Later ones return before touching the result or the
             // traces.
-            if (!_tcs.TrySetResult(true))
+            if (_tcs.Task.IsCompleted)
             {
                 return;
             }
@@ -262,6 +262,7 @@ namespace MIRAController.ViewModels.Dialogs
                 this.Trace1.ChangedTrace = (int)Change1;
                 this.Trace2.ChangedTrace = (int)Change2;
             }
+            _tcs.TrySetResult(true);
         }
 
         public MessageDialogResult MessageDialogResult { get; set; }

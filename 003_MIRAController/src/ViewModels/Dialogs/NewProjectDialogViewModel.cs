@@ -136,8 +136,8 @@ namespace MIRAController.ViewModels.Dialogs
 
         private void OnDialogCommandExecute(MessageDialogResult messageDialogResult)
         {
-            // Only the first command counts, and Task completes before the project is created.
-            if (!_tcs.TrySetResult(true))
+            // Only the first command counts, and Task completes once the project is created.
+            if (_tcs.Task.IsCompleted)
             {
                 return;
             }
@@ -153,11 +153,13 @@ namespace MIRAController.ViewModels.Dialogs
                     // An existing folder is reported as Negative and nothing is created, so
                     // callers see the same result as a cancel.
                     this.MessageDialogResult = MessageDialogResult.Negative;
+                    _tcs.TrySetResult(true);
                     return;
                 }
                 // SelectedTemplate must be set here, and its ProjectName picks the template.
                 _projectService.NewProject(this.SelectedTemplate.ProjectName, path);
             }
+            _tcs.TrySetResult(true);
         }
 
         public RelayCommand<string> DeleteTemplate
