@@ -24,7 +24,7 @@ namespace MIRAController.Views
     /// </summary>
     public partial class PlanView : UserControl
     {
-        private static readonly Regex Regex = new Regex("^[-+]?[0-9]*\\.?[0-9]+$ or ^[-+]?[0-9]*\\.?[0-9]+([eE][-+]?[0-9]+)?$");
+        private static readonly Regex Regex = new Regex("[^-+0-9.eE]");
         private readonly PlanViewModel _planViewModel;
 
         private readonly Logger _logger = LogManager.GetCurrentClassLogger();

@@ -11,7 +11,7 @@ namespace MIRAController.Views
     /// </summary>
     public partial class SettingsView
     {
-        private static readonly Regex Regex = new Regex("^[-+]?[0-9]*\\.?[0-9]+$ or ^[-+]?[0-9]*\\.?[0-9]+([eE][-+]?[0-9]+)?$"); // regex that matches disallowed text
+        private static readonly Regex Regex = new Regex("[^-+0-9.eE]"); // regex that matches disallowed text
 
         public SettingsView()
         {
@@ -52,8 +52,8 @@ namespace MIRAController.Views
         }
 
         /// <summary>
-        /// Only the page on the selected tab is set up; with nothing selected (-1) no page is
-        /// touched.
+        /// Only the page on the selected tab is set up; with nothing selected (-1), or a tab
+        /// without a page view model (a plain Grid), no page is touched.
         /// </summary>
         private void TabControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -62,8 +62,8 @@ namespace MIRAController.Views
             if (selectedIndex == -1)
                 return;
             var tabItem = tabControl.Items[selectedIndex] as TabItem;
-            var viewModel = (tabItem.Content as UserControl).DataContext as IPageViewModel;
-            viewModel.Setup();
+            var viewModel = (tabItem.Content as UserControl)?.DataContext as IPageViewModel;
+            viewModel?.Setup();
         }
 
         private void TabControl_Unloaded(object sender, RoutedEventArgs e)
@@ -73,8 +73,8 @@ namespace MIRAController.Views
             if (selectedIndex == -1)
                 return;
             var tabItem = tabControl.Items[selectedIndex] as TabItem;
-            var viewModel = (tabItem.Content as UserControl).DataContext as IPageViewModel;
-            viewModel.TearDown();
+            var viewModel = (tabItem.Content as UserControl)?.DataContext as IPageViewModel;
+            viewModel?.TearDown();
         }
 
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
