@@ -106,8 +106,8 @@ namespace MIRAController.ViewModels
             var max = 1f * lastDataShort.Max();
 
             // Scales samples to the range 0..1. E.g. min -200, max 600 and sample 200 give 0.5,
-            // which is drawn at X = 50.
-            var lastFloat = lastDataShort.Select(x => (x - min) / (max - min)).ToArray();
+            // which is drawn at X = 50. A flat trace (max equal to min) is drawn at 0.5.
+            var lastFloat = lastDataShort.Select(x => max > min ? (x - min) / (max - min) : 0.5f).ToArray();
 
             var pointlist = lastFloat.Select(
                                     (t, i) => new Point
