@@ -60,7 +60,7 @@ namespace MIRAController.ViewModels.Dialogs
             // If the query is null, empty or has no first object, both sections stay visible.
             using (System.Management.ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_OperatingSystem"))
             {
-                ManagementObjectCollection queryCollection = searcher.Get();
+                using ManagementObjectCollection queryCollection = searcher.Get();
                 if (queryCollection == null)
                 {
                     return;
@@ -71,7 +71,7 @@ namespace MIRAController.ViewModels.Dialogs
                     return;
                 }
 
-                ManagementObject mo = queryCollection.OfType<ManagementObject>().FirstOrDefault();
+                using ManagementObject mo = queryCollection.OfType<ManagementObject>().FirstOrDefault();
                 if (mo == null)
                 {
                     return;

@@ -22,7 +22,10 @@ namespace MIRAController.Views.MainLayout
 
         private void SideMenuStartButton_IsEnabledChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            // Runs on any change of IsEnabled, disabling included.
+            // Runs on any change of IsEnabled; disabling is skipped, as a disabled button takes no
+            // focus.
+            if (!(bool)e.NewValue)
+                return;
             Keyboard.Focus(SideMenuStartButton);
             // Removing the handler makes it one-shot until the next focus event.
             SideMenuStartButton.IsEnabledChanged -= new System.Windows.DependencyPropertyChangedEventHandler(SideMenuStartButton_IsEnabledChanged);
