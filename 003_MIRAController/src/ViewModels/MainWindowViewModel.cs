@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -621,7 +622,7 @@ namespace MIRAController.ViewModels
 
                 if (result != null)
                 {
-                    if (result == "<PRODUCTION_PASSWORD>")
+                    if (result == ConfigurationManager.AppSettings["ProductionModePassword"])
                     {
                         Messenger.Default.Send(new ProductionModeMessage {ProductionMode = true});
                         await dialogCoordinator.ShowMessageAsync(this, "Productions mode enabled",
@@ -1257,7 +1258,7 @@ namespace MIRAController.ViewModels
                 uint miraPSU = (uint) batteryStatusMessage.AdditionalData.Data[0];
 
                 float maxLevel = _maxBatteryLevel - _cutOffBatteryLevel;
-                var subLevel = miraPSU - _cutOffBatteryLevel;
+                var subLevel = miraPSU > _cutOffBatteryLevel ? miraPSU - _cutOffBatteryLevel : 0;
                 var percentageLevel = Math.Floor(subLevel / maxLevel * 100);
 
                 var rounded = Math.Floor(_batteryLevel / 10d) * 10d;
@@ -1730,6 +1731,10 @@ namespace MIRAController.ViewModels
             catch (OperationCanceledException)
             {
                 _logger.Info("UpdateApplicationStatus was cancelled");
+            }
+            catch (Exception e)
+            {
+                _logger.Error("Failure while updating application status: " + e.Message);
             }
             finally
             {
