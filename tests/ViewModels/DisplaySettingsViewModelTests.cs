@@ -26,6 +26,9 @@ namespace MIRAController.Tests.ViewModels
                 Assert.Equal(328.08, page.GroundVelocity, 2);
                 page.GroundVelocity = 164.04;
                 Assert.Equal(50, (double)settings["GroundVelocity"], 2);
+                // a speed in feet whose number is the one stored in metres
+                page.GroundVelocity = 50;
+                Assert.Equal(15.24, (double)settings["GroundVelocity"], 2);
                 (settings["MeasurementUnits"], settings["GroundVelocity"]) = (units, velocity);
             }
         }

@@ -166,10 +166,10 @@ namespace MIRAController.ViewModels
                 Settings.Default.Save();
                 Messenger.Default.Send(new DisplaySettingsChangedMessage());
                 DisplayUnit = DisplayOptions.StringToMeasurementUnit(_measurementUnits);
-                // Passes the stored meters-per-second field back in. It matches itself within the
-                // 0.01 tolerance, so the setter only raises a change and the view rereads the
+                // Passes the stored value, read in the new unit, back in. It matches itself within
+                // the 0.01 tolerance, so the setter only raises a change and the view rereads the
                 // value in the new unit without a conversion or save.
-                GroundVelocity = _groundVelocity;
+                GroundVelocity = GroundVelocity;
                 MaxGroundVelocity = _maxGroundVelocity;
                 MinGroundVelocity = _minGroundVelocity;
                 RaisePropertyChanged("MeasurementUnits");
@@ -217,9 +217,9 @@ namespace MIRAController.ViewModels
             get { return UnitsConverter.ConvertBetweenUnits(DisplayOptions.MeasurementUnits.Meters, DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits), _groundVelocity); }
             set
             {
-                // A value within 0.01 of the stored field counts as unchanged: only a change
+                // A value within 0.01 of the shown value counts as unchanged: only a change
                 // notification is raised, and nothing is saved or broadcast.
-                if (Math.Abs(_groundVelocity - value) < 0.01)
+                if (Math.Abs(GroundVelocity - value) < 0.01)
                 {
                     RaisePropertyChanged("GroundVelocity");
                     return;

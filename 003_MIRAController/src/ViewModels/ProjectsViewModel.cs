@@ -358,7 +358,7 @@ namespace MIRAController.ViewModels
             IOrderedEnumerable<Project> sortedFilteredProjects;
             if (sortMethod == SortingMethod.Name)
             {
-                sortedFilteredProjects = !_isDescending
+                sortedFilteredProjects = _isDescending
                     ? FilteredProjects.OrderByDescending(p => p.ProjectName)
                     : FilteredProjects.OrderBy(p => p.ProjectName);
             }
