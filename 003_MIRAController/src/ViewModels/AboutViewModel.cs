@@ -139,8 +139,9 @@ namespace MIRAController.ViewModels
                 async notification =>
                 {
                     // Acts only on the disconnected-to-connected transition. MiraConnected is
-                    // assigned last in this handler, so this check and the one below still see the
-                    // previous state. A repeated connected notification does not read again.
+                    // assigned last in this handler (and before the fetch starts, which reads it),
+                    // so this check and the one below still see the previous state. A repeated
+                    // connected notification does not read again.
                     if (!MiraConnected && notification.IsConnected)
                     {
                         try
@@ -158,7 +159,7 @@ namespace MIRAController.ViewModels
                             LogManager.GetCurrentClassLogger().Error(e, "Failed to fetch firmware bundle version");
                         }
                     }
-                    if (!MiraConnected && notification.IsConnected && Selected) { FetchSystemInfo(); }
+                    if (!MiraConnected && notification.IsConnected && Selected) { MiraConnected = true; FetchSystemInfo(); }
 
                     // Must stay after both checks above, or they would compare against the new
                     // state and never fire.
@@ -187,7 +188,7 @@ namespace MIRAController.ViewModels
                 try
                 {
                     // Refresh model
-                    GridUnits = new ObservableCollection<AboutGridUnitInfo>();
+                    var gridUnits = GridUnits = new ObservableCollection<AboutGridUnitInfo>();
 
                     // Fetch info from receivers
                     var receiver = RdSettings.RxModules ?? new List<ReceiverUnit>();
@@ -255,7 +256,7 @@ namespace MIRAController.ViewModels
 
                         // Invoke blocks until the UI thread has added the row, which keeps the row
                         // order. If there is no dispatcher, the row is not added.
-                        Application.Current.Dispatcher?.Invoke(() => GridUnits.Add(item));
+                        Application.Current.Dispatcher?.Invoke(() => gridUnits.Add(item));
                     }
 
                     // The Block Master row is always added last, after all receivers.
@@ -310,7 +311,7 @@ namespace MIRAController.ViewModels
                         // REQ-SRS-SETTINGS-705
                         blockmasteritem.FPGAVersion = "Couldn't read";
                     }
-                    Application.Current.Dispatcher?.Invoke(() => GridUnits.Add(blockmasteritem));
+                    Application.Current.Dispatcher?.Invoke(() => gridUnits.Add(blockmasteritem));
                     // Not awaited. It queries every unit again instead of reusing the values in
                     // the rows, and it catches its own exceptions.
                     RefreshFirmwareBundleInformation();

@@ -153,6 +153,7 @@ namespace MIRAController.ViewModels
                 // status.
                 _telemetryService.TrackTrace($"Failed creating support ticket, support ticket server at {result.ResponseUri} responded with status {((HttpWebResponse)result).StatusCode}", SeverityLevel.Error);
             }
+            result?.Dispose();
 
 
             await dialogCoordinator.ShowMessageAsync(this, title, message, MessageDialogStyle.Affirmative, new MetroDialogSettings());

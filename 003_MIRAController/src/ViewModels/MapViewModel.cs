@@ -186,9 +186,9 @@ namespace MIRAController.ViewModels
             InitWb();
             
             // Coverage batches are processed on a dedicated thread named "TopViewVisualizer".
-            // SelectMany lets one batch's UpdateData start before the previous one has finished.
+            // Concat starts one batch's UpdateData only after the previous one has finished.
             _eventAggregator.GetEvent<SwathCoverageMessage>()
-                .SelectMany(x => UpdateData(x.CScans))
+                .Select(x => Observable.FromAsync(() => UpdateData(x.CScans))).Concat()
                 .SubscribeOn(new NewThreadScheduler((ts) => new Thread(ts) { Name = "TopViewVisualizer" }))
                 .Subscribe();
 
@@ -222,6 +222,7 @@ namespace MIRAController.ViewModels
         /// </summary>
         private void InitWb()
         {
+            Browser?.Dispose();
             Browser = new ChromiumWebBrowser
             {
                 MenuHandler = new CustomMenuHandler()
@@ -280,7 +281,8 @@ namespace MIRAController.ViewModels
                                 Settings.Default.MapTilerBasic,
                                 Settings.Default.MapTilerSatellite,
                                 folderPath,
-                                true
+                                true,
+                                (_rdSettings.ProjectSettings.OriginTemplate == "MIRA Compact") ? 1 : 0
                             });
                         }));
                         
