@@ -576,8 +576,13 @@ namespace MIRAController.ViewModels
                                 "No " + settingName + " connection. Do you want to start measurement?",
                                 MessageDialogStyle.AffirmativeAndNegative);
 
-                        // Declining returns before any state has changed.
-                        if (gpsDisconnectedResult == MessageDialogResult.Negative) return;
+                        // Declining restarts the non-measurement consumer cancelled above and
+                        // returns before any other state has changed.
+                        if (gpsDisconnectedResult == MessageDialogResult.Negative)
+                        {
+                            await StartNonMeasurementModePipeline();
+                            return;
+                        }
                         deletePoints = false;
                     }
                     
@@ -640,7 +645,7 @@ namespace MIRAController.ViewModels
                         if (result != 0)
                         {
                             _logger.Error($"Could not start measurement. Error code {result}");
-                            stw.Reset();
+                            stw.Restart();
                             StopCommand.Execute(null);
                             _logger.Info($"Time for stop command  {stw.ElapsedMilliseconds}ms");
                         }
@@ -648,10 +653,11 @@ namespace MIRAController.ViewModels
                     }
                     catch (ComstackException e)
                     {
-                        // Only ComstackException is handled here. Start is re-enabled and stop
-                        // stays disabled.
-                        SetRelayCommands(true, false);
+                        // Only ComstackException is handled here. Like a non-zero result, it runs
+                        // the full stop path; stop is enabled first so that it can run.
+                        SetRelayCommands(false, true);
                         _logger.Error("Could not start measurement. " + e.InnerException?.Message);
+                        StopCommand.Execute(null);
                     }
 
                     _logger.Info("...measurement started");
@@ -841,7 +847,7 @@ namespace MIRAController.ViewModels
                     if (swath.CorFile != null && File.Exists(swath.CorFile.FullName))
                     {
                         var sourceFile = swath.CorFile.FullName;
-                        var targetFile = sourceFile.Replace("mcor", "txt");
+                        var targetFile = Path.ChangeExtension(sourceFile, "txt");
 
                         // Position text files are created only when absent, so existing ones are
                         // never overwritten. Failures are logged per swath and do not stop the
