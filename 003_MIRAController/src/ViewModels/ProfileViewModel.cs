@@ -53,6 +53,8 @@ namespace MIRAController.ViewModels
         private Swath _displaySwath;
         private IDisposable _topViewDelay;
         private readonly object _bitmapLock = new object();
+        // Guards _profileRingBuffer, which is replaced on setup and on a channel switch.
+        private readonly object _ringBufferLock = new object();
         public float[] TraceData
         {
             get => _traceData;
@@ -112,7 +114,7 @@ namespace MIRAController.ViewModels
                 }
                 if (MeasurementActive)
                 {
-                    lock (_profileRingBuffer)
+                    lock (_ringBufferLock)
                     {
                         // Live traces of the previous channel are dropped. The buffer refills only
                         // with traces of the new DisplayId.
@@ -138,7 +140,7 @@ namespace MIRAController.ViewModels
                         // and 900 for the large one.
                         ScrollSmallChange = (int)Math.Max(Math.Round(ScrollMaxValue / 100d), Math.Round(_bufferSize / 100d));
                         ScrollLargeChange = (int)Math.Max(Math.Round(ScrollMaxValue / 10d),Math.Round(_bufferSize / 10d));
-                        ScrollViewportSize = numberOfTraces > _bufferSize ? (_bufferSize / (numberOfTraces - _bufferSize)) * numberOfTraces : 0;
+                        ScrollViewportSize = numberOfTraces > _bufferSize ? _bufferSize : 0;
                         _scrollTraces = _channelTraceHandler?.GetTraces(VirtualChannel.DisplayId, _scrollValue, _bufferSize) ?? new Trace[0];
                         // update scroll view
                         Messenger.Default.Send(new NewScrollPosMessage { TraceNumber = _scrollValue });
@@ -571,7 +573,7 @@ namespace MIRAController.ViewModels
             _scrollTraces = new List<Trace>();
             //paint only as many traces into profile as can fit to screen
             _bufferSize = (int)(projectSettings.Samples * SystemParameters.FullPrimaryScreenWidth / SystemParameters.FullPrimaryScreenHeight);
-            lock (_profileRingBuffer)
+            lock (_ringBufferLock)
             {
                 _profileRingBuffer = new RingBuffer<Trace>(_bufferSize, true);
             }
@@ -613,7 +615,7 @@ namespace MIRAController.ViewModels
         public void StopMeasurement()
         {
             // populate scroll traces with old profileRingbuffer to keep it displayed after measurement
-            lock (_profileRingBuffer)
+            lock (_ringBufferLock)
             {
                 // The live buffer is copied into the scroll traces, so GetUpdatedTraces, which
                 // reads _scrollTraces when not measuring, keeps showing the last screen.
@@ -631,7 +633,7 @@ namespace MIRAController.ViewModels
                 // Any incoming data restarts the scroll-enable countdown, which keeps the scroll
                 // bar disabled while data flows.
                 EnableScrollTimer = 0;
-                lock (_profileRingBuffer)
+                lock (_ringBufferLock)
                 {
                     foreach (var trace in inData)
                     {
@@ -647,7 +649,7 @@ namespace MIRAController.ViewModels
                             ScrollValue = ScrollMaxValue + 1;
                             ScrollSmallChange = (int)Math.Max(Math.Round(ScrollMaxValue / 100d), Math.Round(_bufferSize / 100d));
                             ScrollLargeChange = (int)Math.Max(Math.Round(ScrollMaxValue / 10d), Math.Round(_bufferSize / 10d));
-                            ScrollViewportSize = trace.TraceNumber > _bufferSize ? (_bufferSize / (trace.TraceNumber - _bufferSize)) * trace.TraceNumber : 0;
+                            ScrollViewportSize = trace.TraceNumber > _bufferSize ? _bufferSize : 0;
                         }
                     }
                 }
@@ -720,10 +722,6 @@ namespace MIRAController.ViewModels
                             UpdateAxis(traces);
                         }));
                 }
-                // The flag is cleared after each pass, so the next frame redraws only if data,
-                // scrolling or settings set it again. An exception before this point leaves it
-                // set, and the frame is retried.
-                IsUpdated = false;
             }
             catch (Exception e)
             {
@@ -734,6 +732,9 @@ namespace MIRAController.ViewModels
         private IList<Trace> GetUpdatedTraces()
         {
             if (!IsUpdated) return default(IList<Trace>);
+            // Cleared before the traces are read, so data, scrolling or settings arriving while
+            // this frame is drawn set it again for the next frame.
+            IsUpdated = false;
             IList<Trace> traceCollection;
 
             // Scroll traces are shown while the user scrolls and whenever no measurement runs.
@@ -744,7 +745,7 @@ namespace MIRAController.ViewModels
             }
             else
             {
-                lock (_profileRingBuffer)
+                lock (_ringBufferLock)
                 {
                     traceCollection = _profileRingBuffer.ToList();
                 }
