@@ -372,7 +372,6 @@ namespace MIRAController.ViewModels
             else
             {
                 // Iterate over all traces and summarize all the values contained in them
-                var temp = new int[_samples];
                 
                 for (var k = cScans.Count-1; k >= cScans.Count-count; k--)
                 {
@@ -381,7 +380,7 @@ namespace MIRAController.ViewModels
                     {
                         if (traces[i] == null)
                         {
-                            index[i] = temp;
+                            index[i] = index[i] ?? new int[_samples];
                             continue;
                         }
 
@@ -395,7 +394,7 @@ namespace MIRAController.ViewModels
                             // background array per channel. When background removal is off, every
                             // channel shares one zero array, so the subtraction in Processor
                             // changes nothing.
-                            index[i][j] += intSamples[j] / cScans.Count - count;
+                            index[i][j] += intSamples[j] / count;
                         }
                     }
                 }
@@ -440,7 +439,7 @@ namespace MIRAController.ViewModels
                                     // AvgFloat is cached on the trace and only recomputed while
                                     // _processingUpdated is set. A trace that never got a value is
                                     // drawn as 0.5.
-                                    traces[o].AvgFloat = Processor(traces[o], avg[j]);
+                                    traces[o].AvgFloat = Processor(traces[o], avg[o]);
                                 }
                                 
                                 i.CScanDataFloat[j] = traces[o].AvgFloat ?? 0.5f;
