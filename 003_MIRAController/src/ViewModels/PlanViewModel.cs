@@ -193,7 +193,7 @@ namespace MIRAController.ViewModels
 
         /// <summary>
         /// MahApps returns null when the input dialog is cancelled. Callers save the area anyway
-        /// with that name.
+        /// with that name. Callers run on any thread; the dialog is shown on the UI thread.
         /// </summary>
         private async Task<string?> AskUserForOfflineMapName()
         {
@@ -201,7 +201,7 @@ namespace MIRAController.ViewModels
             {
                 ColorScheme = MetroDialogColorScheme.Theme
             };
-            var offlineAreaName = await DialogCoordinator.Instance.ShowInputAsync(this, "Save offline maps", "Saved offline area name", dialogSettings);
+            var offlineAreaName = await Application.Current.Dispatcher.InvokeAsync(() => DialogCoordinator.Instance.ShowInputAsync(this, "Save offline maps", "Saved offline area name", dialogSettings)).Task.Unwrap();
             return offlineAreaName;
         }
 
@@ -333,8 +333,8 @@ namespace MIRAController.ViewModels
 
             InitWb();
                 
-            // This handles a download that finished while the page was torn down. The name prompt
-            // and the save run off the UI thread under _itemsLock.
+            // This handles a download that finished while the page was torn down. The save runs
+            // off the UI thread under _itemsLock.
             if (_offlineMapDownloadedInBackground != null)
             {
                 Task.Run(async () =>
@@ -658,6 +658,8 @@ namespace MIRAController.ViewModels
         
         private void InitWb()
         {
+            // The browser this one replaces is released first.
+            Browser?.Dispose();
             Browser = new ChromiumWebBrowser
             {
                 MenuHandler = new CustomMenuHandler()
@@ -789,9 +791,9 @@ namespace MIRAController.ViewModels
             var values = Enumerable.Range(levelId[extToDelete], MaxZoom - levelId[extToDelete] + 1);
             
             var ext = allExt[extToDelete];
-            // Extent compares by value, so Except drops every saved area with exactly the same
-            // bounds, and drops duplicates among the rest.
-            var extentsToSave = allExt.Except(new List<Extent>{ext}).ToList();
+            // Selected by position, since Extent compares by value: another saved area with exactly
+            // the same bounds is kept.
+            var extentsToSave = allExt.Where((extent, i) => i != extToDelete).ToList();
 
             foreach (var zoomLevel in values)
             {
