@@ -763,13 +763,14 @@ namespace MIRAController.ViewModels
                 // One row per receiver channel, which is two per Rx unit.
                 var noOfRxUnits = _noOfRxUnits * 2;
                 _newPreCalTraces = new Trace[noOfRxUnits, _noOfTx];
-                await ReadCurrentSignalPositionAsync();
+                var positionsRead = await ReadCurrentSignalPositionAsync();
 
                 _calibrateSignalPosition = true;
                 _displayNewSignalPosition = true;
                 await GetNewTraces();
 
-                status = true;
+                // GetNewTraces fills Traces only when the traces were fetched and processed.
+                status = positionsRead && Traces.Count > 0;
             }
             catch (Exception e)
             {
@@ -1052,7 +1053,8 @@ namespace MIRAController.ViewModels
                 // The search ran out without an exact fit. Each offset is scored as clip errors
                 // plus ten times delay errors, so one delay error weighs as much as ten clip
                 // errors. For example, 3 clip errors and 1 delay error score 13, which beats 2
-                // delay errors at 20. The strict comparison keeps the lowest offset on ties.
+                // delay errors at 20. The strict comparison keeps the lowest offset on ties, and
+                // the alignment is computed again for the offset chosen.
                 if (!retry)
                 {
                     var lowestErrorKey = -1;
@@ -1067,6 +1069,7 @@ namespace MIRAController.ViewModels
                         }
                     }
                     ZeroLevelSampleOffset = lowestErrorKey;
+                    CalculateTraceAlignment(firstPeak);
                     _logger.Info(
                         $"Failed to found a perfect calibration by adjusting ZeroLevel offset, using {ZeroLevelSampleOffset} for the best fit");
                     zeroLevelAutoUpdate = false;
@@ -1214,59 +1217,69 @@ namespace MIRAController.ViewModels
         }
 
         /// <summary>
-        /// Runs a full automatic calibration. App.IsSignalCalibrating must be set before the first
-        /// await. CancelCalibrationProcessAsync starts right after this method yields and polls the
-        /// flag, and it would close its dialog at once if the flag were still false.
+        /// Runs a full automatic calibration and returns whether the new positions were written.
+        /// App.IsSignalCalibrating must be set before the first await. CancelCalibrationProcessAsync
+        /// starts right after this method yields and polls the flag, and it would close its dialog
+        /// at once if the flag were still false.
         /// </summary>
-        private async Task RunCalibrationAsync()
+        private async Task<bool> RunCalibrationAsync()
         {
+            var calibrated = false;
             App.IsSignalCalibrating = true;
-            await UpdateReceiverSettingsAsync(NO_OF_RUNS, 1, NO_OF_SAMPLES);
-            // Writing delay _defaultDelay with zero clipped samples first gives
-            // CalculateTraceAlignment the baseline it assumes for the traces read below.
-            await SetDefaultSignalPositionAsync(true);
-            await UpdateShootingTableAsync();
-            await _miraConnector.FinalizeSettingsAsync();
+            try
+            {
+                await UpdateReceiverSettingsAsync(NO_OF_RUNS, 1, NO_OF_SAMPLES);
+                // Writing delay _defaultDelay with zero clipped samples first gives
+                // CalculateTraceAlignment the baseline it assumes for the traces read below.
+                await SetDefaultSignalPositionAsync(true);
+                await UpdateShootingTableAsync();
+                await _miraConnector.FinalizeSettingsAsync();
 
-            if (!await GetCurrentSignalPositions())
-            {
-                await ShowMessage("Failed reading current trace positions settings",
-                    "Failed reading signal position settings from MIRA System.");
-            }
-            else
-            {
-                // Starting ZeroLevel for the search in FindBestTraceAlignmentAsync, which moves it
-                // upward from here.
-                ZeroLevelSampleOffset = 30;
-                if (!await FindBestTraceAlignmentAsync())
+                if (!await GetCurrentSignalPositions())
                 {
-                    // Restores the backed-up positions only when writes had begun.
-                    // ResetSignalPositionAsync writes the values of the first successful read.
-                    if (_calibrationSettingsWritten)
-                    {
-                        await ResetSignalPositionAsync();
-                    }
+                    await ShowMessage("Failed reading current trace positions settings",
+                        "Failed reading signal position settings from MIRA System.");
                 }
                 else
                 {
-                    // After a successful calibration, the shooting table is sent again and the
-                    // traces are re-read so the view shows the new positions.
-                    await UpdateShootingTableAsync();
-                    await _miraConnector.FinalizeSettingsAsync();
-                    if (!await GetCurrentSignalPositions())
+                    // Starting ZeroLevel for the search in FindBestTraceAlignmentAsync, which moves it
+                    // upward from here.
+                    ZeroLevelSampleOffset = 30;
+                    if (!await FindBestTraceAlignmentAsync())
                     {
-                        await ShowMessage("Failed reading new trace positions settings",
-                            "Failed reading new signal position settings from MIRA System.");
+                        // Restores the backed-up positions only when writes had begun.
+                        // ResetSignalPositionAsync writes the values of the first successful read.
+                        if (_calibrationSettingsWritten)
+                        {
+                            await ResetSignalPositionAsync();
+                        }
+                    }
+                    else
+                    {
+                        calibrated = true;
+                        // After a successful calibration, the shooting table is sent again and the
+                        // traces are re-read so the view shows the new positions.
+                        await UpdateShootingTableAsync();
+                        await _miraConnector.FinalizeSettingsAsync();
+                        if (!await GetCurrentSignalPositions())
+                        {
+                            await ShowMessage("Failed reading new trace positions settings",
+                                "Failed reading new signal position settings from MIRA System.");
+                        }
                     }
                 }
             }
-
-            // Clearing the flag lets CancelCalibrationProcessAsync leave its wait loops.
-            App.IsSignalCalibrating = false;
+            finally
+            {
+                // Clearing the flag lets CancelCalibrationProcessAsync leave its wait loops, also
+                // when a step above throws.
+                App.IsSignalCalibrating = false;
+            }
             if (_calibrationProgressController?.IsOpen ?? false)
             {
                 await (_calibrationProgressController?.CloseAsync());
             }
+            return calibrated;
         }
 
         /// <summary>
@@ -1432,6 +1445,7 @@ namespace MIRAController.ViewModels
                         return;
                     }
 
+                    var calibrated = false;
                     try
                     {
                         StopWatchHandler.StopClockInMainViewToPreventRestart(this.GetType().Name);
@@ -1439,15 +1453,19 @@ namespace MIRAController.ViewModels
 
                         // Started without awaiting so the dialog loop below can run alongside it
                         // on the UI thread. Its completion is seen through
-                        // App.IsSignalCalibrating. Exceptions thrown inside RunCalibrationAsync
-                        // stay in its task and do not reach the catch below.
-                        RunCalibrationAsync();
+                        // App.IsSignalCalibrating. Its task is awaited once that loop has ended,
+                        // so its exceptions reach the catch below.
+                        var calibration = RunCalibrationAsync();
                         await CancelCalibrationProcessAsync("Automatic trace position alignment",
                             "Preparing for automatic trace position alignment.");
+                        calibrated = await calibration;
                         // Storing current calibrated channels to know when new calibration is required from UI.
-                        MIRAController.Properties.Settings.Default.CalibratedChannels =
-                            (List<string>)_rdSettings.ProjectSettings.SelectedChannels;
-                        MIRAController.Properties.Settings.Default.Save();
+                        if (calibrated)
+                        {
+                            MIRAController.Properties.Settings.Default.CalibratedChannels =
+                                (List<string>)_rdSettings.ProjectSettings.SelectedChannels;
+                            MIRAController.Properties.Settings.Default.Save();
+                        }
                         StopWatchHandler.RestartClockInMainView(this.GetType().Name);
                     }
                     catch (Exception e)
@@ -1456,7 +1474,7 @@ namespace MIRAController.ViewModels
                         await ShowMessage("Unexpected error", "Trace position alignment failed !\nVerify MIRA System configuration and rerun trace alignment or check manual trace alignments.");
                     }
 
-                    SignalCalibrationUpdated = true;
+                    SignalCalibrationUpdated = calibrated;
                 },
                 () => true);
             }
