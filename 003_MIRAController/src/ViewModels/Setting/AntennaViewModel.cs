@@ -326,8 +326,9 @@ namespace MIRAController.ViewModels.Setting
                         if (await Task.WhenAny(t, Task.Delay(3000)) == t)
                         {
                             // Only a reply that is a defined EncoderWheelOptions value is
-                            // accepted. The requested value is stored, not the reply.
-                            if (IsWheelEncoderModeResponseCorrect((int)t.Result))
+                            // accepted, and a failed call leaves the selection unchanged. The
+                            // requested value is stored, not the reply.
+                            if (t.Status == TaskStatus.RanToCompletion && IsWheelEncoderModeResponseCorrect((int)t.Result))
                             {
                                 _selectedTriggerWheel = value;
                                 RaisePropertyChanged(nameof(SelectedTriggerWheel));
@@ -335,8 +336,8 @@ namespace MIRAController.ViewModels.Setting
                         }
                     }
 
-                    // Cleared after success, timeout, a rejected reply and the no-connection case
-                    // alike.
+                    // Cleared after success, timeout, a rejected reply, a failed call and the
+                    // no-connection case alike.
                     SelectingTriggerWheelTaskIsRunning = false;
                 });
             }
@@ -879,10 +880,11 @@ namespace MIRAController.ViewModels.Setting
         {
             get
             {
-                // Converted to feet only when a project is loaded and the display unit is feet.
+                // Converted to ticks per foot only when a project is loaded and the display unit is
+                // feet. A rate per length converts as the inverse of a length.
                 if (_rdSettings.ProjectSettings != null && DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits) == MeasurementUnits.Feet)
                 {
-                    return UnitsConverter.ConvertListBetweenUnits(MeasurementUnits.Meters, MeasurementUnits.Feet, _newEncoderTickaPerMeter);
+                    return UnitsConverter.ConvertListBetweenUnits(MeasurementUnits.Feet, MeasurementUnits.Meters, _newEncoderTickaPerMeter);
                 }
 
                 return _newEncoderTickaPerMeter;
@@ -952,10 +954,9 @@ namespace MIRAController.ViewModels.Setting
 
                 double minDist = double.MaxValue;
                 var chCfg = SelectedVirtualChannels.First();
-                // Time window and depth come from the first selected channel, and every selected
-                // channel gets that same time window. An empty selection leaves the previous
-                // values.
-                UtilityMethods.GetDepth(out double timeWindow, out double depth, out _, out _, _groundVelocity, Settings.Default.VacumVelocity, SamplingFrequency, chCfg.VirtualChannel.Transmitter, chCfg.VirtualChannel.Receiver, chCfg.TimeZero, NumberOfSamples);
+                // Time window and depth come from the selected channel with the closest
+                // transmitter-receiver pair, and every selected channel gets that same time
+                // window. An empty selection leaves the previous values.
                 foreach (var channel in SelectedVirtualChannels)
                 {
                     var receiver = channel.VirtualChannel.Receiver.ReceiverGeometry;
@@ -971,6 +972,10 @@ namespace MIRAController.ViewModels.Setting
                         minDist = distance;
                         chCfg = channel;
                     }
+                }
+                UtilityMethods.GetDepth(out double timeWindow, out double depth, out _, out _, _groundVelocity, Settings.Default.VacumVelocity, SamplingFrequency, chCfg.VirtualChannel.Transmitter, chCfg.VirtualChannel.Receiver, chCfg.TimeZero, NumberOfSamples);
+                foreach (var channel in SelectedVirtualChannels)
+                {
                     channel.VirtualChannel.ChannelSettings.TimeWindow = timeWindow;
                 }
                 DepthWindow = depth;

@@ -377,8 +377,8 @@ namespace MIRAController.ViewModels.Setting
 
             var carrierImageSettings = _rdSettings.ProjectSettings.CarrierImageSettings;
             CarrierImageScale = carrierImageSettings.Scale;
-            carrierImageSettings.ImageDpiY = bitmapImage.DpiX;
-            carrierImageSettings.ImageDpiX = bitmapImage.DpiY;
+            carrierImageSettings.ImageDpiY = bitmapImage.DpiY;
+            carrierImageSettings.ImageDpiX = bitmapImage.DpiX;
 
             // The bound is half the allowed extent, compared with the absolute marker position. A
             // 400 DIP wide image at scale 1.0 gives 400 * 1.0 * 0.75 = 300.

@@ -228,10 +228,10 @@ namespace MIRAController.ViewModels.Setting
                 if (_isConnected)
                 {
                     _logger.Info("Updating power properties...");
-                    // The device read runs in the background and Setup does not wait for it. The
-                    // levels pass through the string setters, so they are parsed and clamped like
-                    // user input. ToString() uses the current culture and may produce "8,5", which
-                    // the setter accepts.
+                    // The device read runs in the background and Setup does not wait for it; a
+                    // failure is logged when it ends. The levels pass through the string setters,
+                    // so they are parsed and clamped like user input. ToString() uses the current
+                    // culture and may produce "8,5", which the setter accepts.
                     Task.Run(async () =>
                     {
                         var powerProperties = await _miraConnector.GetPowerPropertiesAsync();
@@ -239,7 +239,7 @@ namespace MIRAController.ViewModels.Setting
                         PowerMode = (PowerModesEnum)powerProperties.nPowerState;
                         PowerOffLevel = (powerProperties.nBatteryLevel / 1000.0).ToString();
                         MaxPowerLevel = (powerProperties.nPowerLevel / 1000.0).ToString();
-                    });
+                    }).ContinueWith(t => _logger.Error(t.Exception, "Failure while updating power properties."), TaskContinuationOptions.OnlyOnFaulted);
                     _logger.Info("...PowerMode {}, BatteryOffLevel {}, BatteryPowerLevel {}", PowerMode, PowerOffLevel, MaxPowerLevel);
                 }
                 else

@@ -188,15 +188,15 @@ namespace MIRAController.ViewModels.Setting
                 SelectingGpsAntennaForTimeLock = true;
 
                 // The device write runs off the UI thread and is given 3 seconds. The selection is
-                // taken only when the device returns the requested value. On a mismatch or a
-                // timeout the field keeps its old value, and a late reply is ignored.
+                // taken only when the device returns the requested value. On a mismatch, a failed
+                // write or a timeout the field keeps its old value, and a late reply is ignored.
                 Task.Run(async () =>
                {
                    var setGpsTimeLock = _miraConnector.SetGpsAntennaForTimeLock(value);
 
                    if (await Task.WhenAny(setGpsTimeLock, Task.Delay(3000)) == setGpsTimeLock)
                    {
-                       if (setGpsTimeLock.Result != (uint)value)
+                       if (setGpsTimeLock.Status != TaskStatus.RanToCompletion || setGpsTimeLock.Result != (uint)value)
                        {
                            SelectingGpsAntennaForTimeLock = false;
                            return;
@@ -299,16 +299,16 @@ namespace MIRAController.ViewModels.Setting
             get => _enableUsbcCharging;
             set
             {
-                // The device write runs off the UI thread. A change notification is raised only
-                // when the device returns 0.
+                // The device write runs off the UI thread. The value is taken, and a change
+                // notification raised, only when the device returns 0.
                 Task.Run(async () =>
                 {
-                    _enableUsbcCharging = value;
                     var result = await _miraConnector.SetUSBChargingEnabledAsync(value);
                     if (result != 0)
                     {
                         return;
                     }
+                    _enableUsbcCharging = value;
                     RaisePropertyChanged(nameof(EnableUsbcCharging));
                 });
             }
