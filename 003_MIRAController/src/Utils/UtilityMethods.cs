@@ -1034,9 +1034,7 @@ namespace MIRAController.Utils
             {
                 var fileAccessor = new BelvarexPositionFileAccessor();
                 List<IPosition> posList = sortedPositions.Select(x => (IPosition)new BelvarexPosition(x.Position.Latitude.DecimalDegrees, x.Position.Longitude.DecimalDegrees, x.Altitude, x.PositionTime, (uint)x.TraceNumber, 0, 0, 0)).ToList();
-                // Replace acts on every occurrence of "mcor" in the full path, directory names
-                // included.
-                fileAccessor.WriteFile(swath.CorFile.FullName.Replace("mcor", "txt"), posList);
+                fileAccessor.WriteFile(Path.ChangeExtension(swath.CorFile.FullName, "txt"), posList);
             }
             catch (Exception e)
             {
