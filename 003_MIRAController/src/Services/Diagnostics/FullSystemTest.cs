@@ -60,12 +60,13 @@ namespace MIRAController.Services.Diagnostics
 					}
 
 					stopWatch.Stop();
-					_finishedTest.Add(new SystemDiagnosticsTestRun
-					{
-						Result = result,
-						SystemDiagnosticsTestId = test.Id,
-						ElapsedTimeMilliseconds = stopWatch.ElapsedMilliseconds
-					});
+					lock (_finishedTest)
+						_finishedTest.Add(new SystemDiagnosticsTestRun
+						{
+							Result = result,
+							SystemDiagnosticsTestId = test.Id,
+							ElapsedTimeMilliseconds = stopWatch.ElapsedMilliseconds
+						});
 				});
 				_runningTests.Add(test.Id, t);
 			}

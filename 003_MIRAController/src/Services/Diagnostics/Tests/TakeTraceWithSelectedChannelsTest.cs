@@ -66,7 +66,7 @@ namespace MIRAController.Services.Diagnostics.Tests
 					};
 				}
 
-				// Polls up to three times, one second apart, after the traces return. A valid
+				// Checks after the traces return and after each of three one-second waits. A valid
 				// timestamp wins over an invalid one.
 				for (var i = 0; i < 3; i++)
 				{
@@ -87,6 +87,9 @@ namespace MIRAController.Services.Diagnostics.Tests
 
 					await Task.Delay(1000);
 				}
+
+				if (_hasReceivedValidTimestamp)
+					return SystemDiagnosticsTestResult.Success;
 
 				return new SystemDiagnosticsTestResult
 				{
