@@ -54,16 +54,10 @@ namespace MIRAController.Tests.Core
                 var read = repository.GetOrCreateProjectPlan(new Project { Path = Path.Combine(project.WorkingProjectDirectory, "Field.yml") });
                 Assert.Equal((plan.Notes, plan.Date, plan.ApplicationArea), (read.Notes, read.Date, read.ApplicationArea));
                 Assert.Equal(plan.Notes, repository.GetOrCreatePlanForCurrentProject().Notes);
-                // The text annotation is written in the background (not awaited).
+                // The text annotation is written by the time the save returns.
                 var text = Path.Combine(project.WorkingProjectDirectory, "projectplan.text");
                 var expected = "Project:\nField\n\nApplication area:\nUtilities\n\nDate:\n2024-05-06\n\nNotes:\nPipes\nunder the road\n";
-                var written = "";
-                for (int i = 0; i < 100 && written != expected; i++)
-                {
-                    Thread.Sleep(20);
-                    try { written = File.ReadAllText(text); } catch (IOException) { }
-                }
-                Assert.Equal(expected, written);
+                Assert.Equal(expected, File.ReadAllText(text));
             }
         }
 

@@ -263,7 +263,8 @@ namespace MIRAController.Services
         public async Task FinishMeasurementPipelineAsync()
         {
             // Polls every 100 ms until all five flags are true. Each flag is set only by its
-            // subscriber's completion callback, by a GPS cancel, or by being preset at setup.
+            // subscriber's completion or error callback, by a GPS cancel, or by being preset at
+            // setup.
             while (!_profileDataComplete ||
                    !_topViewDataComplete ||
                    !_traceTimeCompleted ||
@@ -470,6 +471,7 @@ namespace MIRAController.Services
                 {
                     stopWatch.Stop();
                     stopWatch = null;
+                    _topViewDataComplete = true;
                     _logger.Error($"Failure while processing mapview data. {e.Message}");
                 },
                 () =>
@@ -512,6 +514,7 @@ namespace MIRAController.Services
 
                 }, ex =>
                 {
+                    _traceStatusComplete = true;
                     _logger.Error("Profile Data Feed Error: " + ex?.ToString());
                 },
                 () =>
@@ -570,6 +573,7 @@ namespace MIRAController.Services
                     }
                 }, ex =>
                 {
+                    _profileDataComplete = true;
                     _logger.Error("Profile Data Feed Error: " + ex?.ToString());
                 }, () =>
                 {

@@ -3,6 +3,7 @@ using MIRAController.Models;
 using MIRAController.Models.Settings;
 using Newtonsoft.Json;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace MIRAController.Services
 {
@@ -65,7 +66,7 @@ namespace MIRAController.Services
         {
             var filePath = _rdSettings.WorkingProjectDirectory + ProjectPlanFileName;
             var projectPlanConverter = new ProjectPlanConverter();
-            projectPlanConverter.ConvertToTextAnnotationAsync(_rdSettings.WorkingProjectName, projectPlan, _rdSettings.WorkingProjectDirectory);
+            Task.Run(() => projectPlanConverter.ConvertToTextAnnotationAsync(_rdSettings.WorkingProjectName, projectPlan, _rdSettings.WorkingProjectDirectory)).GetAwaiter().GetResult();
 
             _storage.Save(filePath, projectPlan);
         }
