@@ -94,6 +94,8 @@ namespace MIRAController.Services
         /// </summary>
         public async Task<bool> ConnectAsync(string comPort, string baudRate, PositioningTypes positioningType, ProjectionInfo projectionInfo)
         {
+            _gpsList.Clear();
+            _bearingspeedList.Clear();
             ReadGPSData();
             _readGPSfile = true;
             return true;

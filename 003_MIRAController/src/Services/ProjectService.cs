@@ -566,8 +566,7 @@ namespace MIRAController.Services
                 if (File.Exists(templatePath))
                 {
                     string filename = templatePath.Split('\\').Last();
-                    // The name runs up to the first dot, e.g. "my.survey.yml" gives "my".
-                    string projectName = filename.Split('.').First();
+                    string projectName = Path.GetFileNameWithoutExtension(filename);
 
                     var imagePath = Path.Combine(_resourcesFolder, @"Images\obnevan_map.png");
 

@@ -23,54 +23,58 @@ namespace MIRAController.Converters.ProjectConverters
             long columns = 0;
             long rows;
 
-            foreach (var file in files)
+            try
             {
-                FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
-
-                // Every channel must be non-empty and the same byte length as the first, so rows
-                // stay aligned across channels.
-                if (fs.Length > 0)
+                foreach (var file in files)
                 {
-                    if (columns == 0)
+                    FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
+                    BinaryReader bin = new BinaryReader(fs);
+                    br.Add(bin);
+
+                    // Every channel must be non-empty and the same byte length as the first, so rows
+                    // stay aligned across channels.
+                    if (fs.Length > 0)
                     {
-                        columns = fs.Length;
-                    }
-                    else if ((fs.Length != columns))
-                    {
-                        throw new Exception("Length mismatch for the RD7 files. All channels in one swat must have the same length");
-                    }
-                }
-                else
-                {
-                    throw new Exception("Zero length in at least one of the RD7 files.");
-                }
-
-                BinaryReader bin = new BinaryReader(fs);
-                br.Add(bin);
-            }
-
-
-            // A trace is 4 bytes times samples. For example, 204800 bytes with 512 samples gives
-            // 100 rows, and a trailing partial trace is dropped.
-            rows = (columns / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
-
-            using (BinaryWriter wri = new BinaryWriter(File.Open(Path.Combine(toProjectPath, projectName + "_" + swathNumber.ToString().PadLeft(3, '0') + ".RD7"), FileMode.Create)))
-            {
-                for (int j = 0; j < rows; j++)
-                {
-                    foreach (var bi in br)
-                    {
-                        var byteArray = bi.ReadBytes((sizeof(uint) * samples)); // The number of samples
-                        var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray);
-                        foreach (var val in values)
+                        if (columns == 0)
                         {
-                            wri.Write(val);
+                            columns = fs.Length;
+                        }
+                        else if ((fs.Length != columns))
+                        {
+                            throw new Exception("Length mismatch for the RD7 files. All channels in one swat must have the same length");
+                        }
+                    }
+                    else
+                    {
+                        throw new Exception("Zero length in at least one of the RD7 files.");
+                    }
+                }
+
+
+                // A trace is 4 bytes times samples. For example, 204800 bytes with 512 samples gives
+                // 100 rows, and a trailing partial trace is dropped.
+                rows = (columns / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
+
+                using (BinaryWriter wri = new BinaryWriter(File.Open(Path.Combine(toProjectPath, projectName + "_" + swathNumber.ToString().PadLeft(3, '0') + ".RD7"), FileMode.Create)))
+                {
+                    for (int j = 0; j < rows; j++)
+                    {
+                        foreach (var bi in br)
+                        {
+                            var byteArray = bi.ReadBytes((sizeof(uint) * samples)); // The number of samples
+                            var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray);
+                            foreach (var val in values)
+                            {
+                                wri.Write(val);
+                            }
                         }
                     }
                 }
             }
-
-            br.ForEach(x => x.Close());
+            finally
+            {
+                br.ForEach(x => x.Close());
+            }
 
             // Returns the number of traces written, e.g. 100 rows times 8 channels gives 800. With
             // no matching files an empty output file is still created and 0 is returned.

@@ -147,10 +147,10 @@ namespace MIRAController.Converters.ProjectConverters
                                 // Try to delete all related files. Some files might have been created before failure.
                                 var filePrefix = projectName + "_" + swathNum.ToString().PadLeft(3, '0') + "*.*";
                                 // Matches every file starting with "Proj_007" in the target,
-                                // including a partly written .pos. An exception thrown here leaves
-                                // this handler and ends the whole conversion through the outer
-                                // catch.
-                                foreach (var file in Directory.GetFiles(toProjectPath, filePrefix))
+                                // including a partly written .pos. A target not created yet holds
+                                // none. An exception thrown here leaves this handler and ends the
+                                // whole conversion through the outer catch.
+                                foreach (var file in Directory.Exists(toProjectPath) ? Directory.GetFiles(toProjectPath, filePrefix) : new string[0])
                                 {
                                     File.Delete(file);
                                 }

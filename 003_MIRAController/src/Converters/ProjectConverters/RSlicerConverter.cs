@@ -21,57 +21,61 @@ namespace MIRAController.Converters.ProjectConverters
             long columns = 0;
             long rows;
 
-            foreach (var file in files)
+            try
             {
-                FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
-
-                // All channels must be non-empty and equal in byte length, so each row reads one
-                // full trace per channel.
-                if (fs.Length > 0)
+                foreach (var file in files)
                 {
-                    if (columns == 0)
+                    FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
+                    BinaryReader bin = new BinaryReader(fs);
+                    br.Add(bin);
+
+                    // All channels must be non-empty and equal in byte length, so each row reads one
+                    // full trace per channel.
+                    if (fs.Length > 0)
                     {
-                        columns = fs.Length;
-                    }
-                    else if ((fs.Length != columns))
-                    {
-                        throw new Exception("Length mismatch for the RD7 files. All channels in one swat must have the same length");
-                    }
-                }
-                else
-                {
-                    throw new Exception("Zero length in at least one of the RD7 files.");
-                }
-
-                BinaryReader bin = new BinaryReader(fs);
-                br.Add(bin);
-            }
-
-
-            // For example, 204800 bytes with 512 samples of 4 bytes gives 100 rows, and a trailing
-            // partial trace is dropped.
-            rows = (columns / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
-
-            using (BinaryWriter wri = new BinaryWriter(File.Open(Path.Combine(toProjectPath, projectName + "_" + swathNumber.ToString().PadLeft(3, '0') + ".RD3"), FileMode.Create)))
-            {
-                for (int j = 0; j < rows; j++)
-                {
-                    foreach (var bi in br)
-                    {
-                        var byteArray = bi.ReadBytes((sizeof(uint) * samples)); // The number of samples
-                        // Each 32-bit value is divided and truncated to a short, so the output
-                        // uses 2 bytes per sample, half the input size.
-                        var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray).Select(x => (short)(x / 65536)).ToArray(); // Scale down the signal in order to keep it in dynamic range.
-                        foreach (var val in values)
+                        if (columns == 0)
                         {
-                            wri.Write(val);
+                            columns = fs.Length;
+                        }
+                        else if ((fs.Length != columns))
+                        {
+                            throw new Exception("Length mismatch for the RD7 files. All channels in one swat must have the same length");
                         }
                     }
+                    else
+                    {
+                        throw new Exception("Zero length in at least one of the RD7 files.");
+                    }
                 }
 
-            }
 
-            br.ForEach(x => x.Close());
+                // For example, 204800 bytes with 512 samples of 4 bytes gives 100 rows, and a trailing
+                // partial trace is dropped.
+                rows = (columns / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
+
+                using (BinaryWriter wri = new BinaryWriter(File.Open(Path.Combine(toProjectPath, projectName + "_" + swathNumber.ToString().PadLeft(3, '0') + ".RD3"), FileMode.Create)))
+                {
+                    for (int j = 0; j < rows; j++)
+                    {
+                        foreach (var bi in br)
+                        {
+                            var byteArray = bi.ReadBytes((sizeof(uint) * samples)); // The number of samples
+                            // Each 32-bit value is divided and truncated to a short, so the output
+                            // uses 2 bytes per sample, half the input size.
+                            var values = RdArrayConverter.GetInt32ArrayFromByteArray(byteArray).Select(x => (short)(x / 65536)).ToArray(); // Scale down the signal in order to keep it in dynamic range.
+                            foreach (var val in values)
+                            {
+                                wri.Write(val);
+                            }
+                        }
+                    }
+
+                }
+            }
+            finally
+            {
+                br.ForEach(x => x.Close());
+            }
 
             // Counts traces written. If no files match, an empty RD3 file is created and 0 is
             // returned.
