@@ -80,19 +80,7 @@ namespace MIRAController.Tests.Core
             UserSettings["DefaultProjectPath"] = _defaultProjectPath;
             UserSettings.Save();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
-            // a project plan's text may still be being written (it is not awaited)
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    Directory.Delete(_root, true);
-                    return;
-                }
-                catch (IOException) when (attempt < 20)
-                {
-                    System.Threading.Thread.Sleep(50);
-                }
-            }
+            Directory.Delete(_root, true);
         }
     }
 
