@@ -136,30 +136,36 @@ namespace MIRAController.ViewModels.Dialogs
 
         private void OnDialogCommandExecute(MessageDialogResult messageDialogResult)
         {
-            // Only the first command counts, and Task completes once the project is created.
+            // Only the first command counts, and Task completes once the project is created (or its
+            // creation has failed).
             if (_tcs.Task.IsCompleted)
             {
                 return;
             }
 
-            this.MessageDialogResult = messageDialogResult;
-            if (this.MessageDialogResult == MessageDialogResult.Affirmative)
+            try
             {
-                // The name is used as typed. An empty name gives the default folder itself.
-                string path = Path.Combine(_projectService.DefaultProjectFolder, this.NewProjectName);
-                bool alreadyExists = Directory.Exists(path);
-                if (alreadyExists)
+                this.MessageDialogResult = messageDialogResult;
+                if (this.MessageDialogResult == MessageDialogResult.Affirmative)
                 {
-                    // An existing folder is reported as Negative and nothing is created, so
-                    // callers see the same result as a cancel.
-                    this.MessageDialogResult = MessageDialogResult.Negative;
-                    _tcs.TrySetResult(true);
-                    return;
+                    // The name is used as typed. An empty name gives the default folder itself.
+                    string path = Path.Combine(_projectService.DefaultProjectFolder, this.NewProjectName);
+                    bool alreadyExists = Directory.Exists(path);
+                    if (alreadyExists)
+                    {
+                        // An existing folder is reported as Negative and nothing is created, so
+                        // callers see the same result as a cancel.
+                        this.MessageDialogResult = MessageDialogResult.Negative;
+                        return;
+                    }
+                    // SelectedTemplate must be set here, and its ProjectName picks the template.
+                    _projectService.NewProject(this.SelectedTemplate.ProjectName, path);
                 }
-                // SelectedTemplate must be set here, and its ProjectName picks the template.
-                _projectService.NewProject(this.SelectedTemplate.ProjectName, path);
             }
-            _tcs.TrySetResult(true);
+            finally
+            {
+                _tcs.TrySetResult(true);
+            }
         }
 
         public RelayCommand<string> DeleteTemplate
