@@ -48,8 +48,7 @@ namespace GalsaTro.OBNEVAN.Files
                 using (var fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read))
                 using (var binaryReader = new BinaryReader(fileStream))
                 {
-                    TextFileHeader textFileHeader;
-                    textFileHeader = TextFileHeader.Parse(binaryReader);
+                    TextFileHeader textFileHeader = TextFileHeader.Parse(binaryReader);
 
                     var binaryFileHeader = binaryReader.ParseStruct<BinaryFileHeader>();
                     var extTextFileHeaders = new List<TextFileHeader>();
@@ -134,11 +133,11 @@ namespace GalsaTro.OBNEVAN.Files
                 return;
             // interpolate missing coordinates
             _interpolateCoords(traces.Count, ref coordTraceNumber, ref coordNorth, ref coordEast);
-            // project from WSG84 to UTM
+            // project from WGS84 to UTM
             string utmZone = string.Empty, epsgString = string.Empty;
             if (_options.UseUTMCoordinates)
             {
-                _WSG84LatLongToUTM(coordTraceNumber, ref coordNorth, ref coordEast, out utmZone, out epsgString);
+                _WGS84LatLongToUTM(coordTraceNumber, ref coordNorth, ref coordEast, out utmZone, out epsgString);
             }
             // create SEGY headers
             var textHeader = CreateTextFileHeader(fileNameWithoutExtension, _options.ShowUtmAsEPSG ? epsgString : utmZone);
@@ -176,7 +175,6 @@ namespace GalsaTro.OBNEVAN.Files
             uint globalTraceNumber = 1;
             
             Dictionary<List<StandardTraceHeader>, List<byte[]>> headersAndTraces = new Dictionary<List<StandardTraceHeader>, List<byte[]>>();
-            TextFileHeader textHeader ;
             foreach (Profile<T> profile in swath.GetProfiles())
             {
                 var segyTraces = new List<byte[]>();
@@ -190,7 +188,7 @@ namespace GalsaTro.OBNEVAN.Files
                 List<double> coordEast = orderedPositions.Select((ppos) => ppos.Longitude).ToList();
                 if (_options.UseUTMCoordinates)
                 {
-                    _WSG84LatLongToUTM(coordTraceNumber, ref coordNorth, ref coordEast, out utmZone, out epsgString);
+                    _WGS84LatLongToUTM(coordTraceNumber, ref coordNorth, ref coordEast, out utmZone, out epsgString);
                 }
 
                 //write trace headers with data
@@ -212,7 +210,7 @@ namespace GalsaTro.OBNEVAN.Files
 
                 headersAndTraces.Add(traceHeaders, segyTraces);
             }
-            textHeader = CreateTextFileHeader(swath.Settings.FilePath,  _options.ShowUtmAsEPSG ? epsgString : utmZone);
+            var textHeader = CreateTextFileHeader(swath.Settings.FilePath,  _options.ShowUtmAsEPSG ? epsgString : utmZone);
             // write file
             WriteFile(textHeader, binaryHeader, headersAndTraces);
         }
@@ -282,8 +280,8 @@ namespace GalsaTro.OBNEVAN.Files
             binaryHeader.INT_CONSTANT = 0x01020304u.SwapEndian(_options.UseBigEndian);
             binaryHeader.MEASURE_SYSTEM = ((ushort) 1).SwapEndian(_options.UseBigEndian);
             binaryHeader.FIXED_LEN = ((ushort) 1).SwapEndian(_options.UseBigEndian);
-            binaryHeader.MAJOR_SEGY_REV_NUM = (byte) 1;
-            binaryHeader.MINOR_SEGY_REV_NUM = (byte) 0;
+            binaryHeader.MAJOR_SEGY_REV_NUM = 1;
+            binaryHeader.MINOR_SEGY_REV_NUM = 0;
             binaryHeader.SAMPLE_FORMAT = sampleFormat.SwapEndian(_options.UseBigEndian);
             return binaryHeader;
         }
@@ -471,7 +469,7 @@ namespace GalsaTro.OBNEVAN.Files
 
         private Func<double, double, int> zoneNumber = (_long, _lat) =>
         {
-            Func<double, double> longFix = (bp) => bp + 180 - 360 * (int) ((bp + 180) / 360) - 180;
+            Func<double, double> longFix = (longitude) => longitude + 180 - 360 * (int) ((longitude + 180) / 360) - 180;
 
             var zn = (int) ((longFix(_long) + 180) / 6) + 1;
             var lon = longFix(_long);
@@ -490,7 +488,7 @@ namespace GalsaTro.OBNEVAN.Files
             return zn;
         };
 
-        private void _WSG84LatLongToUTM(List<uint> coordTraceNumber, ref List<double> coordNorth,
+        private void _WGS84LatLongToUTM(List<uint> coordTraceNumber, ref List<double> coordNorth,
             ref List<double> coordEast, out string utmZone, out string epsgString)
         {
             double[] east, north;
