@@ -88,14 +88,14 @@ namespace GalsaTro.OBNEVAN.Files.Data.Swath
                 string commonPath = settingsPath.Replace(".yml", "");
                 var radAccessor = new SettingsAccessor<RAD.RADFile>();
 
-                int y = 1;
+                int profileNumber = 1;
                 foreach (var item in _settings.SelectedChannels)
                 {
-                    string radFile = commonPath + "_" + y.ToString().PadLeft(3, '0') + ".rad";
-                    y++;
+                    string radFile = commonPath + "_" + profileNumber.ToString().PadLeft(3, '0') + ".rad";
+                    profileNumber++;
 
-                    var traceCount = new Profile<T>(radAccessor.ReadFile(radFile, nameIsFullPath : false));
-                    _profiles.Add(traceCount.ProfileNumber, traceCount);
+                    var profile = new Profile<T>(radAccessor.ReadFile(radFile, nameIsFullPath : false));
+                    _profiles.Add(profile.ProfileNumber, profile);
                 }
             }
         }
