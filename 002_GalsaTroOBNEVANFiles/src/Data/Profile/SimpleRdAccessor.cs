@@ -42,11 +42,11 @@ namespace GalsaTro.OBNEVAN.Files.Data.Profile
                 while (reader.BaseStream.Position != reader.BaseStream.Length)
                 {
                     byte[] buffer = reader.ReadBytes((int)(_bytesPerSample * _samples));
-                    var floats = new T[(int) _samples];
-                    var handle = GCHandle.Alloc(floats, GCHandleType.Pinned);
+                    var traceSamples = new T[(int) _samples];
+                    var handle = GCHandle.Alloc(traceSamples, GCHandleType.Pinned);
                     Marshal.Copy(buffer, 0, handle.AddrOfPinnedObject(), buffer.Length);
                     handle.Free();
-                    traces.Add(new Trace<T>((uint)i++, floats)); 
+                    traces.Add(new Trace<T>((uint)i++, traceSamples)); 
                 }
             }
             return traces;
