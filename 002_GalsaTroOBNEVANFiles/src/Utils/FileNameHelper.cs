@@ -14,8 +14,8 @@ namespace GalsaTro.OBNEVAN.Files.Utils
 
         public static uint GetSwathNumber(string filePath)
         {
-            int swathLineIdentifier = filePath.LastIndexOf("_", StringComparison.Ordinal);
-            int swathStartIndex = swathLineIdentifier + 1;
+            int swathSeparatorIndex = filePath.LastIndexOf("_", StringComparison.Ordinal);
+            int swathStartIndex = swathSeparatorIndex + 1;
             string swath = filePath.Substring(swathStartIndex, 3);
             return uint.Parse(swath);
         }

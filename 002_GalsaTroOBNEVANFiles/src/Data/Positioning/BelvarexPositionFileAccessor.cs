@@ -14,9 +14,9 @@ namespace GalsaTro.OBNEVAN.Files.Data.Positioning
             List<IPosition> positions = new List<IPosition>();
             if (File.Exists(filePath))
             {
-                var position_lines = File.ReadAllLines(filePath);
-                CultureInfo cultureInfo = CultureInfo.CreateSpecificCulture(position_lines.First(x => x.StartsWith("#Culture")).Split('=')[1]);
-                foreach (var line in position_lines)
+                var positionLines = File.ReadAllLines(filePath);
+                CultureInfo cultureInfo = CultureInfo.CreateSpecificCulture(positionLines.First(x => x.StartsWith("#Culture")).Split('=')[1]);
+                foreach (var line in positionLines)
                 {
                     if (!line.StartsWith("#"))
                     {

@@ -171,13 +171,13 @@ namespace GalsaTro.OBNEVAN.Files.Data.Positioning
         private List<IPosition> ReadObnevanPositionFormat(string filePath)
         {
             string[] coordinateList = File.ReadAllLines(filePath);
-            char[] file_delimiter = new char[] {'\t'};
+            char[] fileDelimiter = new char[] {'\t'};
 
             List<IPosition> points = new List<IPosition>();
             
             foreach (var line in coordinateList)
             {
-                string[] columns = line.Split(file_delimiter);
+                string[] columns = line.Split(fileDelimiter);
 
                 uint traceNumber = Convert.ToUInt32(columns[0]);
                 DateTime time = Parsinator(columns[1] + " " + columns[2]);

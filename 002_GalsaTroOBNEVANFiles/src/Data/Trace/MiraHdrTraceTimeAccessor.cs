@@ -26,13 +26,13 @@ namespace GalsaTro.OBNEVAN.Files.Data.Trace
 
             if (File.Exists(fileName))
             {
-                var time_lines = File.ReadAllLines(fileName);
-                foreach (var line in time_lines)
+                var timeLines = File.ReadAllLines(fileName);
+                foreach (var line in timeLines)
                 {
                     var parts = line.Split(',');
                     uint traceNumber = uint.Parse(parts[0]);
                     DateTime timeStamp = DateTime.Parse(parts[1]);
-                    double microSeconds = double.Parse(parts[2], (IFormatProvider) CultureInfo.InvariantCulture);
+                    double microSeconds = double.Parse(parts[2], CultureInfo.InvariantCulture);
 
                     traceTimes.Add(new MiraHdrTraceTime(traceNumber, timeStamp, microSeconds));
                 }
