@@ -122,7 +122,7 @@ namespace MIRAController.ViewModels.Dialogs
                     this.Change2 = _change1 + 31;
                 }
                 // The fraction is truncated toward zero, so -2.7 shifts by 2 samples.
-                int CH = (int)Math.Abs(_change1);
+                int sampleShift = (int)Math.Abs(_change1);
 
 
                 // A positive shift pads the start. Zero or a negative shift goes through
@@ -130,11 +130,11 @@ namespace MIRAController.ViewModels.Dialogs
                 if (_change1 > 0)
                 {
 
-                    this.Samples1 = this.PadStartOfArray(this._trace1.FloatSamples, CH);
+                    this.Samples1 = this.PadStartOfArray(this._trace1.FloatSamples, sampleShift);
                 }
                 else
                 {
-                    this.Samples1 = this.PadEndOfArray(this._trace1.FloatSamples, CH);
+                    this.Samples1 = this.PadEndOfArray(this._trace1.FloatSamples, sampleShift);
                 }
 
 
@@ -167,14 +167,14 @@ namespace MIRAController.ViewModels.Dialogs
                 {
                     this.Change1 = _change2 + 31;
                 }
-                int CH = (int)Math.Abs(_change2);
+                int sampleShift = (int)Math.Abs(_change2);
                 if (_change2 > 0)
                 {
-                    this.Samples2 = this.PadStartOfArray(this._trace2.FloatSamples, CH);
+                    this.Samples2 = this.PadStartOfArray(this._trace2.FloatSamples, sampleShift);
                 }
                 else
                 {
-                    this.Samples2 = this.PadEndOfArray(this._trace2.FloatSamples, CH);
+                    this.Samples2 = this.PadEndOfArray(this._trace2.FloatSamples, sampleShift);
                 }
 
 
