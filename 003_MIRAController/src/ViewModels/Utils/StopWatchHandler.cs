@@ -19,9 +19,9 @@ namespace MIRAController.ViewModels.Utils
         /// Stop = true stops the clock and false restarts it. The sender is passed along in the
         /// message.
         /// </summary>
-        private static void ToggleClockInMainViewConnectStatus(bool startOrStop, string sender)
+        private static void ToggleClockInMainViewConnectStatus(bool stop, string sender)
         {
-            Messenger.Default.Send(new StopWatchMessage() { Stop = startOrStop, Sender = sender });
+            Messenger.Default.Send(new StopWatchMessage() { Stop = stop, Sender = sender });
         }
     }
 }
