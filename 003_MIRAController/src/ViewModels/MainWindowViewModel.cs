@@ -530,14 +530,14 @@ namespace MIRAController.ViewModels
                 switch (_currentStep)
                 {
                     case AutomationStep.CheckFirewallSettings:
-                        var dialog = new FirewallHelp()
+                        var firewallHelpDialog = new FirewallHelp()
                             {DataContext = new FirewallHelpViewModel()};
-                        await manager.ShowDialogAsync(dialog, new MetroDialogSettings());
+                        await manager.ShowDialogAsync(firewallHelpDialog, new MetroDialogSettings());
                         return;
                     case AutomationStep.CheckNetworkAvailability:
-                        var dialog2 = new ConnectionHelp()
+                        var connectionHelpDialog = new ConnectionHelp()
                             {DataContext = new ConnectionHelpViewModel()};
-                        await manager.ShowDialogAsync(dialog2, new MetroDialogSettings());
+                        await manager.ShowDialogAsync(connectionHelpDialog, new MetroDialogSettings());
                         return;
                 }
             }
