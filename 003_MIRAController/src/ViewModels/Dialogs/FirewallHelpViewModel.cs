@@ -58,8 +58,7 @@ namespace MIRAController.ViewModels.Dialogs
             this.DialogCommand = new RelayCommand<MessageDialogResult>(this.OnDialogCommandExecute, result => true);
 
             // Full path of this assembly, exposed through ExeLocation for binding.
-            string executable = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            this.ExeLocation = executable;
+            this.ExeLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
             // Both sections start "Visible", and each early return below keeps them that way, so a
             // failed or empty query shows every instruction set.
