@@ -1422,8 +1422,7 @@ namespace MIRAController.ViewModels
             var workflowTab = WorkflowTabs.GetViewModelTypeByTabView(tabView);
             CurrentPageViewModel = SimpleIoc.Default.GetInstance(workflowTab) as IPageViewModel;
 
-            var index = WorkflowTabs.GetTabIndexByTabView(tabView);
-            SelectedTabIndex = index;
+            SelectedTabIndex = WorkflowTabs.GetTabIndexByTabView(tabView);
         }
 
         private void UpdateApplication()
