@@ -464,9 +464,9 @@ namespace MIRAController.ViewModels
         /// </summary>
         private async Task UpdateSingleRxUnitPositionAsync(int rxNo, int txNo, int clipSamples1, int clipSamples2)
         {
-            // Positions elePos1 and elePos1 + 1 in Traces are taken as this unit's two traces when
+            // Positions firstTraceIndex and firstTraceIndex + 1 in Traces are taken as this unit's two traces when
             // a change is rejected.
-            var elePos1 = (txNo * _noOfTx) + ((rxNo - 1) * _noOfRxUnits * 2);
+            var firstTraceIndex = (txNo * _noOfTx) + ((rxNo - 1) * _noOfRxUnits * 2);
             
             const uint noOfRxUnits = 1;
             const int id = 0;
@@ -488,20 +488,20 @@ namespace MIRAController.ViewModels
             setDelay[id].txNo = (ushort)txNo;
             setDelay[id].delayValue = signalProperty[id].delayperiod.ElementAt(id).delayValue;
 
-            var cs1 = (int)setDelay[id].delayValue * NO_OF_RUNS + setClippedSamples[id].csch1;
-            var cs2 = (int)setDelay[id].delayValue * NO_OF_RUNS + setClippedSamples[id].csch2;
-            cs1 += clipSamples1;
-            cs2 += clipSamples2;
+            var position1 = setDelay[id].delayValue * NO_OF_RUNS + setClippedSamples[id].csch1;
+            var position2 = setDelay[id].delayValue * NO_OF_RUNS + setClippedSamples[id].csch2;
+            position1 += clipSamples1;
+            position2 += clipSamples2;
 
-            var dCs1 = cs1 / NO_OF_RUNS;
-            var dCs2 = cs2 / NO_OF_RUNS;
-            if (dCs1 != dCs2)
+            var delay1 = position1 / NO_OF_RUNS;
+            var delay2 = position2 / NO_OF_RUNS;
+            if (delay1 != delay2)
             {
                 await ShowMessage("New trace signal position save failed",
                     $"Failed to save TX{txNo}:RX{rxNo}, not within same delay. Resetting to previous trace position");
 
-                Traces.ElementAt(elePos1).ChangedTrace = 0;
-                Traces.ElementAt(elePos1+1).ChangedTrace = 0;
+                Traces.ElementAt(firstTraceIndex).ChangedTrace = 0;
+                Traces.ElementAt(firstTraceIndex+1).ChangedTrace = 0;
                 // Reassigning Traces raises PropertyChanged, so the view redraws the traces that
                 // were put back.
                 Traces = new ObservableCollection<Trace>(Traces.OrderBy(x => x.Channel));
@@ -509,20 +509,20 @@ namespace MIRAController.ViewModels
             }
             // Delays below _defaultDelay (7) are refused. Any shift that moves the position under
             // 7 * 32 = 224 samples lands here.
-            if (dCs1 < _defaultDelay)
+            if (delay1 < _defaultDelay)
             {
                 await ShowMessage("New trace signal position save failed",
                     $"Failed to save TX{txNo}:RX{rxNo}, delay invalid. Resetting to previous trace position");
 
-                Traces.ElementAt(elePos1).ChangedTrace = 0;
-                Traces.ElementAt(elePos1 + 1).ChangedTrace = 0;
+                Traces.ElementAt(firstTraceIndex).ChangedTrace = 0;
+                Traces.ElementAt(firstTraceIndex + 1).ChangedTrace = 0;
                 Traces = new ObservableCollection<Trace>(Traces.OrderBy(x => x.Channel));
                 return;
             }
             setClippedSamples[id].txNo = (ushort)txNo;
-            setDelay[id].delayValue = (ushort) dCs1;
-            setClippedSamples[id].csch1 = (ushort)(cs1 - dCs1 * NO_OF_RUNS);
-            setClippedSamples[id].csch2 = (ushort)(cs2 - dCs2 * NO_OF_RUNS);
+            setDelay[id].delayValue = (ushort) delay1;
+            setClippedSamples[id].csch1 = (ushort)(position1 - delay1 * NO_OF_RUNS);
+            setClippedSamples[id].csch2 = (ushort)(position2 - delay2 * NO_OF_RUNS);
 
             var dnames = string.Join(",", setDelay);
             var cnames = string.Join(",", setClippedSamples);
