@@ -898,11 +898,11 @@ namespace MIRAController.ViewModels
 
                             // The literal 32 has to stay equal to NO_OF_RUNS, because the
                             // remainders below are taken with NO_OF_RUNS.
-                            var mod1 = (uint)Math.Floor(Math.Abs(n1 / 32f));
-                            var mod2 = (uint)Math.Floor(Math.Abs(n2 / 32f));
+                            var delay1 = (uint)Math.Floor(Math.Abs(n1 / 32f));
+                            var delay2 = (uint)Math.Floor(Math.Abs(n2 / 32f));
 
-                            cs1 = n1 - (int)(mod1 * NO_OF_RUNS);
-                            cs2 = n2 - (int)(mod2 * NO_OF_RUNS);
+                            cs1 = n1 - (int)(delay1 * NO_OF_RUNS);
+                            cs2 = n2 - (int)(delay2 * NO_OF_RUNS);
 
                             // Both channels of a unit share one delay per transmitter, so peaks
                             // more than 32 samples apart cannot both be reached. The pair is
@@ -921,25 +921,25 @@ namespace MIRAController.ViewModels
                             // steps. The average position picks the shared delay. The channel on
                             // the other step is pinned to that step's edge: 31 if it lay later, 0
                             // if it lay earlier. Example: n1 = 250 (delay 7, clip 26) and n2 = 260
-                            // (delay 8, clip 4) average to 255, so newMod = 7, cs1 stays 26 and
+                            // (delay 8, clip 4) average to 255, so sharedDelay = 7, cs1 stays 26 and
                             // cs2 becomes 31.
-                            if (mod1 != mod2)
+                            if (delay1 != delay2)
                             {
                                 // (n1 + n2) / 2 is integer division, done before the float
                                 // division.
-                                var newMod = (uint)Math.Floor(Math.Abs((n1 + n2) / 2 / 32f));
+                                var sharedDelay = (uint)Math.Floor(Math.Abs((n1 + n2) / 2 / 32f));
                                 //Take the best solution that gives a perfect calibration for both channelss. Must be 32 samples between the peaks,
                                 //and the peaks should only close our far from the middle of the RunsNr (0 or maxSamples). 
-                                if (mod1 == newMod)
+                                if (delay1 == sharedDelay)
                                 {
-                                    cs2 = (mod2 > newMod ? 31 : 0);
+                                    cs2 = (delay2 > sharedDelay ? 31 : 0);
                                 }
                                 else
                                 {
-                                    cs1 = (mod1 > newMod ? 31 : 0);
+                                    cs1 = (delay1 > sharedDelay ? 31 : 0);
                                 }
-                                mod1 = newMod;
-                                mod2 = newMod;
+                                delay1 = sharedDelay;
+                                delay2 = sharedDelay;
                                 retVal.BestOption = retVal.BestOption + (retVal.BestOption == "" ? "" : ",") +
                                                     $"TX{txIndex + 1}:RXUnit{rxModule.Id}";
                                 retVal.ClipError++;
@@ -951,7 +951,7 @@ namespace MIRAController.ViewModels
                             // Module Ids therefore have to run 1, 2, 3 in RxModules order. A
                             // module with selected channels and an Id above _noOfRxUnits throws;
                             // the exception is caught and Result stays false.
-                            _currentDefaultDelays[rxModule.Id - 1, txIndex].delayValue = (ushort)mod1;
+                            _currentDefaultDelays[rxModule.Id - 1, txIndex].delayValue = (ushort)delay1;
                             _currentDefaultClippedSamples[rxModule.Id - 1, txIndex].csch1 = (ushort)cs1;
                             _currentDefaultClippedSamples[rxModule.Id - 1, txIndex].csch2 = (ushort)cs2;
                         }
@@ -981,7 +981,7 @@ namespace MIRAController.ViewModels
             try
             {
                 var zeroLevelAutoUpdate = true;
-                var minZOff = ZeroLevelSampleOffset;
+                var startZeroLevel = ZeroLevelSampleOffset;
                 var progress = 0.0;
                 var firstPeak = new int[_noOfRxUnits * 2, _noOfTx];
 
@@ -996,9 +996,7 @@ namespace MIRAController.ViewModels
                         var vc = _rdSettings.VirtualChannels.Where(x => x.ChannelSelected && x.TransmitterId == i + 1 && x.ReceiverId == j + 1).FirstOrDefault();
                         if (vc != null)
                         {
-                            var trace = _newPreCalTraces[j, i];
-                            var fp = UtilityMethods.CalculateZerolevel(trace);
-                            firstPeak[j, i] = fp;
+                            firstPeak[j, i] = UtilityMethods.CalculateZerolevel(_newPreCalTraces[j, i]);
                         }
                         else
                         {
@@ -1010,18 +1008,18 @@ namespace MIRAController.ViewModels
                 progress = 0.0;
                 if (!UpdateCalibrationProgress($"Calculating optimal trace positions starting from ZeroLevel={ZeroLevelSampleOffset}", progress)) return false;
 
-                var retry = false;
-                var txt = "Calculating ";
-                var res = new Dictionary<int, SignalPositionResult>();
-                var i_PeakDeltaRetry = 0;
-                // retry turns true once a pass reports no clip or delay errors. Otherwise
+                var alignmentFound = false;
+                var progressText = "Calculating ";
+                var resultsByZeroLevel = new Dictionary<int, SignalPositionResult>();
+                var passIndex = 0;
+                // alignmentFound turns true once a pass reports no clip or delay errors. Otherwise
                 // ZeroLevelSampleOffset rises by one per pass. Starting from 30, as
                 // RunCalibrationAsync sets it, the loop stops after the pass at 62, once the
                 // offset is more than NO_OF_RUNS past the start, so at most 33 passes run.
-                while (!retry)
+                while (!alignmentFound)
                 {
-                    progress = (i_PeakDeltaRetry++ + 1.0) / 33;
-                    if (!UpdateCalibrationProgress(txt + $"optimal trace positions using ZeroLevel={ZeroLevelSampleOffset}", progress)) return false;
+                    progress = (passIndex++ + 1.0) / 33;
+                    if (!UpdateCalibrationProgress(progressText + $"optimal trace positions using ZeroLevel={ZeroLevelSampleOffset}", progress)) return false;
 
                     var result = CalculateTraceAlignment(firstPeak);
                     
@@ -1032,19 +1030,19 @@ namespace MIRAController.ViewModels
                     }
                     
                     // Keys never repeat, because the offset only moves up between passes.
-                    res.Add(ZeroLevelSampleOffset, result);
+                    resultsByZeroLevel.Add(ZeroLevelSampleOffset, result);
                     if ((result.ClipError + result.DelayError > 0) & zeroLevelAutoUpdate)
                     {
-                        txt = "Could not find optimal trace position for ZeroLevel=" + ZeroLevelSampleOffset +
+                        progressText = "Could not find optimal trace position for ZeroLevel=" + ZeroLevelSampleOffset +
                                   ".\nRecalculating with ZeroLevel=" + (ZeroLevelSampleOffset + 1) + ".";
                         ZeroLevelSampleOffset += 1;
                     }
                     else
                     {
-                        retry = true;
+                        alignmentFound = true;
                     }
 
-                    if (ZeroLevelSampleOffset - minZOff > NO_OF_RUNS)
+                    if (ZeroLevelSampleOffset - startZeroLevel > NO_OF_RUNS)
                     {
                         break;
                     }
@@ -1055,11 +1053,11 @@ namespace MIRAController.ViewModels
                 // errors. For example, 3 clip errors and 1 delay error score 13, which beats 2
                 // delay errors at 20. The strict comparison keeps the lowest offset on ties, and
                 // the alignment is computed again for the offset chosen.
-                if (!retry)
+                if (!alignmentFound)
                 {
                     var lowestErrorKey = -1;
                     var lowestError = 9999;
-                    foreach (var pair in res)
+                    foreach (var pair in resultsByZeroLevel)
                     {
                         var newError = pair.Value.ClipError + (pair.Value.DelayError * 10);
                         if (newError < lowestError)
