@@ -393,11 +393,9 @@ namespace MIRAController.ViewModels
             try
             {
                 var channel = _selectedVirtualChannels[newTrace.Channel - 1];
-                var rxNo = channel.ReceiverId;
-                var txNo = channel.TransmitterId;
 
-                newTrace.RXno = rxNo;
-                newTrace.TXno = txNo;
+                newTrace.RXno = channel.ReceiverId;
+                newTrace.TXno = channel.TransmitterId;
                 
                 _logger.Trace("Trace {} for channel {}, receiver {}, transmitter {}.", newTrace.TraceNumber,
                     newTrace.Channel, newTrace.RXno, newTrace.TXno);
@@ -524,10 +522,10 @@ namespace MIRAController.ViewModels
             setClippedSamples[id].csch1 = (ushort)(position1 - delay1 * NO_OF_RUNS);
             setClippedSamples[id].csch2 = (ushort)(position2 - delay2 * NO_OF_RUNS);
 
-            var dnames = string.Join(",", setDelay);
-            var cnames = string.Join(",", setClippedSamples);
+            var delayText = string.Join(",", setDelay);
+            var clippedSamplesText = string.Join(",", setClippedSamples);
             _logger.Info(
-                $"SetCalibrationSettings for RxModule {_rdSettings.RxModules.ElementAt(rxNo-1)}, Delay {dnames}, ClippedSamples {cnames}");
+                $"SetCalibrationSettings for RxModule {_rdSettings.RxModules.ElementAt(rxNo-1)}, Delay {delayText}, ClippedSamples {clippedSamplesText}");
             var retDelayPeriod =
                 await _miraConnector.SetCalibrationSettingsAsync(_rdSettings.RxModules.ElementAt(rxNo-1).ReceiverHandle, 1, setDelay, setClippedSamples);
             _logger.Info("SetCalibrationSettingsAsync result {}", retDelayPeriod);
@@ -564,10 +562,10 @@ namespace MIRAController.ViewModels
                         pClippedSamples[i] = _initialDefaultClippedSamples[cnt, i];
                     }
 
-                    var dnames = string.Join(",", pSigDelayInfo);
-                    var cnames = string.Join(",", pClippedSamples);
+                    var delayText = string.Join(",", pSigDelayInfo);
+                    var clippedSamplesText = string.Join(",", pClippedSamples);
                     _logger.Info(
-                        $"SetCalibrationSettings for RxModule {rxModule.Id}, Delay {dnames}, ClippedSamples {cnames}");
+                        $"SetCalibrationSettings for RxModule {rxModule.Id}, Delay {delayText}, ClippedSamples {clippedSamplesText}");
                     await _miraConnector.SetCalibrationSettingsAsync(rxModule.ReceiverHandle, (uint)_noOfTx, pSigDelayInfo,
                         pClippedSamples);
 
@@ -693,10 +691,10 @@ namespace MIRAController.ViewModels
                         pClippedSamples[i].txNo = (ushort)(i + 1);
                     }
 
-                    var dnames = string.Join(",", pSigDelayInfo);
-                    var cnames = string.Join(",", pClippedSamples);
+                    var delayText = string.Join(",", pSigDelayInfo);
+                    var clippedSamplesText = string.Join(",", pClippedSamples);
                     _logger.Info(
-                        $"SetCalibrationSettings for RxModule {rxModule.Id}, nr of tx {_noOfTx} Delay {dnames}, ClippedSamples {cnames}");
+                        $"SetCalibrationSettings for RxModule {rxModule.Id}, nr of tx {_noOfTx} Delay {delayText}, ClippedSamples {clippedSamplesText}");
                     var getsignalOffsetTable = await _miraConnector.GetCalibrationSettingsAsync(rxModule.ReceiverHandle,
                         (uint)_noOfTx, pSigDelayInfo, pClippedSamples);
 
@@ -761,8 +759,7 @@ namespace MIRAController.ViewModels
             try
             {
                 // One row per receiver channel, which is two per Rx unit.
-                var noOfRxUnits = _noOfRxUnits * 2;
-                _newPreCalTraces = new Trace[noOfRxUnits, _noOfTx];
+                _newPreCalTraces = new Trace[_noOfRxUnits * 2, _noOfTx];
                 var positionsRead = await ReadCurrentSignalPositionAsync();
 
                 _calibrateSignalPosition = true;
@@ -1109,10 +1106,10 @@ namespace MIRAController.ViewModels
                         samples[0].csch1 = _currentDefaultClippedSamples[rxModCount, txCol].csch1;
                         samples[0].csch2 = _currentDefaultClippedSamples[rxModCount, txCol].csch2;
 
-                        var dnames = string.Join(",", delayInfo);
-                        var cnames = string.Join(",", samples);
+                        var delayText = string.Join(",", delayInfo);
+                        var clippedSamplesText = string.Join(",", samples);
                         _logger.Info(
-                            $"SetCalibrationSettings for RxModule {_rdSettings.RxModules.ElementAt(rxModule.Id-1)}, Delay {dnames}, ClippedSamples {cnames}");
+                            $"SetCalibrationSettings for RxModule {_rdSettings.RxModules.ElementAt(rxModule.Id-1)}, Delay {delayText}, ClippedSamples {clippedSamplesText}");
                         await _miraConnector.SetCalibrationSettingsAsync(rxModule.ReceiverHandle, 1, delayInfo, samples);
 
                         rxModCount++;
@@ -1312,19 +1309,19 @@ namespace MIRAController.ViewModels
                     shootingTable[vc.ReceiverId - 1].Cells[vc.TransmitterId - 1] = (vc.ChannelSelected ? uint.Parse(vc.DisplayId.ToString()) : 0);
                 }
                 
-                var shootingtable = new List<uint>();
+                var tableValues = new List<uint>();
                 uint noOfWires = 0;
-                foreach (var cells in shootingTable)
+                foreach (var row in shootingTable)
                 {
-                    if (cells.Cells != null)
+                    if (row.Cells != null)
                     {
-                        shootingtable.AddRange(cells.GetRow());
+                        tableValues.AddRange(row.GetRow());
                         noOfWires++;
                     }
                 }
-                _logger.Debug($"Updating shooting table. Transmittercount {transmittercount}, receivercount {receivercount}, shooting table {string.Join(":", shootingtable)} ...");
+                _logger.Debug($"Updating shooting table. Transmittercount {transmittercount}, receivercount {receivercount}, shooting table {string.Join(":", tableValues)} ...");
                 await _miraConnector.SendShootingTableAsync((uint)transmittercount, noOfWires,
-                    shootingtable.ToArray());
+                    tableValues.ToArray());
 
                 _logger.Debug("... finalize settings ...");
                 await _miraConnector.FinalizeSettingsAsync();
