@@ -195,7 +195,7 @@ namespace MIRAController.ViewModels.Setting
             List<string> newWheelName = new List<string>();
             List<float> newWheelTickValue = new List<float>();
             List<int> absoluteTickValue = new List<int>();
-            int summary = 0;
+            int tickSum = 0;
             for (int i = 0; i < nrDetectedEncoders; i++)
             {
                 // Encoder index 0 maps to EncoderWheelOptions value 1, and index 1 to value 2.
@@ -205,7 +205,7 @@ namespace MIRAController.ViewModels.Setting
                 if (nrDetectedEncoders > 1)
                 {
                     newWheelName.Add(NewWheelName[0] + " (" + encoderName + ")");
-                    summary += tickValues[detectedEncoderIndices[i]];
+                    tickSum += tickValues[detectedEncoderIndices[i]];
                 }
                 else
                 {
@@ -224,7 +224,7 @@ namespace MIRAController.ViewModels.Setting
             {
                 // An int sum over a uint count divides as long and truncates: 1000 and 1003 ticks
                 // give 1001.
-                long averageTickValue = summary / nrDetectedEncoders;
+                long averageTickValue = tickSum / nrDetectedEncoders;
                 // The combined entry goes to index 0 of every array and of both wheel lists, ahead
                 // of the single-wheel entries. As the last insert, it is the wheel left selected.
                 newWheelName.Insert(0, NewWheelName[0]);
@@ -953,7 +953,7 @@ namespace MIRAController.ViewModels.Setting
                 }
 
                 double minDist = double.MaxValue;
-                var chCfg = SelectedVirtualChannels.First();
+                var closestChannel = SelectedVirtualChannels.First();
                 // Time window and depth come from the selected channel with the closest
                 // transmitter-receiver pair, and every selected channel gets that same time
                 // window. An empty selection leaves the previous values.
@@ -970,10 +970,10 @@ namespace MIRAController.ViewModels.Setting
                     if (distance < minDist)
                     {
                         minDist = distance;
-                        chCfg = channel;
+                        closestChannel = channel;
                     }
                 }
-                UtilityMethods.GetDepth(out double timeWindow, out double depth, out _, out _, _groundVelocity, Settings.Default.VacumVelocity, SamplingFrequency, chCfg.VirtualChannel.Transmitter, chCfg.VirtualChannel.Receiver, chCfg.TimeZero, NumberOfSamples);
+                UtilityMethods.GetDepth(out double timeWindow, out double depth, out _, out _, _groundVelocity, Settings.Default.VacumVelocity, SamplingFrequency, closestChannel.VirtualChannel.Transmitter, closestChannel.VirtualChannel.Receiver, closestChannel.TimeZero, NumberOfSamples);
                 foreach (var channel in SelectedVirtualChannels)
                 {
                     channel.VirtualChannel.ChannelSettings.TimeWindow = timeWindow;
@@ -998,14 +998,14 @@ namespace MIRAController.ViewModels.Setting
                     // Receivers are paired into units: Ids 1 and 2 map to unit 0, 3 and 4 to unit
                     // 1. The largest count of selected channels on one unit drives the timing in
                     // CalcMaxSpeed. The count is 0 when nothing is selected.
-                    int wu = (_rdSettings.VirtualChannels[i].Receiver.Id - 1) / 2;
-                    if (!receiverUnitChannelDistribution.ContainsKey(wu))
+                    int receiverUnit = (_rdSettings.VirtualChannels[i].Receiver.Id - 1) / 2;
+                    if (!receiverUnitChannelDistribution.ContainsKey(receiverUnit))
                     {
-                        receiverUnitChannelDistribution.Add(wu, 1);
+                        receiverUnitChannelDistribution.Add(receiverUnit, 1);
                     }
                     else
                     {
-                        receiverUnitChannelDistribution[wu]++;
+                        receiverUnitChannelDistribution[receiverUnit]++;
                     }
                 }
             }
@@ -1018,13 +1018,13 @@ namespace MIRAController.ViewModels.Setting
             float maxSpeed = 0;
             try
             {
-                double ttraceDist = _distanceBetweenTraces;
+                double traceDistance = _distanceBetweenTraces;
                 // Read from the field, so UpdateMaxChannelsPerReceiverUnit must run before this
                 // after a selection change, or the previous count is used.
                 int maxChannels = _maxChannels;
                 // The run count as sampling rate over antenna frequency. Convert.ToByte rounds to
                 // the nearest integer, with halves going to even.
-                byte antFreq = Convert.ToByte(_samplingFrequency / _rdSettings.ProjectSettings.Frequency);
+                byte runCount = Convert.ToByte(_samplingFrequency / _rdSettings.ProjectSettings.Frequency);
                 ushort stacks = (ushort)_stacks;
                 ushort samples = (ushort)_numberOfSamples;
 
@@ -1032,13 +1032,13 @@ namespace MIRAController.ViewModels.Setting
                 // per-channel costs for the busiest receiver unit, a run-times-stacks cost and a
                 // constant. With 512 samples, 1 channel, 1 run and 1 stack: 726.73 + 0.3 + 289 +
                 // 3.2 + 58.41 ≈ 1077.6 µs.
-                double timeInUs = (1.41939 * samples * maxChannels) + (0.3 * antFreq * maxChannels) + (289 * maxChannels) + ((antFreq * stacks) * 3.2) + 58.4129;
+                double timeInUs = (1.41939 * samples * maxChannels) + (0.3 * runCount * maxChannels) + (289 * maxChannels) + ((runCount * stacks) * 3.2) + 58.4129;
                 if (!timeInUs.IsZero())
                 {
                     // Trace spacing over trace time. With the spacing in metres, metres per
                     // microsecond times 3,600,000 gives km/h: 0.05 m at 1077.6 µs is about 167
                     // km/h. The later int cast truncates it.
-                    maxSpeed = (float)(ttraceDist * 100 * 36000) / (float)timeInUs;
+                    maxSpeed = (float)(traceDistance * 100 * 36000) / (float)timeInUs;
                 }
                 // Milliseconds, rounded up and never below 7, so 1077.6 µs still gives 7.
                 MinTimeBetweenTraces = Math.Max(7, (int)Math.Ceiling(timeInUs / 1000));
@@ -1423,19 +1423,19 @@ namespace MIRAController.ViewModels.Setting
 
             // Display ids run from 1 over selected channels, ordered by receiver then transmitter.
             // Unselected channels get 0.
-            foreach (var ord in VirtualChannels.OrderBy(r => r.VirtualChannel.ReceiverId).ThenBy(t => t.VirtualChannel.TransmitterId))
+            foreach (var channel in VirtualChannels.OrderBy(r => r.VirtualChannel.ReceiverId).ThenBy(t => t.VirtualChannel.TransmitterId))
             {
-                if (ord.Selected)
+                if (channel.Selected)
                 {
-                    selectedChannels.Add(ord.VirtualChannel.Name);
-                    ord.DisplayId = i;
-                    ord.VirtualChannel.DisplayId = i;
+                    selectedChannels.Add(channel.VirtualChannel.Name);
+                    channel.DisplayId = i;
+                    channel.VirtualChannel.DisplayId = i;
                     i++;
                 }
                 else
                 {
-                    ord.DisplayId = 0;
-                    ord.VirtualChannel.DisplayId = 0;
+                    channel.DisplayId = 0;
+                    channel.VirtualChannel.DisplayId = 0;
                 }
             }
 
@@ -1443,13 +1443,13 @@ namespace MIRAController.ViewModels.Setting
             // PropertyChanged.
             SelectedVirtualChannels = new ObservableCollection<ChannelConfigurationViewModel>(SelectedVirtualChannels.OrderBy(r => r.VirtualChannel.ChannelId));
 
-            var cCh = Settings.Default.CalibratedChannels;
+            var calibratedChannels = Settings.Default.CalibratedChannels;
             CalibratedChannelsWarning = false;
             foreach (var ch in SelectedVirtualChannels)
             {
                 // The warning is raised when any selected channel name is missing from the
                 // CalibratedChannels setting.
-                if (!cCh.Contains(ch.VirtualChannel.Name ?? string.Empty))
+                if (!calibratedChannels.Contains(ch.VirtualChannel.Name ?? string.Empty))
                 {
                     CalibratedChannelsWarning = true;
                     break;
@@ -1476,16 +1476,16 @@ namespace MIRAController.ViewModels.Setting
             // The largest number of selected channels sharing one ReceiverId. Max has a non-empty
             // sequence here because at least one channel was forced to selected above.
             int maxAmountOfChannelsPerReceiverUnit = SelectedVirtualChannels
-                .GroupBy(receiver => receiver.VirtualChannel.ReceiverId, transmitter => transmitter.VirtualChannel.TransmitterId,
-                (receiverId, transmitter) => new { receiverId, Count = transmitter.Count() })
+                .GroupBy(channel => channel.VirtualChannel.ReceiverId, channel => channel.VirtualChannel.TransmitterId,
+                (receiverId, transmitterIds) => new { receiverId, Count = transmitterIds.Count() })
                 .Max(x => x.Count);
 
             int nrOfSamples = 0;
 
-            int report = 2 * 2048;
+            int receiverUnitSampleBudget = 2 * 2048;
             // Steps up in multiples of Runs until past 4096 divided by the largest channel count
             // on one receiver. Runs must be at least 1 or this never ends.
-            for (; nrOfSamples <= report / maxAmountOfChannelsPerReceiverUnit; nrOfSamples += Runs)
+            for (; nrOfSamples <= receiverUnitSampleBudget / maxAmountOfChannelsPerReceiverUnit; nrOfSamples += Runs)
             {
             }
             // Backs off two steps, one step below the largest multiple of Runs that fits. Two
