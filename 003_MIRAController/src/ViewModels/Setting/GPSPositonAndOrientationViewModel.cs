@@ -303,13 +303,13 @@ namespace MIRAController.ViewModels.Setting
 
             // Only typing that pauses for 250 ms triggers a search. Terms shorter than two
             // characters clear the list, and matching ignores case.
-            _searcher = _searchSubject.Throttle(TimeSpan.FromMilliseconds(250)).Subscribe(x =>
+            _searcher = _searchSubject.Throttle(TimeSpan.FromMilliseconds(250)).Subscribe(searchTerm =>
             {
-                if (x.Length > 1)
+                if (searchTerm.Length > 1)
                 {
-                    var lines = _rdSettings.Projections.Where(line => line.Item1.ToUpper().Contains(x.ToUpper()))
+                    var matchingProjections = _rdSettings.Projections.Where(line => line.Item1.ToUpper().Contains(searchTerm.ToUpper()))
                         .ToList();
-                    Projections = lines.ToList();
+                    Projections = matchingProjections.ToList();
                 }
                 else
                 {
@@ -332,12 +332,12 @@ namespace MIRAController.ViewModels.Setting
                 return;
             }
 
-            int GnssAntenna = await _miraConnector.GetGpsAntennaForTimeLock();
+            int gnssAntenna = await _miraConnector.GetGpsAntennaForTimeLock();
             // Antenna numbers outside TimeLockAntenna are shown as None rather than as a raw
             // number.
-            if (Enum.IsDefined(typeof(TimeLockAntenna), GnssAntenna))
+            if (Enum.IsDefined(typeof(TimeLockAntenna), gnssAntenna))
             {
-                SelectedGPS = ((TimeLockAntenna) GnssAntenna).ToString();
+                SelectedGPS = ((TimeLockAntenna) gnssAntenna).ToString();
             }
             else
             {
@@ -496,12 +496,12 @@ namespace MIRAController.ViewModels.Setting
         private void UpdateGpsMarkerPosition(float gpsOffsetX, float gpsOffsetY)
         {
             var carrierImageSettings = _rdSettings.ProjectSettings.CarrierImageSettings;
-            int ratio = carrierImageSettings.PixelsPerMeter;
+            int pixelsPerMeter = carrierImageSettings.PixelsPerMeter;
             // Offsets are in meters and become image pixels. A 0.5 m offset, 200 px per meter and
             // a direction cast to 1 give right = -100 px. At scale 1.0 and 96 dpi that is -100
             // DIPs.
-            float right = -(int) carrierImageSettings.GpsXDirection * gpsOffsetX * ratio;
-            float down = -(int) carrierImageSettings.GpsYDirection * gpsOffsetY * ratio;
+            float right = -(int) carrierImageSettings.GpsXDirection * gpsOffsetX * pixelsPerMeter;
+            float down = -(int) carrierImageSettings.GpsYDirection * gpsOffsetY * pixelsPerMeter;
 
             GPSMarkerLeft = PixelsToDips(carrierImageSettings.Scale * right, carrierImageSettings.ImageDpiX);
             GPSMarkerTop = PixelsToDips(carrierImageSettings.Scale * down, carrierImageSettings.ImageDpiY);
