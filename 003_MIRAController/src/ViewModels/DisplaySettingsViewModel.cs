@@ -271,10 +271,10 @@ namespace MIRAController.ViewModels
             VerticalScale = Settings.Default.VerticalScale;
             MeasurementUnits = Settings.Default.MeasurementUnits;
             // Apply limit to the ground velocity upon startup
-            double g = (double) Settings.Default.GroundVelocity;
-            if (g < 33) g = 33;
-            if (g > 300) g = 300;
-            _groundVelocity = g;
+            double groundVelocity = Settings.Default.GroundVelocity;
+            if (groundVelocity < 33) groundVelocity = 33;
+            if (groundVelocity > 300) groundVelocity = 300;
+            _groundVelocity = groundVelocity;
             RaisePropertyChanged("GroundVelocity");
             // REQ-SRS-DSP-309
             // REQ-SRS-SETTINGS-515
