@@ -86,7 +86,7 @@ namespace MIRAController.ViewModels
 
             // The Manual flag is not read; both kinds of message reselect the current swath.
             Messenger.Default.Register<SelectSwathMessage>(this,
-                (SelectSwathMessage NotificationMessagex) => { SelectedSwath = _rdSettings.CurrentSwath; });
+                (SelectSwathMessage message) => { SelectedSwath = _rdSettings.CurrentSwath; });
             Messenger.Default.Register<PositioningSettingsChangedMessage>(this,
                 PositioningSettingsUpdated);
             Messenger.Default.Register<EnableDiagnosticsNotification>(this, (notification) =>
@@ -136,9 +136,9 @@ namespace MIRAController.ViewModels
             MapViewModel.TearDown();
         }
 
-        private void PositioningSettingsUpdated(PositioningSettingsChangedMessage obj)
+        private void PositioningSettingsUpdated(PositioningSettingsChangedMessage message)
         {
-            Projection = obj.Projection;
+            Projection = message.Projection;
         }
 
         public int MaxSpeed
@@ -801,7 +801,7 @@ namespace MIRAController.ViewModels
                 TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        internal void ChangeChannel(Direction param)
+        internal void ChangeChannel(Direction direction)
         {
             var currentIndex = _channelStatusViewModels.IndexOf(_channelStatusViewModel);
             var upperLimit = 0;
@@ -810,7 +810,7 @@ namespace MIRAController.ViewModels
             // not in the list (index -1) moves to 0 either way. Requires at least one channel.
             var lowerLimit = _channelStatusViewModels.Count - 1;
 
-            switch (param)
+            switch (direction)
             {
                 case Direction.Up:
                     currentIndex--;
