@@ -610,8 +610,7 @@ namespace MIRAController.ViewModels
                     try
                     {
                         MeasurementActive = true;
-                        var measurementStartedNotification = new MeasurementStartedNotification();
-                        Messenger.Default.Send(measurementStartedNotification);
+                        Messenger.Default.Send(new MeasurementStartedNotification());
                         await SimpleIoc.Default.GetInstance<MainWindowViewModel>().PrepareForMeasurement();
 
                         // The trace handler below opens _rdSettings.CurrentSwath, so the new swath
@@ -768,8 +767,7 @@ namespace MIRAController.ViewModels
             foreach (var item in virtualChannelsSelected.ToArray().OrderBy(r => r.ReceiverId).ThenBy(t => t.TransmitterId))
             {
                 item.DisplayId = displayId++;
-                ChannelStatusViewModel channelStatusViewModel = new ChannelStatusViewModel(item);
-                channelStatusViewModels.Add(channelStatusViewModel);
+                channelStatusViewModels.Add(new ChannelStatusViewModel(item));
             }
 
             return channelStatusViewModels;
