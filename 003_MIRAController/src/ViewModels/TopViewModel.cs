@@ -129,23 +129,23 @@ namespace MIRAController.ViewModels
                 {
                     // Asks for as many traces as the ring buffer holds, so the scrolled view can
                     // fill the largest scale. For example, 8 channels times 10 gives 80 traces.
-                    var tr = _channelTraceHandler?.GetTraces(ch.DisplayId, startTrace, _channelWidth * _maxScale) ??
+                    var channelTraces = _channelTraceHandler?.GetTraces(ch.DisplayId, startTrace, _channelWidth * _maxScale) ??
                              new Models.MiraData.Trace[] { };
-                    traces.Add(tr);
+                    traces.Add(channelTraces);
                 }
 
                 for (var i = 0; i < traces.Count; i++)
                 {
-                    var trace = traces[i];
-                    for (var j = 0; j < trace.Length; j++)
+                    var channelTraces = traces[i];
+                    for (var j = 0; j < channelTraces.Length; j++)
                     {
-                        var t = trace[j];
-                        if (t != null)
+                        var trace = channelTraces[j];
+                        if (trace != null)
                         {
-                            t.IntSamples = RdArrayConverter.GetInt32ArrayFromByteArray(t.Samples);
+                            trace.IntSamples = RdArrayConverter.GetInt32ArrayFromByteArray(trace.Samples);
                             // Processor reads only IntSamples, so the raw bytes are dropped once
                             // converted.
-                            t.Samples = null; // No need for this when we have converted to int
+                            trace.Samples = null; // No need for this when we have converted to int
                             
                             // Rows are created in trace-index order; the row's TraceId comes from
                             // the first channel that has a trace at that index. Null traces leave
@@ -153,11 +153,11 @@ namespace MIRAController.ViewModels
                             if(cscans.Count < j+1)
                                 cscans.Add(new CScan
                                 {
-                                    TraceId = t.TraceNumber,
+                                    TraceId = trace.TraceNumber,
                                     CScanDataTraces = new Models.MiraData.Trace[numChannels],
                                     CScanDataFloat = new float[numChannels]
                                 });
-                            cscans[j].CScanDataTraces[i] = t;
+                            cscans[j].CScanDataTraces[i] = trace;
                         }
                     }
                 }
@@ -361,13 +361,13 @@ namespace MIRAController.ViewModels
 
         private int[][] ArrayAverage(IList<CScan> cScans, int count)
         {
-            var index = new int[_channelWidth][];
+            var averages = new int[_channelWidth][];
 
             if (!_backgroundRemovalEnabled)
             {
                 var empty = new int[_samples];
-                for(var i = 0; i < index.Length; i++)
-                    index[i] = empty;
+                for(var i = 0; i < averages.Length; i++)
+                    averages[i] = empty;
             }
             else
             {
@@ -380,13 +380,13 @@ namespace MIRAController.ViewModels
                     {
                         if (traces[i] == null)
                         {
-                            index[i] = index[i] ?? new int[_samples];
+                            averages[i] = averages[i] ?? new int[_samples];
                             continue;
                         }
 
                         var intSamples = traces[i].IntSamples;
-                        if(index[i] == null)
-                            index[i] = new int[_samples];
+                        if(averages[i] == null)
+                            averages[i] = new int[_samples];
                     
                         for (var j = 0; j < intSamples.Length; j++)
                         {
@@ -394,13 +394,13 @@ namespace MIRAController.ViewModels
                             // background array per channel. When background removal is off, every
                             // channel shares one zero array, so the subtraction in Processor
                             // changes nothing.
-                            index[i][j] += intSamples[j] / count;
+                            averages[i][j] += intSamples[j] / count;
                         }
                     }
                 }
             }
 
-            return index;
+            return averages;
         }
 
         public void UpdateTopViewViz()
@@ -420,17 +420,17 @@ namespace MIRAController.ViewModels
                     // Rows before the aperture's first trace are skipped.
                     var toProcess = cScans.SkipWhile(x => x.TraceId < _firstTrace).Take(count).ToList();
 
-                    foreach (var i in toProcess)
+                    foreach (var cScan in toProcess)
                     {
-                        var traces = i.CScanDataTraces;
+                        var traces = cScan.CScanDataTraces;
                         var forward = DirectionCalculator.IsTxMovingForward(_projectSettings);
                         for (var j = 0; j < traces.Length; j++)
                         {
                             // When the transmitter is not moving forward, channels are read in
                             // reverse, so column j always shows the same side of the array.
-                            var o = forward ? j : traces.Length-1-j;
-                            if (traces[o] == null)
-                                i.CScanDataFloat[j] = 0.5f;
+                            var traceIndex = forward ? j : traces.Length-1-j;
+                            if (traces[traceIndex] == null)
+                                cScan.CScanDataFloat[j] = 0.5f;
                             else
                             {
                                 // Is a new region of interest selected or is the gain changed, then recalculate avg
@@ -439,10 +439,10 @@ namespace MIRAController.ViewModels
                                     // AvgFloat is cached on the trace and only recomputed while
                                     // _processingUpdated is set. A trace that never got a value is
                                     // drawn as 0.5.
-                                    traces[o].AvgFloat = Processor(traces[o], avg[o]);
+                                    traces[traceIndex].AvgFloat = Processor(traces[traceIndex], avg[traceIndex]);
                                 }
                                 
-                                i.CScanDataFloat[j] = traces[o].AvgFloat ?? 0.5f;
+                                cScan.CScanDataFloat[j] = traces[traceIndex].AvgFloat ?? 0.5f;
                             }
                         }
                     }
