@@ -230,7 +230,7 @@ namespace MIRAController.ViewModels
                 
             Browser.IsBrowserInitializedChanged += Wb_IsBrowserInitializedChanged;                
 
-            Browser.FrameLoadEnd += (a, b) =>
+            Browser.FrameLoadEnd += (sender, args) =>
             {
                 // The verbatim interpolated string turns the doubled braces into single ones, so
                 // the page receives the template Tiles\{z}\{x}\{y}.png.
@@ -258,13 +258,13 @@ namespace MIRAController.ViewModels
                 var repo = ev.ObjectRepository;
                 if (ev.ObjectName == "mapCallback")
                 {
-                    Action<int> selectSwath = i =>
+                    Action<int> selectSwath = swathId =>
                     {
                         // Selection from the map is ignored while a measurement runs, and for ids
                         // that are not in _rdSettings.Swaths.
-                        if (!_measurementActive && _rdSettings.Swaths.ContainsKey(i))
+                        if (!_measurementActive && _rdSettings.Swaths.ContainsKey(swathId))
                         {
-                            _rdSettings.CurrentSwath = _rdSettings.Swaths[i];
+                            _rdSettings.CurrentSwath = _rdSettings.Swaths[swathId];
                             SelectedSwath = _rdSettings.CurrentSwath;
                         }
                     };
@@ -293,9 +293,9 @@ namespace MIRAController.ViewModels
                         InitStatus = true;
                     };
 
-                    Action<double> updateZoomLevel = (i) =>
+                    Action<double> updateZoomLevel = (zoomLevel) =>
                     {
-                        ZoomLevel = i;
+                        ZoomLevel = zoomLevel;
                     };
 
                     Action<string> mapSnap = (base64String) =>
