@@ -201,8 +201,7 @@ namespace MIRAController.ViewModels
             {
                 ColorScheme = MetroDialogColorScheme.Theme
             };
-            var offlineAreaName = await Application.Current.Dispatcher.InvokeAsync(() => DialogCoordinator.Instance.ShowInputAsync(this, "Save offline maps", "Saved offline area name", dialogSettings)).Task.Unwrap();
-            return offlineAreaName;
+            return await Application.Current.Dispatcher.InvokeAsync(() => DialogCoordinator.Instance.ShowInputAsync(this, "Save offline maps", "Saved offline area name", dialogSettings)).Task.Unwrap();
         }
 
         public string? ProjectName { get; set; }
@@ -498,17 +497,17 @@ namespace MIRAController.ViewModels
 
                             foreach (var extent in Extents)
                             {
-                                var northWestSouthEast = new[]
+                                var westSouthEastNorth = new[]
                                     { extent.WestLon, extent.SouthLat, extent.EastLon, extent.NorthLat };
-                                var dest = new double[2];
+                                var z = new double[2];
                                 // The four values are reprojected in place as two coordinate
                                 // pairs, and the results are passed to Extent in the same order,
                                 // so each saved area's extent matches the one built when it was
                                 // downloaded.
-                                Reproject.ReprojectPoints(northWestSouthEast, dest, originProjection, destProjection, 0,
+                                Reproject.ReprojectPoints(westSouthEastNorth, z, originProjection, destProjection, 0,
                                     2);
-                                allExt.Add(new Extent(northWestSouthEast[0], northWestSouthEast[1], northWestSouthEast[2],
-                                    northWestSouthEast[3]));
+                                allExt.Add(new Extent(westSouthEastNorth[0], westSouthEastNorth[1], westSouthEastNorth[2],
+                                    westSouthEastNorth[3]));
                                 allZoom.Add(extent.Zoom);
                             }
 
@@ -772,11 +771,11 @@ namespace MIRAController.ViewModels
                 {
                     // The page returns the current view as JSON, which DownloadOfflineMapCommand
                     // deserializes into a MapExtent.
-                    var m = (string) response.Result;
+                    var mapCoordinates = (string) response.Result;
 
-                    if (DownloadOfflineMapCommand.CanExecute(m))
+                    if (DownloadOfflineMapCommand.CanExecute(mapCoordinates))
                     {
-                        DownloadOfflineMapCommand.Execute(m);
+                        DownloadOfflineMapCommand.Execute(mapCoordinates);
                     }
                 }
             } catch (Exception e) {
