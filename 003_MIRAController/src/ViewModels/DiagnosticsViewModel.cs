@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using MIRAController.Controls.Diagnostics;
 using MIRAController.Messages;
+using MIRAController.Models;
 using MIRAController.Services;
 using MIRAController.Utils;
 using NLog;
@@ -117,13 +118,13 @@ namespace MIRAController.ViewModels
             byte chargerstateTwo = (byte) chargerStatusMessage.AdditionalData.Data[2];
 
             //if there is no cable let's make sure that battery is not showing anything 
-            if (chargerstateOne == (byte)0)
+            if (chargerstateOne == 0)
             {
                 // A charger state of 0 clears that battery's readings. Nonzero states leave them
                 // untouched.
                 Batteries[batteryId1].Reset();
             }
-            if (chargerstateTwo == (byte)0)
+            if (chargerstateTwo == 0)
             {
                 Batteries[batteryId2].Reset();
             }
@@ -149,20 +150,20 @@ namespace MIRAController.ViewModels
                 switch (smartBatStatusMessage.ID)
                 {
                     // Battery voltage
-                    case (148):
+                    case Constants.ELEMENT_BATTERY_VOLTAGE:
                         // 12345 becomes 12.345.
                         var voltage = ((float)batteryValue / 1000f);
                         Batteries[batteryId].Voltage = voltage;
                         break;
                     // Battery temperature
-                    case (147):
+                    case Constants.ELEMENT_BATTERY_TEMPERATURE:
                         // Converts tenths of kelvin to Celsius, so 2982 becomes 298.2 - 273.15 =
                         // 25.05.
                         var temperature = ((float)batteryValue / 10.0f) - 273.15f;
                         Batteries[batteryId].Temperature = temperature;
                         break;
                     // Remaining percentage
-                    case (152):
+                    case Constants.ELEMENT_BATTERY_RELATIVE_STATE_OF_CHARGE:
                         // The value is stored as received, without scaling or clamping.
                         Batteries[batteryId].Percentage = batteryValue;
                         break;
