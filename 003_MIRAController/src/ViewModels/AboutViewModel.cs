@@ -147,10 +147,10 @@ namespace MIRAController.ViewModels
                         try
                         {
                             // Read system firmware revision
-                            var uint_firware_version = await _miraConnector.GetVersionInfoAsync(VersionOrRevisionType.MiraFirmware);
+                            var firmwareVersion = await _miraConnector.GetVersionInfoAsync(VersionOrRevisionType.MiraFirmware);
                             // "D" on an unsigned value gives plain decimal digits, e.g. 42 becomes
                             // "42".
-                            CurrentFirmwareVersion = $"{uint_firware_version:D}";
+                            CurrentFirmwareVersion = $"{firmwareVersion:D}";
                         }
                         catch (Exception e)
                         {
@@ -191,8 +191,8 @@ namespace MIRAController.ViewModels
                     var gridUnits = GridUnits = new ObservableCollection<AboutGridUnitInfo>();
 
                     // Fetch info from receivers
-                    var receiver = RdSettings.RxModules ?? new List<ReceiverUnit>();
-                    foreach (var rxModule in receiver)
+                    var receivers = RdSettings.RxModules ?? new List<ReceiverUnit>();
+                    foreach (var rxModule in receivers)
                     {
                         AboutGridUnitInfo item = new AboutGridUnitInfo();
                         item.UnitName = "Receiver  " + rxModule.Id.ToString();
