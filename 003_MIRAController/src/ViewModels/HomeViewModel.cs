@@ -94,9 +94,9 @@ namespace MIRAController.ViewModels
         public void Setup()
         {
             ///Get the projects, and add the most resent to the mostResentProjects list that are shown in the browse dropdown
-            var resentProj = _projectService.GetAllProjects().OrderByDescending(p => p.LastModified).Take(3);
+            var recentProjects = _projectService.GetAllProjects().OrderByDescending(p => p.LastModified).Take(3);
             // Holds at most three projects, newest LastModified first, or fewer when fewer exist.
-            MostRecentProjects = new ObservableCollection<Project>(resentProj);
+            MostRecentProjects = new ObservableCollection<Project>(recentProjects);
             // ContinueButtonEnabled is computed from MostRecentProjects, so its change must be
             // raised by hand after the list is replaced.
             RaisePropertyChanged("ContinueButtonEnabled");
