@@ -100,16 +100,16 @@ namespace MIRAController.ViewModels
 
             VirtualChannel.LastTrace = trace;
 
-            var lastDataShort = trace.IntSamples ?? (trace.IntSamples = RdArrayConverter.GetInt32ArrayFromByteArray(trace.Samples));
+            var samples = trace.IntSamples ?? (trace.IntSamples = RdArrayConverter.GetInt32ArrayFromByteArray(trace.Samples));
 
-            var min = 1f * lastDataShort.Min();
-            var max = 1f * lastDataShort.Max();
+            var min = 1f * samples.Min();
+            var max = 1f * samples.Max();
 
             // Scales samples to the range 0..1. E.g. min -200, max 600 and sample 200 give 0.5,
             // which is drawn at X = 50. A flat trace (max equal to min) is drawn at 0.5.
-            var lastFloat = lastDataShort.Select(x => max > min ? (x - min) / (max - min) : 0.5f).ToArray();
+            var scaledSamples = samples.Select(x => max > min ? (x - min) / (max - min) : 0.5f).ToArray();
 
-            var pointlist = lastFloat.Select(
+            var pointlist = scaledSamples.Select(
                                     (t, i) => new Point
                                     {
                                         X = t * 100,
