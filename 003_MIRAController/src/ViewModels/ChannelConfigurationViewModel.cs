@@ -170,18 +170,18 @@ namespace MIRAController.ViewModels
             {
                 var value = values[index];
 
-                var vals = values.AsEnumerable();
+                var window = values.AsEnumerable();
                 // Away from the start, the window begins windowMargins before index. With
                 // rangeOfPeaks 5 and index 10, it covers indexes 8 to 12. Near the start it is
                 // clamped to begin at 0. Near the end it is cut short by the list end.
                 if (index > windowMargins)
                 {
-                    vals = vals.Skip(index - windowMargins);
+                    window = window.Skip(index - windowMargins);
                 }
-                vals = vals.Take(rangeOfPeaks);
+                window = window.Take(rangeOfPeaks);
                 // The exact float comparison holds because the maximum is one of the same list
                 // values.
-                if (vals.Any() && value == vals.Max())
+                if (window.Any() && value == window.Max())
                 {
                     peaks.Add(index);
                 }
