@@ -23,23 +23,23 @@ namespace MIRAController.Views.MainLayout
         /// </summary>
         private void SwathList_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            int num = swatchselector.Items.Count;
-            int num2 = swatchselector.SelectedIndex;
+            int itemCount = swatchselector.Items.Count;
+            int selectedIndex = swatchselector.SelectedIndex;
             if (e.Key == Key.Up)
             {
-                if (num2 > 0)
+                if (selectedIndex > 0)
                 {
-                    num2--;
+                    selectedIndex--;
                 }
-                swatchselector.SelectedIndex = num2;
+                swatchselector.SelectedIndex = selectedIndex;
             }
             else if (e.Key == Key.Down)
             {
-                if (num2 < num - 1)
+                if (selectedIndex < itemCount - 1)
                 {
-                    num2++;
+                    selectedIndex++;
                 }
-                swatchselector.SelectedIndex = num2;
+                swatchselector.SelectedIndex = selectedIndex;
             }
         }
 
