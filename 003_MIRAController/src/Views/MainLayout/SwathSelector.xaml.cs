@@ -23,15 +23,15 @@ namespace MIRAController.Views.MainLayout
         /// </summary>
         private void SwathList_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            int itemCount = swatchselector.Items.Count;
-            int selectedIndex = swatchselector.SelectedIndex;
+            int itemCount = SwathList.Items.Count;
+            int selectedIndex = SwathList.SelectedIndex;
             if (e.Key == Key.Up)
             {
                 if (selectedIndex > 0)
                 {
                     selectedIndex--;
                 }
-                swatchselector.SelectedIndex = selectedIndex;
+                SwathList.SelectedIndex = selectedIndex;
             }
             else if (e.Key == Key.Down)
             {
@@ -39,11 +39,11 @@ namespace MIRAController.Views.MainLayout
                 {
                     selectedIndex++;
                 }
-                swatchselector.SelectedIndex = selectedIndex;
+                SwathList.SelectedIndex = selectedIndex;
             }
         }
 
-        private void swatchselector_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void SwathList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // To make sure that this is an event user-triggered and not code triggered
             if(((MahApps.Metro.Controls.SplitButton)sender).IsMouseCaptureWithin)
