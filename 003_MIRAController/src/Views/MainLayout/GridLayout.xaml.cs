@@ -14,9 +14,9 @@ namespace MIRAController.Views.MainLayout
         {
             InitializeComponent();
             // Focus waits for Loaded because it only takes once the list is in a live visual tree.
-            Loaded += new RoutedEventHandler(GridView_Loaded);
+            Loaded += new RoutedEventHandler(GridLayout_Loaded);
         }
-        private void GridView_Loaded(object sender, RoutedEventArgs e)
+        private void GridLayout_Loaded(object sender, RoutedEventArgs e)
         {
             // Loaded can fire again when the control is re-added.
             Keyboard.Focus(StatusList);
