@@ -181,21 +181,21 @@ namespace MIRAController.Views
                     var titleBarLeftPosition = e.GetPosition(this).X;
 
                     // save the restore bounds as we need these later
-                    var restoreBounds = RestoreBounds.Width;
+                    var restoreWidth = RestoreBounds.Width;
 
                     // get the screen that this window is in
                     var thisScreen = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)Left, (int)Top));
 
                     // horizontal position of the window after moving
-                    var newWindowHorizontalPosition = titleBarLeftPosition - restoreBounds / 2;
+                    var newWindowHorizontalPosition = titleBarLeftPosition - restoreWidth / 2;
 
                     // left boundary of workspace, all in pixel
                     if (newWindowHorizontalPosition < thisScreen.WorkingArea.Left)
                         newWindowHorizontalPosition = thisScreen.WorkingArea.Left;
 
                     // right boundary of workspace, all in pixel
-                    if (newWindowHorizontalPosition + restoreBounds > thisScreen.WorkingArea.Right)
-                        newWindowHorizontalPosition = thisScreen.WorkingArea.Right - restoreBounds;
+                    if (newWindowHorizontalPosition + restoreWidth > thisScreen.WorkingArea.Right)
+                        newWindowHorizontalPosition = thisScreen.WorkingArea.Right - restoreWidth;
 
                     WindowState = WindowState.Normal; // restore the window 
                     Left = newWindowHorizontalPosition; // move window to new position, which is determined by the user's draggin location
@@ -225,11 +225,11 @@ namespace MIRAController.Views
             if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
                 return;
 
-            var dialog = await SimpleIoc.Default.GetInstance<ViewModels.Dialogs.ICustomDialogManager>().ShowConfirmDialogaAsync(
+            var confirmed = await SimpleIoc.Default.GetInstance<ViewModels.Dialogs.ICustomDialogManager>().ShowConfirmDialogaAsync(
                 "Application Shutdown",
                 "Would you like to shutdown MIRA Controller? \n\n" +
                 "Remember to power off the MIRA system and any external positioning device as well.");
-            e.Cancel = !dialog;
+            e.Cancel = !confirmed;
         }
 
         private void MenuList_SelectionChanged(object sender, SelectionChangedEventArgs e)
