@@ -118,14 +118,14 @@ namespace MIRAController.Utils
                 // direct travel across it.
                 var x = Math.Sqrt(xDiff * xDiff + yDiff * yDiff);
 
-                var travelTimeInRock = (double)(samples - timeZero) * T;
+                var travelTimeInRock = (samples - timeZero) * T;
                 var travelTimeInAir = x / v_air;
 
-                var v = (travelTimeInAir + travelTimeInRock) * v_rock;
-                // v is the total travel path. With the antennas x apart, a reflector at depth d
-                // gives a path of sqrt(x² + 4d²), hence d = sqrt(v² - x²) / 2. A path shorter than
+                var pathLength = (travelTimeInAir + travelTimeInRock) * v_rock;
+                // pathLength is the total travel path. With the antennas x apart, a reflector at depth d
+                // gives a path of sqrt(x² + 4d²), hence d = sqrt(pathLength² - x²) / 2. A path shorter than
                 // x yields NaN, which is reported as depth 0.
-                depth = Math.Sqrt(v * v - x * x) / 2;
+                depth = Math.Sqrt(pathLength * pathLength - x * x) / 2;
                 if (double.IsNaN(depth))
                 {
                     depth = 0;
