@@ -178,22 +178,21 @@ namespace MIRAController.Utils
                     // not written.
                     if (counter % 10 == 0)
                     {
-                        var currentMillis = double.Parse(nmeaArray[1].Trim('\r', '\n', ' '), CultureInfo.InvariantCulture);
+                        var utcTime = double.Parse(nmeaArray[1].Trim('\r', '\n', ' '), CultureInfo.InvariantCulture);
                         for (var index = 1; index < 10; index++)
                         {
                             var f = (double)index / 10;
-                            nmeaArray[1] = $"{currentMillis + f:0.00}".Replace(',', '.');
+                            nmeaArray[1] = $"{utcTime + f:0.00}".Replace(',', '.');
 
                             var lonlat = new[] { newLon, newLat };
                             var z = new[] { height };
                             var wgs84 = KnownCoordinateSystems.Geographic.World.WGS1984;
-                            var sweref99TM = KnownCoordinateSystems.Projected.World.WebMercator;
-                            Reproject.ReprojectPoints(lonlat, z, wgs84, sweref99TM, 0, 1);
+                            var webMercator = KnownCoordinateSystems.Projected.World.WebMercator;
+                            Reproject.ReprojectPoints(lonlat, z, wgs84, webMercator, 0, 1);
                             // After reprojection, index 1 goes into field 2 and index 0 into field
                             // 4.
                             var xs = lonlat[1];
                             var ys = lonlat[0];
-                            var zs = z[0];
 
                             nmeaArray[2] = (xs + rnd.NextDouble() / 10).ToString(CultureInfo.InvariantCulture);
                             nmeaArray[4] = (ys + rnd.NextDouble() / 10).ToString(CultureInfo.InvariantCulture);
@@ -211,11 +210,10 @@ namespace MIRAController.Utils
                         var lonlat = new[] { newLon, newLat };
                         var z = new[] { height };
                         var wgs84 = KnownCoordinateSystems.Geographic.World.WGS1984;
-                        var sweref99TM = KnownCoordinateSystems.Projected.World.WebMercator;
-                        Reproject.ReprojectPoints(lonlat, z, wgs84, sweref99TM, 0, 1);
+                        var webMercator = KnownCoordinateSystems.Projected.World.WebMercator;
+                        Reproject.ReprojectPoints(lonlat, z, wgs84, webMercator, 0, 1);
                         var xs = lonlat[1];
                         var ys = lonlat[0];
-                        var zs = z[0];
 
                         nmeaArray[2] = xs.ToString(CultureInfo.InvariantCulture);
                         nmeaArray[4] = ys.ToString(CultureInfo.InvariantCulture);
@@ -242,7 +240,6 @@ namespace MIRAController.Utils
             for (var i = sentence.IndexOf('$') + 2; i < sentence.IndexOf('*'); i++)
             {
                 checksum ^= Convert.ToByte(sentence[i]);
-                var c = sentence[i];
             }
 
             return checksum.ToString("X2");
