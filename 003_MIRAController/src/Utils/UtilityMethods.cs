@@ -309,7 +309,7 @@ namespace MIRAController.Utils
                 {
 
                     float xOffset = Math.Abs(ch.Receiver.ReceiverGeometry.XPos + ch.Transmitter.TransmitterGeometry.XPos) / 2;
-                    float xOffset2 = Math.Abs(ch.Receiver.ReceiverGeometry.XPos - ch.Transmitter.TransmitterGeometry.XPos) / 2;
+                    float xHalfSpacing = Math.Abs(ch.Receiver.ReceiverGeometry.XPos - ch.Transmitter.TransmitterGeometry.XPos) / 2;
 
                     if ((ch.Receiver.ReceiverGeometry.XPos + ch.Transmitter.TransmitterGeometry.XPos)/2 > maxLeft)
                     {
@@ -322,7 +322,7 @@ namespace MIRAController.Utils
                     }
 
                     float yOffset = Math.Abs(ch.Receiver.ReceiverGeometry.YPos + ch.Transmitter.TransmitterGeometry.YPos) / 2;
-                    float yOffset2 = Math.Abs(ch.Receiver.ReceiverGeometry.YPos - ch.Transmitter.TransmitterGeometry.YPos) / 2;
+                    float yHalfSpacing = Math.Abs(ch.Receiver.ReceiverGeometry.YPos - ch.Transmitter.TransmitterGeometry.YPos) / 2;
 
                     if ((ch.Receiver.ReceiverGeometry.YPos + ch.Transmitter.TransmitterGeometry.YPos) / 2 > maxRight)
                     {
@@ -337,7 +337,7 @@ namespace MIRAController.Utils
                     // The key is truncated to three decimals so that float noise cannot split
                     // channels with the same spacing. Example: a transmitter at x 0 and a receiver
                     // at x 0.3 with equal y give 0.15.
-                    var channelOffsetSum = Math.Truncate(Math.Sqrt(xOffset2 * xOffset2 + yOffset2 * yOffset2) * 1000) / 1000;
+                    var halfSpacing = Math.Truncate(Math.Sqrt(xHalfSpacing * xHalfSpacing + yHalfSpacing * yHalfSpacing) * 1000) / 1000;
                     // ChannelOffset is the absolute midpoint of the pair, which GetGeometries
                     // reads later.
                     ch.ChannelOffset = new Geometry(xOffset, yOffset);
@@ -347,27 +347,27 @@ namespace MIRAController.Utils
                         ch.ChannelSelected = true;
                         ch.DisplayId = id++;
 
-                        if (channelOffsets.ContainsKey(channelOffsetSum))
+                        if (channelOffsets.ContainsKey(halfSpacing))
                         {
-                            channelOffsets[channelOffsetSum].Add(ch.DisplayId);
+                            channelOffsets[halfSpacing].Add(ch.DisplayId);
                         }
                         else
                         {
-                            channelOffsets.Add(channelOffsetSum, new HashSet<int>() { ch.DisplayId });
+                            channelOffsets.Add(halfSpacing, new HashSet<int>() { ch.DisplayId });
                         }
 
                     }
                 }
 
-                var maxValue = 0;
+                var maxCount = 0;
                 foreach (var channelOffset in channelOffsets)
                 {
                     // Only a strictly larger count replaces the current best, so on a tie the
                     // group enumerated first wins.
-                    if (channelOffset.Value.Count > maxValue)
+                    if (channelOffset.Value.Count > maxCount)
                     {
                         maxKey = channelOffset.Key;
-                        maxValue = channelOffset.Value.Count;
+                        maxCount = channelOffset.Value.Count;
                     }
                 }
             }
