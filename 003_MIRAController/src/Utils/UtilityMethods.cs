@@ -1084,13 +1084,13 @@ namespace MIRAController.Utils
         public static MiraPosition CreateNewPosition(MiraPosition p1, MiraPosition p2, TraceTimeMessage traceTime)
         {
             //Calculate positions time string based on average time since 1970
-            var p1Milliseconds = (long)(p1.PositionTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000;
-            // Like p1Milliseconds, this holds microseconds since 1970: whole milliseconds,
+            var p1Microseconds = (long)(p1.PositionTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000;
+            // Like p1Microseconds, this holds microseconds since 1970: whole milliseconds,
             // truncated, multiplied by 1000.
-            var p2Milliseconds = (long)(p2.PositionTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000;
+            var p2Microseconds = (long)(p2.PositionTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000;
 
             //Calculate global trace system time based on average calculated time since 1970
-            var t = (double)((long)(traceTime.TraceTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000 + traceTime.MicroSeconds % 1000 - p1Milliseconds) / (p2Milliseconds - p1Milliseconds);
+            var t = ((long)(traceTime.TraceTime - new DateTime(1970, 1, 1)).TotalMilliseconds * 1000 + traceTime.MicroSeconds % 1000 - p1Microseconds) / (p2Microseconds - p1Microseconds);
 
             // t is the trace's place between the two fixes as a fraction, and MicroSeconds % 1000
             // supplies the sub-millisecond part. Example: p1 at 0 µs, p2 at 1,000,000 µs and a
