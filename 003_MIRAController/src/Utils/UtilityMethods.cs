@@ -739,9 +739,9 @@ namespace MIRAController.Utils
 
                             // Each position is built with the previous one's Position, chaining
                             // the track. The first one gets Position.Invalid.
-                            var meter = new MiraPosition(lat, lon, point.Altitude.GetValueOrDefault(), prevPosition, 0, time, fixLevel, tn);
-                            gpsPositions.Add(meter);
-                            prevPosition = meter.Position;
+                            var gpsPosition = new MiraPosition(lat, lon, point.Altitude.GetValueOrDefault(), prevPosition, 0, time, fixLevel, tn);
+                            gpsPositions.Add(gpsPosition);
+                            prevPosition = gpsPosition.Position;
                         }
                     }
                 }
@@ -795,7 +795,7 @@ namespace MIRAController.Utils
             var list = new List<TraceTimeMessage>(timeMessages);
             var tt1 = list.ElementAt(0);
             var tt2 = list.ElementAtOrDefault(1);
-            var stateDiffTimeMessage = 0.0;
+            var traceTimeShift = 0.0;
 
             // When the first two trace times are under 10 ms apart, all trace times are shifted.
             // The shift is the gap from trace 2 to the next GPS fix, divided by one hundredth of
@@ -803,14 +803,14 @@ namespace MIRAController.Utils
             // -30 ms.
             if (tt2 != null && (tt2.TraceTime - tt1.TraceTime).TotalMilliseconds < 10)
             {
-                stateDiffTimeMessage = -(gpsPositions.First(pos => pos.PositionTime.Ticks > tt2.TraceTime.Ticks).PositionTime - tt2.TraceTime).TotalMilliseconds / (minDeltaMillis / 100);
+                traceTimeShift = -(gpsPositions.First(pos => pos.PositionTime.Ticks > tt2.TraceTime.Ticks).PositionTime - tt2.TraceTime).TotalMilliseconds / (minDeltaMillis / 100);
             }
 
             if (timeLockAvailable && positioning == PositioningTypes.RtkGps)
             {
                 LogManager.GetCurrentClassLogger().Info("Starting interpolation of GPS positions based on MIRA System GPS time.");
                 // The shift is written into each queued message object itself, once.
-                foreach (var tm in tms) tm.TraceTime = tm.TraceTime.AddMilliseconds(stateDiffTimeMessage);
+                foreach (var tm in tms) tm.TraceTime = tm.TraceTime.AddMilliseconds(traceTimeShift);
                 for (int i = 0; i < gpsPositions.Count - 1; i++)
                 {
                     var p1 = gpsPositions[i];
