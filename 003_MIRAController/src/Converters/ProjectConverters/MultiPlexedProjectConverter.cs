@@ -381,13 +381,13 @@ namespace MIRAController.Converters.ProjectConverters
 
 
         /// <summary>
-        /// Transverse Mercator series on WGS84. Flattening actually holds e², not f. Longitudes
+        /// Transverse Mercator series on WGS84. Longitudes
         /// above 180 wrap, e.g. 190 becomes −170, which falls in zone 2.
         /// </summary>
         private void WGS84LatLongtoUTM(double Lat, double Long, out double UTMNorthing, out double UTMEasting, out string UTMZone)
         {
             double r0 = 6378137; //a
-            double Flattening = 0.00669438; //e²=f(2-f)
+            double eccSquared = 0.00669438; //e²=f(2-f)
             double kO = 0.9996; //k0
             double Latitude = Lat*deg2rad;
             double Longitude = (Long + 180) - (int)((Long + 180) / 360) * 360 - 180;
@@ -418,17 +418,17 @@ namespace MIRAController.Converters.ProjectConverters
             UTMZone = UTMZoneNumber.ToString("00") + UTMLetterDesignator(Lat);
 
             // Second eccentricity squared: e'² = e² / (1 − e²).
-            double eccPrimeSquared = (Flattening) / (1 - Flattening);
-            double N = r0 / Math.Sqrt(1 - Flattening * Math.Sin(Latitude) * Math.Sin(Latitude));
+            double eccPrimeSquared = (eccSquared) / (1 - eccSquared);
+            double N = r0 / Math.Sqrt(1 - eccSquared * Math.Sin(Latitude) * Math.Sin(Latitude));
             double T = Math.Tan(Latitude) * Math.Tan(Latitude);
             double C = eccPrimeSquared * Math.Cos(Latitude) * Math.Cos(Latitude);
             double A = Math.Cos(Latitude) * (Longitude - LongOriginRad);
 
             // Meridian arc length from the equator to the latitude.
-            double M = r0 * ((1 - Flattening / 4 - 3 * Flattening * Flattening / 64 - 5 * Flattening * Flattening * Flattening / 256) * Latitude
-                    - (3 * Flattening / 8 + 3 * Flattening * Flattening / 32 + 45 * Flattening * Flattening * Flattening / 1024) * Math.Sin(2 * Latitude)
-                    + (15 * Flattening * Flattening / 256 + 45 * Flattening * Flattening * Flattening / 1024) * Math.Sin(4 * Latitude)
-                    - (35 * Flattening * Flattening * Flattening / 3072) * Math.Sin(6 * Latitude));
+            double M = r0 * ((1 - eccSquared / 4 - 3 * eccSquared * eccSquared / 64 - 5 * eccSquared * eccSquared * eccSquared / 256) * Latitude
+                    - (3 * eccSquared / 8 + 3 * eccSquared * eccSquared / 32 + 45 * eccSquared * eccSquared * eccSquared / 1024) * Math.Sin(2 * Latitude)
+                    + (15 * eccSquared * eccSquared / 256 + 45 * eccSquared * eccSquared * eccSquared / 1024) * Math.Sin(4 * Latitude)
+                    - (35 * eccSquared * eccSquared * eccSquared / 3072) * Math.Sin(6 * Latitude));
 
             // Adds the 500000 m false easting so that eastings stay positive.
             UTMEasting = kO * N * (A + (1 - T + C) * A * A * A / 6
