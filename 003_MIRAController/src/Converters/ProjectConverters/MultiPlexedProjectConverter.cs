@@ -201,8 +201,8 @@ namespace MIRAController.Converters.ProjectConverters
         private int ConvertRadFile(string projectPath, string toProjectPath, string projectName, int swathNumber, ProjectSettings projectSettings)
         {
             var subPath = Path.Combine($"{projectName}_{swathNumber.ToString().PadLeft(3, '0')}");
-            string readChOffsets = "CH_X_OFFSETS:";
-            string readYOffsets = "CH_Y_OFFSETS:";
+            string xOffsetsLine = "CH_X_OFFSETS:";
+            string yOffsetsLine = "CH_Y_OFFSETS:";
             var radFiles = Directory.EnumerateFiles(projectPath, subPath + $"_*.RAD");
             ChannelSettings rslicerSettings = null;
             int lastTrace = Int32.MaxValue;
@@ -225,8 +225,8 @@ namespace MIRAController.Converters.ProjectConverters
                 var direction = DirectionCalculator.GetMeasurementDirection(projectSettings);
                 // Offset is direction × (Tx/Rx midpoint − GPS offset). For example, Tx X 0.1, Rx X
                 // 0.3, GPS X 0.5 and direction 1 give −0.3.
-                readChOffsets += ((direction * (((trGeometry.XPos + recGeometry.XPos) / 2) - projectSettings.GpsXOffset))).ToString(CultureInfo.InvariantCulture) + " ";
-                readYOffsets += ((direction * (((trGeometry.YPos + recGeometry.YPos) / 2) - projectSettings.GpsYOffset))).ToString(CultureInfo.InvariantCulture) + " ";
+                xOffsetsLine += ((direction * (((trGeometry.XPos + recGeometry.XPos) / 2) - projectSettings.GpsXOffset))).ToString(CultureInfo.InvariantCulture) + " ";
+                yOffsetsLine += ((direction * (((trGeometry.YPos + recGeometry.YPos) / 2) - projectSettings.GpsYOffset))).ToString(CultureInfo.InvariantCulture) + " ";
             }
             // Converts to a count over all channels, e.g. a minimum of 1200 with 4 channels gives
             // 4800.
@@ -254,8 +254,8 @@ namespace MIRAController.Converters.ProjectConverters
             using (StreamWriter writer = File.AppendText(radToFile))
             {
                 writer.WriteLine("NUMBER_OF_CH: " + rslicerSettings.Channels);
-                writer.WriteLine(readChOffsets);
-                writer.WriteLine(readYOffsets);
+                writer.WriteLine(xOffsetsLine);
+                writer.WriteLine(yOffsetsLine);
                 writer.WriteLine("UNITS:m");
                 writer.WriteLine("DATE:");
                 writer.WriteLine("TIME:");
@@ -340,9 +340,9 @@ namespace MIRAController.Converters.ProjectConverters
                         {
                             increment = 1;
                         }
-                        int pos = 1;
+                        int stepNumber = 1;
                         // Stops before the last index, which is written separately after the loop.
-                        for (int i = (int)(Math.Floor(pos * increment)); i < convertedArray.Length - 1; i = (int)(Math.Floor(pos * increment)))
+                        for (int i = (int)(Math.Floor(stepNumber * increment)); i < convertedArray.Length - 1; i = (int)(Math.Floor(stepNumber * increment)))
                         {
                             var position = GetXYCoords(convertedArray[i]);
                             // Deduplicates on the two-decimal northing/easting text, so traces
@@ -352,7 +352,7 @@ namespace MIRAController.Converters.ProjectConverters
                                 addedPositions.Add(position);
                                 filteredCor.Add(convertedArray[i]);
                             }
-                            pos++;
+                            stepNumber++;
                         }
 
                         writer.WriteLine(convertedArray[0]);
@@ -375,8 +375,8 @@ namespace MIRAController.Converters.ProjectConverters
         /// </summary>
         private String GetXYCoords(String convertedLine)
         {
-            String[] trace = convertedLine.Split(" ".ToCharArray());
-            return trace[1]+" "+trace[2];
+            String[] fields = convertedLine.Split(" ".ToCharArray());
+            return fields[1]+" "+fields[2];
         }
 
 
@@ -532,15 +532,15 @@ namespace MIRAController.Converters.ProjectConverters
 
             string filterName = projectName + (usePositioning ? "_*.mcor" : "_*.yml");
 
-            var rdFiles = Directory.EnumerateFiles(projectPath, filterName);
+            var swathFiles = Directory.EnumerateFiles(projectPath, filterName);
 
-            foreach (var rdFile in rdFiles)
+            foreach (var swathFile in swathFiles)
             {
-                string[] secondTokens = rdFile.Split("_".ToCharArray());
+                string[] tokens = swathFile.Split("_".ToCharArray());
                 try
                 {
-                    var numberStartIndex = secondTokens[secondTokens.Length - 1].ToUpper().Replace(usePositioning ? ".MCOR" : ".YML", "");
-                    Int32 swathNumber = Int32.Parse(numberStartIndex);
+                    var swathNumberText = tokens[tokens.Length - 1].ToUpper().Replace(usePositioning ? ".MCOR" : ".YML", "");
+                    Int32 swathNumber = Int32.Parse(swathNumberText);
                     swaths.Add(swathNumber);
                 }
                 catch (Exception e)
