@@ -18,7 +18,7 @@ namespace MIRAController.Converters.ProjectConverters
             var files = Directory.EnumerateFiles(fromProjectPath,
                                                    newFileNameWithoutNumber + "_*.RD7").OrderBy(x => x);
 
-            long columns = 0;
+            long channelFileLength = 0;
             long rows;
 
             try
@@ -33,11 +33,11 @@ namespace MIRAController.Converters.ProjectConverters
                     // full trace per channel.
                     if (fs.Length > 0)
                     {
-                        if (columns == 0)
+                        if (channelFileLength == 0)
                         {
-                            columns = fs.Length;
+                            channelFileLength = fs.Length;
                         }
-                        else if ((fs.Length != columns))
+                        else if ((fs.Length != channelFileLength))
                         {
                             throw new Exception("Length mismatch for the RD7 files. All channels in one swat must have the same length");
                         }
@@ -51,7 +51,7 @@ namespace MIRAController.Converters.ProjectConverters
 
                 // For example, 204800 bytes with 512 samples of 4 bytes gives 100 rows, and a trailing
                 // partial trace is dropped.
-                rows = (columns / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
+                rows = (channelFileLength / (sizeof(uint) * samples));  // Utilizes the BitConverter and the Stream so minimize memory use
 
                 using (BinaryWriter wri = new BinaryWriter(File.Open(Path.Combine(toProjectPath, projectName + "_" + swathNumber.ToString().PadLeft(3, '0') + ".RD3"), FileMode.Create)))
                 {
