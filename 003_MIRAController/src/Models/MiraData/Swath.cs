@@ -69,13 +69,13 @@ namespace MIRAController.Models.MiraData
 			var projBasePath = projFile.Replace(".yml", "");
 			// Channels are numbered from 1 and padded to three digits, e.g. channel 1 of
 			// "run_002.yml" gives "run_002_001.rad" and "run_002_001.rd7".
-			foreach (var s in Enumerable.Range(1, nChan))
+			foreach (var channel in Enumerable.Range(1, nChan))
 			{
 				// Save file information in the swath object
-				var channelNumber = s.ToString().PadLeft(3, '0');
-				var radFile = projBasePath + "_" + channelNumber + ".rd7";
-				var prjFile = projBasePath + "_" + channelNumber + ".rad";
-				rdFiles.Add(int.Parse(channelNumber), (new FileInfo(prjFile), new FileInfo(radFile)));
+				var channelNumber = channel.ToString().PadLeft(3, '0');
+				var rawDataFile = projBasePath + "_" + channelNumber + ".rd7";
+				var projectedFile = projBasePath + "_" + channelNumber + ".rad";
+				rdFiles.Add(int.Parse(channelNumber), (new FileInfo(projectedFile), new FileInfo(rawDataFile)));
 			}
 			// Width is right X minus left X, e.g. -0.8 and 1.2 give "2". Invariant culture keeps a
 			// '.' decimal separator.
@@ -187,29 +187,29 @@ namespace MIRAController.Models.MiraData
 			for (var x = 0; x < _rawPositionData.Count - 1; x++)
 			{
 				var startPos = _rawPositionData[x].Position;
-				var pos1 = _rawPositionData[x + 1].Position;
-				var dist1 = pos1.DistanceTo(startPos).ToMeters();
+				var nextPos = _rawPositionData[x + 1].Position;
+				var stepDistance = nextPos.DistanceTo(startPos).ToMeters();
 
-				if (dist1.Value < 0.01)
+				if (stepDistance.Value < 0.01)
 					continue;
 				dist += _rawPositionData[x].DistanceTo(_rawPositionData[x + 1]);
 				var heading = new DotSpatial.Positioning.Azimuth();
-				var dis = 1;
-				double lenseg = 0;
-				var h = 0.0;
+				var lookAhead = 1;
+				double segmentLength = 0;
+				var lookAheadDistance = 0.0;
 
 				// Looks ahead until a point lies at least 1 m from the start, the running sum of
 				// those distances reaches 1 m, or the data ends. This keeps GPS jitter at walking
 				// pace from swinging the heading.
 				do
 				{
-					if (x + dis >= _rawPositionData.Count)
+					if (x + lookAhead >= _rawPositionData.Count)
 						break;
-					lenseg = _rawPositionData[x].DistanceTo(_rawPositionData[x + dis]);
-					h += lenseg;
-					heading = startPos.BearingTo(_rawPositionData[x + dis].Position);
-					dis++;
-				} while (lenseg < 1 && h < 1);
+					segmentLength = _rawPositionData[x].DistanceTo(_rawPositionData[x + lookAhead]);
+					lookAheadDistance += segmentLength;
+					heading = startPos.BearingTo(_rawPositionData[x + lookAhead].Position);
+					lookAhead++;
+				} while (segmentLength < 1 && lookAheadDistance < 1);
 
 				// Each edge point is moved by its X offset at heading + 90° and then by its Y
 				// offset along the heading.
@@ -255,13 +255,13 @@ namespace MIRAController.Models.MiraData
 			if (_leftCoordinates.Count < 2 || _latest + 1 >= _leftCoordinates.Count)
 				return null;
 
-			var latest = _rawPositionData[_latest].DistanceTo(_rawPositionData[_latest + 1]);
-			var cumu = _dist / _latest;
-			_dist += latest;
+			var stepDistance = _rawPositionData[_latest].DistanceTo(_rawPositionData[_latest + 1]);
+			var meanStep = _dist / _latest;
+			_dist += stepDistance;
 			// A step counts as valid when it is under five times the mean step so far, e.g. with a
 			// mean of 0.2 m a 1.2 m jump is invalid. At _latest 0 the mean is 0/0, which the first
 			// clause covers.
-			_properties["valid"] = _latest <= 1 || latest < (cumu * 5);
+			_properties["valid"] = _latest <= 1 || stepDistance < (meanStep * 5);
 			_properties["distance"] = Math.Round(_dist, 2).ToString(CultureInfo.InvariantCulture);
 			_properties["fix"] = 10;
 			_properties["swathNumber"] = SwathId;
@@ -275,8 +275,7 @@ namespace MIRAController.Models.MiraData
 			var polygon = new Polygon(new List<LineString> { lineString });
 			var feat = new Feature(polygon, _properties);
 			_latest += 1;
-			var c = JsonConvert.SerializeObject(feat);
-			return c;
+			return JsonConvert.SerializeObject(feat);
 		}
 
 		public IList<MiraPosition> GetRawPositions()
@@ -332,35 +331,35 @@ namespace MIRAController.Models.MiraData
 
 		public void UpdateSwath(IList<string> files)
 		{
-			var swath = SwathId.ToString().PadLeft(3, '0');
+			var swathNumber = SwathId.ToString().PadLeft(3, '0');
 			// First throws when no .yml ends with the padded id, e.g. "007.yml".
-			ProjFile = new FileInfo(files.First(x => x.ToLower().EndsWith(swath + ".yml")));
-			var p = files.FirstOrDefault(x => x.ToLower().EndsWith(swath + ".mpos"));
-			PosFile = p == null ? null : new FileInfo(p);
+			ProjFile = new FileInfo(files.First(x => x.ToLower().EndsWith(swathNumber + ".yml")));
+			var posFileName = files.FirstOrDefault(x => x.ToLower().EndsWith(swathNumber + ".mpos"));
+			PosFile = posFileName == null ? null : new FileInfo(posFileName);
 			rdFiles = new Dictionary<int, (FileInfo, FileInfo)>();
 			//Fill in the prjs first
-			foreach (var i in files.Where(x => x.ToLower().EndsWith(".rad")))
+			foreach (var file in files.Where(x => x.ToLower().EndsWith(".rad")))
 			{
-				var si = i.LastIndexOf("_", StringComparison.Ordinal);
-				if (si == -1)
+				var separatorIndex = file.LastIndexOf("_", StringComparison.Ordinal);
+				if (separatorIndex == -1)
 					continue;
-				var channel = int.Parse(i.Substring(si + 1, 3));
-				rdFiles.Add(channel, (new FileInfo(i), null));
+				var channel = int.Parse(file.Substring(separatorIndex + 1, 3));
+				rdFiles.Add(channel, (new FileInfo(file), null));
 			}
 
-			foreach (var i in files.Where(x => x.ToLower().EndsWith(".rd7")))
+			foreach (var file in files.Where(x => x.ToLower().EndsWith(".rd7")))
 			{
-				var si = i.LastIndexOf("_", StringComparison.Ordinal);
-				if (si == -1)
+				var separatorIndex = file.LastIndexOf("_", StringComparison.Ordinal);
+				if (separatorIndex == -1)
 					continue;
-				var channel = int.Parse(i.Substring(si + 1, 3));
+				var channel = int.Parse(file.Substring(separatorIndex + 1, 3));
 				if (rdFiles.ContainsKey(channel))
 				{
-					rdFiles[channel] = (rdFiles[channel].ProjectedFile, new FileInfo(i));
+					rdFiles[channel] = (rdFiles[channel].ProjectedFile, new FileInfo(file));
 				}
 				else
 				{
-					rdFiles.Add(channel, (null, new FileInfo(i)));
+					rdFiles.Add(channel, (null, new FileInfo(file)));
 				}
 			}
 
