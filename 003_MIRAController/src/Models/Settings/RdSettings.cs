@@ -393,10 +393,10 @@ namespace MIRAController.Models.Settings
                 if (swathDelete.ProjFile != null) File.Delete(swathDelete.ProjFile.FullName);
                 if (swathDelete.TimeStampFile != null) File.Delete(swathDelete.TimeStampFile.FullName);
 
-                foreach (var mcoMcrTuple in swathDelete.rdFiles)
+                foreach (var channelFiles in swathDelete.rdFiles)
                 {
-                    if (mcoMcrTuple.Value.Item1 != null) File.Delete(mcoMcrTuple.Value.Item1.FullName);
-                    if (mcoMcrTuple.Value.Item2 != null) File.Delete(mcoMcrTuple.Value.Item2.FullName);
+                    if (channelFiles.Value.Item1 != null) File.Delete(channelFiles.Value.Item1.FullName);
+                    if (channelFiles.Value.Item2 != null) File.Delete(channelFiles.Value.Item2.FullName);
                 }
 
                 Swaths.Remove(swathId);
@@ -436,10 +436,10 @@ namespace MIRAController.Models.Settings
                 if (match.Count > 0)
                 {
                     
-                    var num = int.Parse(match[0].Value);
-                    if (num > lastSwath)
+                    var swathNumber = int.Parse(match[0].Value);
+                    if (swathNumber > lastSwath)
                     {
-                        lastSwath = num;
+                        lastSwath = swathNumber;
                     }
                 }
             }
