@@ -57,12 +57,12 @@ namespace MIRAController.Models
             // With no wheel configured, the wheel calibration is written as 0.
             var rdWheelCal = projectSettings.RdWheel?.Calibration ?? 0;
 
-            float y = System.Math.Abs(Receiver.ReceiverGeometry.XPos - Transmitter.TransmitterGeometry.XPos);
-            float x = System.Math.Abs(Receiver.ReceiverGeometry.YPos - Transmitter.TransmitterGeometry.YPos);
+            float xDistance = System.Math.Abs(Receiver.ReceiverGeometry.XPos - Transmitter.TransmitterGeometry.XPos);
+            float yDistance = System.Math.Abs(Receiver.ReceiverGeometry.YPos - Transmitter.TransmitterGeometry.YPos);
 
             // Straight-line distance between the two antennas in the plane. For example, offsets
             // of 0.3 and 0.4 give 0.5.
-            double antennaSeparationM = System.Math.Sqrt(y * y + x * x);
+            double antennaSeparationM = System.Math.Sqrt(xDistance * xDistance + yDistance * yDistance);
 
             // Only a Wheel or Timer source raises a flag, so a Command source leaves both flags 0.
             // StackingTime is runs times stacks times 0.0032 times 1000; 2 runs of 4 stacks give
