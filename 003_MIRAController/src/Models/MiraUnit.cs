@@ -80,9 +80,8 @@ namespace MIRAController.Models
         {
             // GeoJSON.Net Position takes latitude first and writes [longitude, latitude] in the
             // JSON.
-            var position = new Feature(new Point(new GeoJSON.Net.Geometry.Position(_latitude, _longitude)), _properties, "MiraUnit");
-            var json = JsonConvert.SerializeObject(position);
-            return json;
+            var feature = new Feature(new Point(new GeoJSON.Net.Geometry.Position(_latitude, _longitude)), _properties, "MiraUnit");
+            return JsonConvert.SerializeObject(feature);
         }
 
         public void SetProperty(string key, object value)
