@@ -22,7 +22,7 @@ namespace MIRAController.Models.Positioning
             while (angleInDegrees > 180)
                 angleInDegrees -= 360;
 
-            // 190 wraps to -170. For 12.5125: Degrees 12, tmpSeconds 1845, Seconds 45, Minutes 30,
+            // 190 wraps to -170. For 12.5125: Degrees 12, totalSeconds 1845, Seconds 45, Minutes 30,
             // Milliseconds about 0.
             var result = new GeoAngle();
 
@@ -37,19 +37,19 @@ namespace MIRAController.Models.Positioning
             // The total number of seconds is the total 
             // fraction of a degree multiplied by the number of 
             // seconds in a degree (3600)
-            int tmpSeconds = (int)Math.Floor(3600 * tmp);
+            int totalSeconds = (int)Math.Floor(3600 * tmp);
 
             // the seconds are obtained by using the remainder of 
             // division of the totat number of seconds by 60
-            result.Seconds = tmpSeconds % 60;
+            result.Seconds = totalSeconds % 60;
 
             // the total number of seconds devided by 60 (integral division) 
             // will render the total number of minutes in the angle
-            result.Minutes = (int)Math.Floor((double)tmpSeconds / 60);
+            result.Minutes = (int)Math.Floor((double)totalSeconds / 60);
 
             // the senconds represented as a double will be the rest of the 
             // division computed above
-            tmp = (tmp * 3600) - tmpSeconds;
+            tmp = (tmp * 3600) - totalSeconds;
 
             // the milliseconds will be the fractional part of the computation
             // done above multiplied by 1000 ( 1 second = 1000 milliseconds )
@@ -61,10 +61,10 @@ namespace MIRAController.Models.Positioning
         public string ToString(bool lat)
         {
             // Only the latitude form carries the sign.
-            int tmp = IsNegative ? -Degrees : Degrees;
+            int signedDegrees = IsNegative ? -Degrees : Degrees;
 
             var resultLeft = lat ?
-                $"{tmp}{Minutes:00}" :
+                $"{signedDegrees}{Minutes:00}" :
                 $"{Degrees}{Minutes:00}".PadLeft(5, '0');
 
             // Seconds are converted to a fraction of a minute: 45 s gives 0.75, printed as ".75",
