@@ -8,7 +8,7 @@ namespace MIRAController.Models.Settings
     /// </summary>
     public class CarrierImageSettings
     {
-        private float _scale = 0.15F;
+        private float _scale = CarrierImageSettings.DEFAULT_SCALE;
         /// <summary>
         /// Field initialisers run before deserialisation, so keys missing from the file keep these
         /// values.
