@@ -86,7 +86,7 @@ namespace MIRAController.ViewModels
             }
             else if (result == AppState.AlreadyRunning)
             {
-                if(await _customDialogManager.ShowConfirmDialogaAsync("GARTAREL Vision Desktop", "The application is already running and will have to be restarted to import this project.\n\nDo you want to restart GARTAREL Vision Desktop and import the project?"))
+                if(await _customDialogManager.ShowConfirmDialogAsync("GARTAREL Vision Desktop", "The application is already running and will have to be restarted to import this project.\n\nDo you want to restart GARTAREL Vision Desktop and import the project?"))
                 {
                     try
                     {

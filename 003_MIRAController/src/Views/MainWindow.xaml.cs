@@ -225,7 +225,7 @@ namespace MIRAController.Views
             if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
                 return;
 
-            var confirmed = await SimpleIoc.Default.GetInstance<ViewModels.Dialogs.ICustomDialogManager>().ShowConfirmDialogaAsync(
+            var confirmed = await SimpleIoc.Default.GetInstance<ViewModels.Dialogs.ICustomDialogManager>().ShowConfirmDialogAsync(
                 "Application Shutdown",
                 "Would you like to shutdown MIRA Controller? \n\n" +
                 "Remember to power off the MIRA system and any external positioning device as well.");

@@ -56,7 +56,7 @@ namespace MIRAController.ViewModels.Dialogs
         /// button, and DefaultDesktopOnly shows the box on the default desktop rather than owned by
         /// an app window.
         /// </summary>
-        public Task<bool> ShowConfirmDialogaAsync(string title, string message)
+        public Task<bool> ShowConfirmDialogAsync(string title, string message)
         {
             return Task.FromResult(
                 MessageBox.Show(

@@ -18,7 +18,7 @@ namespace MIRAController.ViewModels.Dialogs
         /// Shows an confirmation dialog asynchronous.
         /// </summary>
         /// <returns>Returns true if the user pressed ok, otherwise false.</returns>
-        Task<bool> ShowConfirmDialogaAsync(string title, string message);
+        Task<bool> ShowConfirmDialogAsync(string title, string message);
 
         /// <summary>
         /// Shows a dialog for a works in progress.
