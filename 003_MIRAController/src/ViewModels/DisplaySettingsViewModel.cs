@@ -23,7 +23,7 @@ namespace MIRAController.ViewModels
         /// <summary>
         /// These defaults apply only until Setup loads the saved values.
         /// </summary>
-        private float _profileViewgain = 0.1f;
+        private float _profileViewGain = 0.1f;
         private float _profileViewContrast = 0.1f;
         private float _topViewGain = 0.1f;
         private float _topViewContrast = 0.1f;
@@ -90,9 +90,9 @@ namespace MIRAController.ViewModels
         /// </summary>
         public float ProfileViewGain
         {
-            get { return _profileViewgain; }
-            set { _profileViewgain = value;
-                Settings.Default.ProfileViewGain = _profileViewgain;
+            get { return _profileViewGain; }
+            set { _profileViewGain = value;
+                Settings.Default.ProfileViewGain = _profileViewGain;
                 Settings.Default.Save();
                 Messenger.Default.Send(new GainChangedMessage{ProfileContrast = ProfileViewContrast, ProfileGain = ProfileViewGain, TopViewContrast = TopViewContrast, TopViewGain = TopViewGain});
                 // Also set by the loads in Setup.

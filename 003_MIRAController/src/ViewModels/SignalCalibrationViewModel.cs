@@ -256,7 +256,7 @@ namespace MIRAController.ViewModels
 
                         _logger.Debug("Updating MIRA System channel configuration... ");
 
-                        InitilizeCancellationTokenSource();
+                        InitializeCancellationTokenSource();
 
                         await UpdateReceiverSettingsAsync(NO_OF_RUNS, NO_OF_STACKS, NO_OF_SAMPLES);
                         await UpdateShootingTableAsync();
@@ -315,7 +315,7 @@ namespace MIRAController.ViewModels
                 .SequenceEqual(_previousVirtualChannels?.Select(vc => vc.ChannelId)) ?? false;
         }
 
-        private void InitilizeCancellationTokenSource()
+        private void InitializeCancellationTokenSource()
         {
             _cancelCalibrationTokenSource?.Dispose();
             _cancelCalibrationTokenSource = new CancellationTokenSource();
@@ -1444,7 +1444,7 @@ namespace MIRAController.ViewModels
                     try
                     {
                         StopWatchHandler.StopClockInMainViewToPreventRestart(this.GetType().Name);
-                        InitilizeCancellationTokenSource();
+                        InitializeCancellationTokenSource();
 
                         // Started without awaiting so the dialog loop below can run alongside it
                         // on the UI thread. Its completion is seen through
@@ -1497,7 +1497,7 @@ namespace MIRAController.ViewModels
                     try
                     {
                         StopWatchHandler.StopClockInMainViewToPreventRestart(this.GetType().Name);
-                        InitilizeCancellationTokenSource();
+                        InitializeCancellationTokenSource();
                         // Opened before ResetSignalPositionAsync because that method reports its
                         // progress into this dialog. The steps run in order: restore the backed-up
                         // positions, resend the shooting table, finalize, then re-read the traces

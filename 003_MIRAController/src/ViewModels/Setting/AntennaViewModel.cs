@@ -277,7 +277,7 @@ namespace MIRAController.ViewModels.Setting
         protected float _newDistance = 1;
         private string[] _newWheelName = new string[2];
         private int[] _newWheelTickValue = new int[2];
-        private float[] _newEncoderTickaPerMeter = new float[2];
+        private float[] _newEncoderTicksPerMeter = new float[2];
         protected int _runs = 1;
         private int _maxSamples = 8 * 248;
         private int _maxSpeed = 100;
@@ -884,15 +884,15 @@ namespace MIRAController.ViewModels.Setting
                 // feet. A rate per length converts as the inverse of a length.
                 if (_rdSettings.ProjectSettings != null && DisplayOptions.StringToMeasurementUnit(Settings.Default.MeasurementUnits) == MeasurementUnits.Feet)
                 {
-                    return UnitsConverter.ConvertListBetweenUnits(MeasurementUnits.Feet, MeasurementUnits.Meters, _newEncoderTickaPerMeter);
+                    return UnitsConverter.ConvertListBetweenUnits(MeasurementUnits.Feet, MeasurementUnits.Meters, _newEncoderTicksPerMeter);
                 }
 
-                return _newEncoderTickaPerMeter;
+                return _newEncoderTicksPerMeter;
             }
 
             set
             {
-                _newEncoderTickaPerMeter = value;
+                _newEncoderTicksPerMeter = value;
                 RaisePropertyChanged(nameof(NewEncoderTicksPerMeter));
             }
         }
