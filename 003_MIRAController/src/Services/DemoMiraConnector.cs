@@ -82,9 +82,9 @@ namespace MIRAController.Services
                     // The date is parsed with the current culture, unlike the invariant-culture
                     // microseconds field below.
                     ttm.TraceTime = DateTime.Parse(lineSplit[1]);
-                    if (double.TryParse(lineSplit[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var mirconSeconds))
+                    if (double.TryParse(lineSplit[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var microSeconds))
                     {
-                        ttm.MicroSeconds = mirconSeconds;
+                        ttm.MicroSeconds = microSeconds;
                     }
                     else                    
                     {
@@ -265,7 +265,7 @@ namespace MIRAController.Services
         public override async Task<MiraSystemVariant> GetMiraSystemVariantAsync()
         {
             // Only the exact value "rev2" selects rev2; a missing or other value gives rev1.
-            return await Task.FromResult((MiraSystemVariant)(ConfigurationManager.AppSettings["DemoMiraSystemVariant"]?.ToString() == "rev2" ? MiraSystemVariant.Rev2 : MiraSystemVariant.Rev1));
+            return await Task.FromResult(ConfigurationManager.AppSettings["DemoMiraSystemVariant"]?.ToString() == "rev2" ? MiraSystemVariant.Rev2 : MiraSystemVariant.Rev1);
         }
 
         public override async Task<MiraComLib.CBatteryState[]> GetInitialBatteryStatesAsync()
@@ -442,7 +442,7 @@ namespace MIRAController.Services
                     throw new ComstackException { ErrorCode = res };
                 }
 
-                var rxM = new System.Collections.Generic.List<ReceiverUnit>();
+                var receiverUnits = new System.Collections.Generic.List<ReceiverUnit>();
 
                 for (int index = 0; index < size; index++)
                 {
@@ -457,7 +457,7 @@ namespace MIRAController.Services
                     // from the list index, so ids can have gaps.
                     if (receiverHandle != IntPtr.Zero)
                     {
-                        rxM.Add(new ReceiverUnit
+                        receiverUnits.Add(new ReceiverUnit
                         {
                             Id = id,
                             IpAddress = receiver.addr,
@@ -467,7 +467,7 @@ namespace MIRAController.Services
                     }
                 }
 
-                return rxM;
+                return receiverUnits;
             }
             finally
             {
