@@ -373,10 +373,10 @@ namespace MIRAController.Services
         private IObservable<Trace> TraceWriteStage(ITraceStorageHandler traceFileWriter)
         {
             // All trace processing runs on one dedicated thread named "Pipeline".
-            NewThreadScheduler threadPoolScheduler = new NewThreadScheduler(ts => new System.Threading.Thread(ts) { Name = "Pipeline" });
+            NewThreadScheduler pipelineScheduler = new NewThreadScheduler(ts => new System.Threading.Thread(ts) { Name = "Pipeline" });
 
             var processedStream = _eventAggregator.GetEvent<Trace>()
-                .SubscribeOn(threadPoolScheduler)
+                .SubscribeOn(pipelineScheduler)
                 .Select(x =>
                     {
                         // The writer works on byte samples. Its output is converted back to
@@ -495,8 +495,8 @@ namespace MIRAController.Services
 
             return processedStream
                 .Buffer(numberOfTracesPerCycle)
-                .Subscribe(u => {
-                    foreach (var trace in u)
+                .Subscribe(traces => {
+                    foreach (var trace in traces)
                     {
                         // Channels are used as 1-based slots, so a channel number above the
                         // selected count would overrun the array.
@@ -540,14 +540,14 @@ namespace MIRAController.Services
 
             return channelStream.Buffer(TimeSpan.FromMilliseconds(30))
                 .WithLatestFrom(channelChangedStream, (x, y) => new { Traces = x, Channel = y.Channel })
-                .Subscribe(u =>
+                .Subscribe(batch =>
                 {
                     // On a channel switch the current batch is discarded. Stored history for the
                     // new channel replaces it, converted to IntSamples like the live traces.
-                    if (u.Channel != channel)
+                    if (batch.Channel != channel)
                     {
-                        channel = u.Channel;
-                        var preview = traceFileWriter.GetHistoricalData(u.Channel, -1, bufferSize);
+                        channel = batch.Channel;
+                        var preview = traceFileWriter.GetHistoricalData(batch.Channel, -1, bufferSize);
 
                         foreach (var t in preview)
                         {
@@ -563,11 +563,11 @@ namespace MIRAController.Services
                     else
                     {
                         // Empty 30 ms batches are not published.
-                        if (u.Traces.Count > 0)
+                        if (batch.Traces.Count > 0)
                         {
                             _eventAggregator.Publish(new ProfileDataMessage
                             {
-                                Traces = u.Traces
+                                Traces = batch.Traces
                             });
                         }
                     }
