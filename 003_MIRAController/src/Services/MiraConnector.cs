@@ -394,7 +394,7 @@ namespace MIRAController.Services
 
                 var res = await Task.Run(() => MiraComLib.SetMasterTraceProperty(_miraComLib, ref receiverSettings),
                     _closeDown.Token);
-                if (res != 0)
+                if (res != NO_ERROR)
                 {
                     throw new ComstackException { ErrorCode = res };
                 }
