@@ -46,11 +46,11 @@ namespace MIRAController.Services
         {
             var originProjection = KnownCoordinateSystems.Geographic.World.WGS1984;
             var destProjection = KnownCoordinateSystems.Projected.World.WebMercator;
-            var northWestSouthEast = new[] { mapExtent.WestLon, mapExtent.SouthLat, mapExtent.EastLon, mapExtent.NorthLat };
-            var dest = new double[2];
-            Reproject.ReprojectPoints(northWestSouthEast, dest, originProjection, destProjection, 0, 2);
+            var southWestNorthEast = new[] { mapExtent.WestLon, mapExtent.SouthLat, mapExtent.EastLon, mapExtent.NorthLat };
+            var z = new double[2];
+            Reproject.ReprojectPoints(southWestNorthEast, z, originProjection, destProjection, 0, 2);
 
-            var ext = new Extent(northWestSouthEast[0], northWestSouthEast[1], northWestSouthEast[2], northWestSouthEast[3]);
+            var ext = new Extent(southWestNorthEast[0], southWestNorthEast[1], southWestNorthEast[2], southWestNorthEast[3]);
 
             _maxZoom = maxZoom;
             _progress = progress;
@@ -64,10 +64,10 @@ namespace MIRAController.Services
         {
             // Counts every tile of the whole extent at each level from zoomLevel to the maximum zoom.
             // It is only the denominator for the progress, so the percentage is approximate.
-            var values = Enumerable.Range(zoomLevel, _maxZoom - zoomLevel + 1);
+            var zoomLevels = Enumerable.Range(zoomLevel, _maxZoom - zoomLevel + 1);
             var total = 0;
 
-            foreach (var zoom in values)
+            foreach (var zoom in zoomLevels)
             {
                 total += _tileSource.Schema.GetTileInfos(ext, zoom).ToList().Count;
             }
@@ -81,14 +81,14 @@ namespace MIRAController.Services
             var tileInfos = tileSchema.GetTileInfos(ext, levelId).ToList();
 
             try {
-                foreach (var tIf in tileInfos)
+                foreach (var tileInfo in tileInfos)
                 {
                     // The folder layout is Level/Col/Row.png, which matches the
                     // "Tiles\{z}\{x}\{y}.png" pattern given to the map page.
-                    var tilePathLvlCol = Path.Combine(TilePath,$"{tIf.Index.Level}/{tIf.Index.Col}");
+                    var tilePathLvlCol = Path.Combine(TilePath,$"{tileInfo.Index.Level}/{tileInfo.Index.Col}");
 
                     Directory.CreateDirectory(tilePathLvlCol);
-                    var filePath = Path.Combine(tilePathLvlCol, $"{tIf.Index.Row}.png");
+                    var filePath = Path.Combine(tilePathLvlCol, $"{tileInfo.Index.Row}.png");
                 
                     // Tiles already on disk, for example from an overlapping area, are neither
                     // downloaded again nor counted. Progress can therefore finish below 100.
@@ -96,7 +96,7 @@ namespace MIRAController.Services
                     {
                         byte[] data;
                         try {
-                            data = await _tileSource.GetTileAsync(tIf);
+                            data = await _tileSource.GetTileAsync(tileInfo);
                         } catch (Exception) {
                             continue;
                         }
@@ -109,9 +109,9 @@ namespace MIRAController.Services
 
                     // Each deeper level is fetched only inside the extent of a tile from the level
                     // above. Recursion stops at the maximum zoom.
-                    if (tIf.Index.Level < _maxZoom)
+                    if (tileInfo.Index.Level < _maxZoom)
                     {
-                        await ReadAndSaveTiles(tIf.Extent, levelId + 1);
+                        await ReadAndSaveTiles(tileInfo.Extent, levelId + 1);
                     }
                 }
             } catch (Exception e) {
