@@ -27,10 +27,10 @@ namespace MIRAController.Services.VisionProcessing
 					// Gain grows with the distance from startOffset. The sample at startOffset
 					// becomes 0, e.g. gain 0.5, distance 10, sample 100 gives 500. Earlier samples
 					// are unchanged.
-					var temp = (j - startOffset) * gain * traces[i].Samples[j];
+					var amplified = (j - startOffset) * gain * traces[i].Samples[j];
 					// Clamped to int range before the cast so large products do not wrap.
-					var newSse = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(temp)));
-					traces[i].Samples[j] = newSse;
+					var newSample = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(amplified)));
+					traces[i].Samples[j] = newSample;
 				}
 			}
 
