@@ -18,7 +18,7 @@ namespace MIRAController.Services.Diagnostics
 		private readonly IEnumerable<ISystemDiagnosticsTest> _systemTests;
 		private readonly CancellationToken _cancellationToken;
 		private readonly Dictionary<string, Task> _runningTests = new Dictionary<string, Task>();
-		private readonly List<SystemDiagnosticsTestRun> _finishedTest = new List<SystemDiagnosticsTestRun>();
+		private readonly List<SystemDiagnosticsTestRun> _finishedTests = new List<SystemDiagnosticsTestRun>();
 
 		public FullSystemTest(IEnumerable<ISystemDiagnosticsTest> systemTests, CancellationToken cancellationToken)
 		{
@@ -28,7 +28,7 @@ namespace MIRAController.Services.Diagnostics
 
 		public bool IsRunning => _runningTests.Values.Any(t => !t.IsCompleted);
 		public Action WhenFinished { get; set; }
-		public IReadOnlyCollection<SystemDiagnosticsTestRun> Results => _finishedTest;
+		public IReadOnlyCollection<SystemDiagnosticsTestRun> Results => _finishedTests;
 
 		public void Run()
 		{
@@ -38,7 +38,7 @@ namespace MIRAController.Services.Diagnostics
 
 			foreach (var test in _systemTests)
 			{
-				var t = Task.Run(async () =>
+				var testTask = Task.Run(async () =>
 				{
 					var stopWatch = new Stopwatch();
 					stopWatch.Start();
@@ -60,15 +60,15 @@ namespace MIRAController.Services.Diagnostics
 					}
 
 					stopWatch.Stop();
-					lock (_finishedTest)
-						_finishedTest.Add(new SystemDiagnosticsTestRun
+					lock (_finishedTests)
+						_finishedTests.Add(new SystemDiagnosticsTestRun
 						{
 							Result = result,
 							SystemDiagnosticsTestId = test.Id,
 							ElapsedTimeMilliseconds = stopWatch.ElapsedMilliseconds
 						});
 				});
-				_runningTests.Add(test.Id, t);
+				_runningTests.Add(test.Id, testTask);
 			}
 
 			// WhenFinished runs on a thread-pool thread once all tests finish. UI code must
