@@ -22,11 +22,11 @@ namespace MIRAController.Services.Diagnostics.Tests
 		/// </summary>
 		public async Task<SystemDiagnosticsTestResult> Run(CancellationToken cancelationToken)
 		{
-			var timelock = await _miraConnector.GetGpsAntennaForTimeLock();
+			var antenna = await _miraConnector.GetGpsAntennaForTimeLock();
 			return new SystemDiagnosticsTestResult()
 			{
 				Status = TestResultStatus.Success,
-				Message = $"GNSS antenna for time lock is set to \"{timelock}\" "
+				Message = $"GNSS antenna for time lock is set to \"{antenna}\" "
 			};
 		}
 	}

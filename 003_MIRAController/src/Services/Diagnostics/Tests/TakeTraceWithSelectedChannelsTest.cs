@@ -37,7 +37,7 @@ namespace MIRAController.Services.Diagnostics.Tests
 			
 			// Subscribes before requesting traces so a trace time published during capture is not
 			// missed. Errors from the stream are rethrown.
-			using (_eventAggregator.GetEvent<TraceTimeMessage>().Subscribe(OnSubscribe, e =>
+			using (_eventAggregator.GetEvent<TraceTimeMessage>().Subscribe(OnTraceTime, e =>
 			{
 				throw e;
 			}))
@@ -99,7 +99,7 @@ namespace MIRAController.Services.Diagnostics.Tests
 			}
 		}
 
-		private void OnSubscribe(TraceTimeMessage traceTime)
+		private void OnTraceTime(TraceTimeMessage traceTime)
 		{
 			// A trace time is valid if it is later than six months before the computer's UTC time.
 			// Future times also pass.
