@@ -23,10 +23,10 @@ namespace MIRAController.Services
 
             // Matches allow rules named MIRA Controller for this executable. Case is ignored and
             // the rule needs a profile mask of at least the public value.
-            var inboundRule = currentFirewallPolicy.Rules.OfType<INetFwRule>().Where(policy => policy.Name.ToLower() == "MIRA Controller".ToLower() && policy.Action == NET_FW_ACTION_.NET_FW_ACTION_ALLOW && policy.Profiles >= (int)NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC && policy.ApplicationName.ToLower() == strExeFilePath.ToLower());
+            var appRules = currentFirewallPolicy.Rules.OfType<INetFwRule>().Where(policy => policy.Name.ToLower() == "MIRA Controller".ToLower() && policy.Action == NET_FW_ACTION_.NET_FW_ACTION_ALLOW && policy.Profiles >= (int)NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC && policy.ApplicationName.ToLower() == strExeFilePath.ToLower());
             bool windowsFirewallIsOn = fireWallsetting.LocalPolicy.CurrentProfile.FirewallEnabled;
             // Firewall off passes; otherwise two or more matching rules are needed.
-            bool firewallIsConfigured = !windowsFirewallIsOn || inboundRule.Count() >= 2;
+            bool firewallIsConfigured = !windowsFirewallIsOn || appRules.Count() >= 2;
             return firewallIsConfigured;
         }
 

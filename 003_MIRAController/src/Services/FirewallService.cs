@@ -20,11 +20,11 @@ namespace MIRAController.Services
             string strExeFilePath = Assembly.GetExecutingAssembly().Location;
             // Name and executable path are compared case-insensitively, so a rule for a copy of
             // the app in another folder does not count.
-            IEnumerable<INetFwRule> all_AppRules = currentFirewallPolicy.Rules.OfType<INetFwRule>().Where(policy => policy.Name.ToLower() == "MIRA Controller".ToLower() && policy.Action == NET_FW_ACTION_.NET_FW_ACTION_ALLOW && policy.Profiles >= (int)NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC && policy.ApplicationName.ToLower() == strExeFilePath.ToLower());
+            IEnumerable<INetFwRule> appRules = currentFirewallPolicy.Rules.OfType<INetFwRule>().Where(policy => policy.Name.ToLower() == "MIRA Controller".ToLower() && policy.Action == NET_FW_ACTION_.NET_FW_ACTION_ALLOW && policy.Profiles >= (int)NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC && policy.ApplicationName.ToLower() == strExeFilePath.ToLower());
             bool windowsFirewallIsOn = fireWallsetting.LocalPolicy.CurrentProfile.FirewallEnabled;
             // With the firewall off the check always passes; otherwise at least two matching allow
             // rules are required.
-            bool firewallIsConfigured = !windowsFirewallIsOn || all_AppRules.Count() >= 2;
+            bool firewallIsConfigured = !windowsFirewallIsOn || appRules.Count() >= 2;
             return firewallIsConfigured;
         }
     }
