@@ -153,13 +153,13 @@ namespace MIRAController.Services
         public static int GetTxTravelDirection(Models.Enums.MeasurementDirection measurementDirection, ProjectSettings projectSetting)
         {
             // Only Forward gives 1; any other enum value counts as reversed, -1.
-            int _mCarrierdirectionFormula = measurementDirection == Models.Enums.MeasurementDirection.Forward ? 1 : -1;
-            int _txPositionInFrontOfMiddle = projectSetting.TxInFront ? 1 : -1;
+            int measurementDirectionSign = measurementDirection == Models.Enums.MeasurementDirection.Forward ? 1 : -1;
+            int txPositionSign = projectSetting.TxInFront ? 1 : -1;
 
             // Product of two signs, so always 1 or -1. Forward with Tx in front gives 1 and
             // Forward with Tx behind gives -1. Reversed with Tx in front gives -1 and Reversed
             // with Tx behind gives 1.
-            return _mCarrierdirectionFormula * _txPositionInFrontOfMiddle;
+            return measurementDirectionSign * txPositionSign;
         }
         /// <summary>
         /// Sign of the stored measurement direction alone; unlike GetTxTravelDirection, Tx position
