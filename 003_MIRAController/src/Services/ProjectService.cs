@@ -488,12 +488,12 @@ namespace MIRAController.Services
                 templates.Add(ConvertToTitleCase(LASTEST_SETTINGS_FILE_NAME));
             }
             var extension = ".yml";
-            var filestempsV = Directory.GetFiles(
+            var templateFiles = Directory.GetFiles(
                 Path.Combine(
                     Path.GetDirectoryName(Assembly.GetExecutingAssembly()?.Location), "Resources",
                     "Templates"), "*" + extension);
 
-            foreach (string filePath in filestempsV)
+            foreach (string filePath in templateFiles)
             {
                 templates.Add(Path.GetFileNameWithoutExtension(filePath));
             }
@@ -517,19 +517,19 @@ namespace MIRAController.Services
         private static string ConvertToTitleCase(string input)
         {
             TextInfo textInfo = CultureInfo.CurrentCulture.TextInfo;
-            var selectedFileNames = input.Split('_');
-            for (int i = 0; i < selectedFileNames.Length; i++)
+            var words = input.Split('_');
+            for (int i = 0; i < words.Length; i++)
             {
                 if (i == 0)
                 {
-                    selectedFileNames[i] = textInfo.ToTitleCase(selectedFileNames[i]);
+                    words[i] = textInfo.ToTitleCase(words[i]);
                 }
                 else
                 {
-                    selectedFileNames[i] = textInfo.ToLower(selectedFileNames[i]);
+                    words[i] = textInfo.ToLower(words[i]);
                 }
             }
-            return string.Join(" ", selectedFileNames);
+            return string.Join(" ", words);
         }
 
         /// <summary>
