@@ -63,23 +63,23 @@ namespace MIRAController.Services
 			minValue = minValue == 0 ? -1 : minValue;
 			
 			var max = Math.Abs(maxValue) > Math.Abs(minValue) ? Math.Abs(maxValue) : Math.Abs(minValue);
-			// Scale from the largest absolute sample, e.g. peak 1,000,000 and gain 1 gives a ≈
+			// Scale from the largest absolute sample, e.g. peak 1,000,000 and gain 1 gives gainIncrease ≈
 			// 536,871.
-			var a = 2147483648d / max * gain * 250d;
+			var gainIncrease = 2147483648d / max * gain * 250d;
 
 			// Gain is 1 up to TimeZero + 30 of the first trace, then ramps linearly. It reaches
-			// about 1 + a at LowerSample. First throws on an empty list.
+			// about 1 + gainIncrease at LowerSample. First throws on an empty list.
 			var t0 = traces.First().TimeZero + 30;
 			for (var c = 0; c < traces.Count; ++c)
 			{
 				var gainedSamples = new byte[visualizationRegions.LowerSample];
 				var samples = traces[c].IntSamples;
-				var tg = a / (visualizationRegions.LowerSample - t0);
+				var gainSlope = gainIncrease / (visualizationRegions.LowerSample - t0);
 				gain = 1;
 				for (var i = 0; i < visualizationRegions.LowerSample; ++i)
 				{
 					if (i > t0)
-						gain = 1 + tg * (i - t0);
+						gain = 1 + gainSlope * (i - t0);
 					var clamped = Clamp(((double)samples[i] - avg[i]) * gain, maxValue, minValue);
 					// Maps the clamped range [minValue, maxValue] onto 0..255.
 					gainedSamples[i] = (byte)((clamped - minValue) * 255 / (maxValue - minValue));
