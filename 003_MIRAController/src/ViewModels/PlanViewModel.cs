@@ -497,17 +497,17 @@ namespace MIRAController.ViewModels
 
                             foreach (var extent in Extents)
                             {
-                                var westSouthEastNorth = new[]
+                                var southWestNorthEast = new[]
                                     { extent.WestLon, extent.SouthLat, extent.EastLon, extent.NorthLat };
                                 var z = new double[2];
                                 // The four values are reprojected in place as two coordinate
                                 // pairs, and the results are passed to Extent in the same order,
                                 // so each saved area's extent matches the one built when it was
                                 // downloaded.
-                                Reproject.ReprojectPoints(westSouthEastNorth, z, originProjection, destProjection, 0,
+                                Reproject.ReprojectPoints(southWestNorthEast, z, originProjection, destProjection, 0,
                                     2);
-                                allExt.Add(new Extent(westSouthEastNorth[0], westSouthEastNorth[1], westSouthEastNorth[2],
-                                    westSouthEastNorth[3]));
+                                allExt.Add(new Extent(southWestNorthEast[0], southWestNorthEast[1], southWestNorthEast[2],
+                                    southWestNorthEast[3]));
                                 allZoom.Add(extent.Zoom);
                             }
 

@@ -22,7 +22,7 @@ namespace MIRAController.Services.Diagnostics.Tests
 		{
 			// Reset so each run needs a position received during that run.
 			_hasReceivedPosition = false;
-			using (_eventAggregator.GetEvent<MiraPosition>().Subscribe(OnSubscribe, e => { throw e; }))
+			using (_eventAggregator.GetEvent<MiraPosition>().Subscribe(OnPosition, e => { throw e; }))
 			{
 				// Checks after each one-second delay, so success takes at least one second and
 				// failure about five. Cancellation is checked before the flag and wins.
@@ -44,7 +44,7 @@ namespace MIRAController.Services.Diagnostics.Tests
 			}
 		}
 
-		public void OnSubscribe(MiraPosition position)
+		public void OnPosition(MiraPosition position)
 		{
 			_hasReceivedPosition = true;
 		}
