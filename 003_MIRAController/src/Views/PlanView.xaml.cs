@@ -37,7 +37,7 @@ namespace MIRAController.Views
             _planViewModel = (PlanViewModel)DataContext;
         }
 
-        private void PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void TextBoxPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Setting Handled to true drops the typed text before it reaches the control.
             e.Handled = !IsTextAllowed(e.Text);

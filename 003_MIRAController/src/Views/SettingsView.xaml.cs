@@ -22,7 +22,7 @@ namespace MIRAController.Views
         /// Marking the event handled drops the typed text, so a keystroke gets through only when
         /// IsTextAllowed accepts it.
         /// </summary>
-        private void PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void TextBoxPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             e.Handled = !IsTextAllowed(e.Text);
         }
